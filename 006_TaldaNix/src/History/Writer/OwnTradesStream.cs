@@ -1,0 +1,44 @@
+using TaldaNix.Data;
+using System;
+
+using TaldaNix.History.Internals;
+
+namespace TaldaNix.History.Writer {
+    internal sealed class OwnTradesStream : IQshWriterStream {
+        private readonly DataWriter dw;
+        private readonly int sid;
+        private long lastMilliseconds = 0;
+        private long lastTradeId = 0;
+        private long lastOrderId = 0;
+        private int lastPrice = 0;
+
+        /// <summary>
+        /// The stream header, a type byte and then the security entry, is written once before any
+        /// record.
+        /// </summary>
+        public OwnTradesStream(DataWriter dw, int sid, Security s) {
+            this.dw = dw;
+            this.sid = sid;
+
+            dw.Write((byte) SType.OwnTradesStream);
+            dw.Write(s.Entry);
+        }
+
+        public void Write(DateTime dateTime, StreamData data) {
+            OwnTradeReply r = ((OwnTrade) data).Reply;
+
+            dw.WriteRecHeader(sid, dateTime);
+            dw.WriteGrowing(DateTimeHelper.ToMs(r.DateTime), ref lastMilliseconds);
+            // Ids and price are stored as deltas from the previous record of this stream, e.g.
+            // trade id 1005 after 1000 is stored as 5. The stored values are only meaningful when
+            // read back in the same order. Quantity is stored whole.
+            dw.WriteLeb128(r.TradeId - lastTradeId);
+            lastTradeId = r.TradeId;
+            dw.WriteLeb128(r.OrderId - lastOrderId);
+            lastOrderId = r.OrderId;
+            dw.WriteLeb128(r.Price - lastPrice);
+            lastPrice = r.Price;
+            dw.WriteLeb128(r.Quantity);
+        }
+    }
+}

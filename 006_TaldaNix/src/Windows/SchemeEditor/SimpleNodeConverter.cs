@@ -1,0 +1,25 @@
+using System;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Controls;
+using TaldaNix.Serialization;
+
+namespace TaldaNix.Windows.SchemeEditor
+{
+    sealed class SimpleNodeConverter : IValueConverter
+    {
+        public object Convert (object value, Type targetType, object parameter,
+            System.Globalization.CultureInfo culture)
+        {
+            // Only a SimpleNode gets a text box; any other value returns UnsetValue, so the
+            // binding falls back to its fallback or default value.
+            SimpleNode tmp = value as SimpleNode;
+            return tmp != null ? new TextBox {Text = tmp.Value} :
+                DependencyProperty.UnsetValue;
+        }
+
+        public object ConvertBack (object value, Type targetType, object parameter,
+            System.Globalization.CultureInfo culture)
+            { return null; }
+    }
+}
