@@ -70,6 +70,25 @@ namespace TXml {
 		#region Public methods
 
 		/// <summary>
+		/// Initializes the library with the log directory and level
+		/// </summary>
+		/// <returns>If the function succeeded - null, otherwise - error message</returns>
+		public unsafe string Initialize(string logPath, int logLevel) {
+			string retval;
+			fixed (byte* p = ToNative(logPath)) retval = UtilizeResult(_Initialize(p, logLevel));
+			if (retval == null) IsInitialized = true;
+			return retval;
+		}
+
+		/// <summary>
+		/// Sends a command made of the given parts, joined in order
+		/// </summary>
+		/// <returns>The library's reply</returns>
+		public unsafe string SendCommand(params string[] parts) {
+			fixed (byte* p = ToNative(string.Concat(parts))) return UtilizeResult(_SendCommand(p));
+		}
+
+		/// <summary>
 		/// Closes the current library
 		/// </summary>
 		/// <returns>If the function succeeded - null, otherwise - error message</returns>
@@ -87,6 +106,42 @@ namespace TXml {
 		public unsafe string SetLogLevel(int logLevel) {
 			return UtilizeResult(_SetLogLevel(logLevel));
 		}
+		#endregion
+
+		#region Native strings
+
+		/// <summary>
+		/// UTF-8 text with the terminating zero the library expects
+		/// </summary>
+		private static byte[] ToNative(string s) {
+			var data = new byte[utf8.GetByteCount(s) + 1];
+			utf8.GetBytes(s, 0, s.Length, data, 0);
+			return data;
+		}
+
+		/// <summary>
+		/// Length of a zero-terminated string returned by the library, without the zero
+		/// </summary>
+		private static unsafe int GetDataLength(byte* pData) {
+			int length = 0;
+			while (pData[length] != 0) length++;
+			return length;
+		}
+
+		/// <summary>
+		/// Takes a string returned by the library and frees it with the library's FreeMemory
+		/// </summary>
+		/// <returns>null for a null pointer, otherwise the text</returns>
+		private unsafe string UtilizeResult(byte* pData) {
+			if (pData == null) return null;
+			try {
+				return utf8.GetString(pData, GetDataLength(pData));
+			}
+			finally {
+				_FreeMemory(pData);
+			}
+		}
+
 		#endregion
 
 		#region Callbacks
