@@ -20,7 +20,7 @@ namespace TaldaNix.History.Writer {
             this.dw = dw;
             this.sid = sid;
 
-            dw.Write((byte) SType.OwnTradesStream);
+            dw.Write((byte) QshStreamType.OwnTrades);
             dw.Write(s.Entry);
         }
 

@@ -40,7 +40,7 @@ namespace TaldaNix.History.Reader.V3 {
             else
                 type = OwnOrderType.Regular;
             foreach(var r in requests)
-                r.PutData(new OwnOrder(r, type, localId, qty, price, null));
+                r.PutData(new OwnOrder(r, type, localId, price, qty, null));
         }
     } // class OwnOrdersStream
 } // namespace TaldaNix.History.Reader.V3
