@@ -1,0 +1,17 @@
+namespace TaldaNix.History
+{
+	/// <summary>
+	/// Тип потока в файле истории; пишется в заголовок потока одним байтом.
+	/// </summary>
+	public enum QshStreamType : byte
+	{
+		None = 0,
+		Quotes,
+		Deals,
+		OwnOrders,
+		OwnTrades,
+		Messages,
+		AuxInfo,
+		OrdLog
+	}
+}
