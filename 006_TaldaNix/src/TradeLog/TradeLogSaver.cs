@@ -43,12 +43,12 @@ namespace TaldaNix.TradeLog
 				bool todayEnd = DateTime.Now.Date > wc.Data.TradeLogDate;
 				try {
 					// Reads from newest to oldest, so on an earlier day's log it stops at the
-					// latest Final record and drops everything before it.
+					// latest Close record and drops everything before it.
 					for (int i = wc.Data.TradeLog.Length - 1; i >= 0; --i) {
 						var ms = new MemoryStream(Convert.FromBase64String(wc.Data.TradeLog[i]));
 						var br = new BinaryReader(ms);
-						var action = (OwnTradeAction)br.ReadByte();
-						if (todayEnd && action == OwnTradeAction.Final) break;
+						var action = (PositionAction)br.ReadByte();
+						if (todayEnd && action == PositionAction.Close) break;
 						L.Add(new OwnTradeReply(
 							(OwnTradeSource)br.ReadByte(), new DateTime(br.ReadInt64()),
 							br.ReadInt64(), br.ReadInt64(), br.ReadInt32(), br.ReadInt32()

@@ -49,7 +49,7 @@ namespace TaldaNix.Trading.Internals
 
             Transaction t = new Transaction(descr, action);
 
-            if (wc.Settings.AutoOrders.InitialPlace == AOIP.OnTop)
+            if (wc.Settings.AutoOrders.InitialPlace == InitialPlace.OnTop)
                 tlist.AddFirst(t);
             else
                 tlist.AddLast(t);
