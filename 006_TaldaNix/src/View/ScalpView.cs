@@ -66,7 +66,7 @@ namespace TaldaNix.View {
 			this.splOrderBook.LeftButtonDragDone += this.orderBook.ResizeVolume;
 			this.splOrderBook.RightButtonDragDone += this.orderBook.ResizePrice;
 			this.splInfo = new VSplitter(this.vmgr,
-				this.vmgr.Scheme.VSplitter.Pen2, this.CoerceRightDelta);
+				this.vmgr.Scheme.VSplitter.Pen2, this.CoerceLeftDelta);
 			this.splInfo.LeftButtonDragDone += this.info.ResizeWidth;
 			// - Устройство сетки
 			int gc = 1;

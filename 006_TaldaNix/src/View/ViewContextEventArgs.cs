@@ -1,4 +1,5 @@
 using TaldaNix.Context;
+using TaldaNix.Workspace;
 
 namespace TaldaNix.View
 {
