@@ -5,8 +5,7 @@ namespace TaldaNix.History
 	/// </summary>
 	public enum QshStreamType : byte
 	{
-		None = 0,
-		Quotes,
+		Quotes = 1,
 		Deals,
 		OwnOrders,
 		OwnTrades,
