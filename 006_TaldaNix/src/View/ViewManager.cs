@@ -54,9 +54,13 @@ namespace TaldaNix.View
 		/// </summary>
 		public double QuoteHeight { get; private set; }
 		/// <summary>
-		/// Height of the view.
+		/// Height of the view, as laid out (elements read it before SizeChanged is raised).
 		/// </summary>
-		public double Height { get; private set; }
+		public double Height { get { return view.RenderSize.Height; } }
+		/// <summary>
+		/// Height at the last SizeChanged.
+		/// </summary>
+		private double lastHeight;
 		/// <summary>
 		/// Y of the origin that PriceOffset counts from.
 		/// </summary>
@@ -211,10 +215,10 @@ namespace TaldaNix.View
 		private void ViewSizeChanged(object sender, SizeChangedEventArgs e)
 		{
 			if (e.HeightChanged) {
-				double old = Height;
-				Height = e.NewSize.Height;
 				// The row at the centre stays at the centre.
-				SetBaseY(Math.Round(BaseY + (Height - old) / 2));
+				double delta = e.NewSize.Height - lastHeight;
+				lastHeight = e.NewSize.Height;
+				SetBaseY(Math.Round(BaseY + delta / 2));
 			}
 		}
 
