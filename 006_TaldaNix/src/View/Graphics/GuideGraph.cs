@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Threading;
+using TaldaNix.Data;
+using TaldaNix.Workspace.GuideGraph;
+
+namespace TaldaNix.View.Graphics
+{
+	/// <summary>
+	/// График межрыночных спрэдов: цена рабочего инструмента, которую "подсказывают" источники.
+	/// Каждый источник сглаживает свою цену (Wnew - вес новой сделки) и смещает график на свое
+	/// относительное изменение с весом Wsrc. Точка добавляется не чаще MinTickInterval, через
+	/// TickWidth по горизонтали, TickHeight растягивает отклонение по вертикали; график
+	/// притягивается к последней цене, когда уходит от нее дальше CenteringStart высоты окна.
+	/// </summary>
+	internal sealed class GuideGraph : DrawingVisual
+	{
+		private sealed class Source
+		{
+			public readonly GuideSource Settings;
+			public double Start, Smoothed;
+
+			public Source(GuideSource settings) { Settings = settings; }
+
+			public void DealHandler(StreamData data)
+			{
+				double price = ((Deal)data).Price;
+				if (Start == 0) Start = Smoothed = price;
+				else Smoothed += Settings.Wnew * (price - Smoothed);
+			}
+		}
+
+		private readonly ViewManager vmgr;
+		private readonly DispatcherTimer ticker;
+		private readonly List<double> points = new List<double>();
+		private Source[] sources = new Source[0];
+		private double basePrice;
+		private Size size;
+
+		public GuideGraph(ViewManager vmgr)
+		{
+			this.vmgr = vmgr;
+			ticker = new DispatcherTimer();
+			ticker.Tick += Tick;
+			vmgr.ContextChanged += ContextChanged;
+			vmgr.VerticalScrolling += Redraw;
+			vmgr.Disposing += Disposing;
+			Connect();
+		}
+
+		private void Connect()
+		{
+			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources ?? new GuideSource[0];
+			sources = new Source[settings.Length];
+			for (int i = 0; i < settings.Length; i++) {
+				sources[i] = new Source(settings[i]);
+				vmgr.DataProvider.SubscribeSafe(StreamDataRequestType.Deals,
+					settings[i].Security, sources[i].DealHandler);
+			}
+			ticker.Interval = TimeSpan.FromMilliseconds(Math.Max(vmgr.Settings.GuideGraph.MinTickInterval, 50));
+			if (sources.Length > 0) ticker.Start();
+		}
+
+		private void Disposing()
+		{
+			ticker.Stop();
+			foreach (Source s in sources)
+				vmgr.DataProvider.UnsubscribeSafe(StreamDataRequestType.Deals,
+					s.Settings.Security, s.DealHandler);
+			sources = new Source[0];
+		}
+
+		private void ContextChanged(ViewManager vmgr, ViewContextEventArgs e)
+		{
+			Disposing();
+			Clear();
+			Connect();
+		}
+
+		public void ResizeView(Size size)
+		{
+			this.size = size;
+			Redraw();
+		}
+
+		public void Clear()
+		{
+			points.Clear();
+			basePrice = 0;
+			Redraw();
+		}
+
+		private void Tick(object sender, EventArgs e)
+		{
+			Deal last = vmgr.DataProvider.LastDeal;
+			if (last == Deal.Empty) return;
+			if (basePrice == 0) basePrice = last.Price;
+
+			double shift = 0;
+			foreach (Source s in sources)
+				if (s.Start != 0)
+					shift += s.Settings.Wsrc * (s.Smoothed / s.Start - 1);
+			double price = basePrice + basePrice * shift * vmgr.Settings.GuideGraph.TickHeight;
+
+			// Centering: the graph is drawn towards the last price once it strays too far.
+			GuideGraphScheme scheme = vmgr.Scheme.GuideGraph;
+			double diff = last.Price - price;
+			double range = vmgr.Height / vmgr.QuoteHeight;
+			if (Math.Abs(diff) > scheme.CenteringStart * range) {
+				double step = Math.Min(Math.Abs(diff),
+					Math.Max(scheme.CenteringMin, Math.Abs(diff) / scheme.CenteringDiv));
+				basePrice += Math.Sign(diff) * step;
+				price += Math.Sign(diff) * step;
+			}
+
+			points.Add(price);
+			int max = (int)(size.Width / vmgr.Settings.GuideGraph.TickWidth) + 2;
+			if (points.Count > max) points.RemoveRange(0, points.Count - max);
+			Redraw();
+		}
+
+		private void Redraw()
+		{
+			using (DrawingContext dc = RenderOpen()) {
+				if (points.Count == 0 || size.Width <= 0) return;
+				GuideGraphScheme scheme = vmgr.Scheme.GuideGraph;
+				double mid = vmgr.QuoteHeight / 2;
+				double x = size.Width - scheme.RightOffset;
+				double tw = vmgr.Settings.GuideGraph.TickWidth;
+				var head = new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[points.Count - 1]) - mid);
+				var geometry = new StreamGeometry();
+				using (StreamGeometryContext g = geometry.Open()) {
+					g.BeginFigure(head, false, false);
+					for (int i = points.Count - 2; i >= 0; i--) {
+						x -= tw;
+						g.LineTo(new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[i]) - mid), true, true);
+					}
+				}
+				geometry.Freeze();
+				dc.DrawGeometry(null, scheme.Pen, geometry);
+				dc.DrawEllipse(scheme.Pen.Brush, null, head, scheme.HeadRadius, scheme.HeadRadius);
+			}
+		}
+	}
+}
