@@ -1,4 +1,3 @@
-using TaldaNix.Properties;
 using System.Windows;
 using System.Windows.Media;
 
