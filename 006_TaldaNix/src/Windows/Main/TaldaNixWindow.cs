@@ -1,0 +1,460 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Microsoft.Win32;
+using TaldaNix.Licensing;
+using TaldaNix.RiskMan;
+using TaldaNix.Serialization;
+using TaldaNix.Types;
+using TaldaNix.Windows.History;
+using TaldaNix.Windows.MainSettings;
+using TaldaNix.Windows.SchemeEditor;
+using TaldaNix.Windows.Trade;
+using TaldaNix.Workspace;
+
+using License = TaldaNix.Licensing.License;
+
+namespace TaldaNix.Windows.Main
+{
+	/// <summary>
+	/// Панель управления программы (ее показывает MainWindow): меню (новое окно, окно из файла
+	/// или шаблона, плеер, запись, риск-менеджер, редактор схемы, протокол, настройки, выход) и
+	/// кнопки открытых окон (WindowButton). Открывает торговые окна и хранит в рабочем окружении
+	/// данные закрытых окон (Env.Workspace.WindowData, по Id окна), чтобы окно, снова открытое
+	/// из своего файла .qsw, получило свой журнал сделок. Ressource-less.
+	/// </summary>
+	sealed class TaldaNixWindow : Window, IDisposable
+	{
+		const string fileDialogsFilter = "Настройки окна TaldaNix (*.qsw)|*.qsw";
+
+		readonly WrapPanel buttons;
+		readonly MenuItem riskManItem;
+		readonly MenuItem templatesItem;
+		readonly List<TradeWindow> tradeWindows = new List<TradeWindow>();
+
+		PlayerWindow playerWindow;
+		RecorderWindow recorderWindow;
+		WorkLogWindow workLogWindow;
+
+		public bool IsDisposed { get; private set; }
+
+		public TaldaNixWindow()
+		{
+			Title = Program.FullName;
+			WindowStyle = WindowStyle.ToolWindow;
+			ResizeMode = ResizeMode.NoResize;
+			SizeToContent = SizeToContent.WidthAndHeight;
+			Topmost = Env.Workspace.Settings.WindowTopmost;
+
+			var menuItem = new MenuItem() { Header = "_TaldaNix" };
+			menuItem.Items.Add(CreateItem("_Новое окно", delegate { OpenNewWindow(null); }));
+			menuItem.Items.Add(CreateItem("_Открыть окно...", delegate { OpenWindowFile(); }));
+			templatesItem = new MenuItem() { Header = "Окно из _шаблона" };
+			// Заглушка, чтобы пункт раскрывался; список строится при каждом открытии.
+			templatesItem.Items.Add(new MenuItem());
+			templatesItem.SubmenuOpened += FillTemplates;
+			menuItem.Items.Add(templatesItem);
+			menuItem.Items.Add(new Separator());
+			menuItem.Items.Add(CreateItem("_Плеер", delegate { ShowPlayer(); }));
+			menuItem.Items.Add(CreateItem("_Запись", delegate { ShowRecorder(); }));
+			riskManItem = CreateItem("_Риск-менеджер...", delegate { ShowRiskManager(); });
+			menuItem.Items.Add(riskManItem);
+			menuItem.Items.Add(CreateItem("Редактор с_хемы...", delegate { ShowSchemeEditor(); }));
+			menuItem.Items.Add(CreateItem("Протокол _работы", delegate { ShowWorkLog(); }));
+			menuItem.Items.Add(CreateItem("_Настройки...", delegate { ShowSettings(); }));
+			menuItem.Items.Add(new Separator());
+			menuItem.Items.Add(CreateItem("_Выход", delegate { Close(); }));
+
+			var menu = new Menu() { VerticalAlignment = VerticalAlignment.Center };
+			menu.Items.Add(menuItem);
+
+			buttons = new WrapPanel();
+			var panel = new DockPanel() { LastChildFill = true };
+			panel.Children.Add(menu);
+			panel.Children.Add(buttons);
+			Content = panel;
+			UpdateOrientation();
+
+			Env.Workspace.Settings.MainWindowLocation.ApplyAndFix(this);
+			// Размер известен только после раскладки.
+			Loaded += delegate { WindowLocation.FixByActual(this); };
+
+			// Отслеживание закрытия этого окна (MainWindow.IsClosing).
+			new WindowStateHook(this);
+
+			if (Env.Workspace.Settings.LoadHistory)
+				Data.History.HistoryLoader.Enable();
+			if (Env.Workspace.Settings.TradeLogSave)
+				TradeLog.TradeLogStore.Open();
+
+			License.Updated += LicenseUpdated;
+			LicenseUpdated();
+		}
+
+		static MenuItem CreateItem(string header, RoutedEventHandler click)
+		{
+			var item = new MenuItem() { Header = header };
+			item.Click += click;
+			return item;
+		}
+
+		void UpdateOrientation()
+		{
+			var panel = (DockPanel)Content;
+			var menu = panel.Children[0];
+			if (Env.Workspace.Settings.VertOrientation)
+			{
+				DockPanel.SetDock(menu, Dock.Top);
+				buttons.Orientation = Orientation.Vertical;
+			}
+			else
+			{
+				DockPanel.SetDock(menu, Dock.Left);
+				buttons.Orientation = Orientation.Horizontal;
+			}
+		}
+
+		/// <summary>
+		/// Риск-менеджер работает, пока действующий ключ его включает.
+		/// </summary>
+		void LicenseUpdated()
+		{
+			if (!CheckAccess())
+			{
+				Dispatcher.BeginInvoke(new Action(LicenseUpdated));
+				return;
+			}
+			if (License.IsValid && License.GetKey().RiskManager)
+				RiskManager.Activate();
+			else
+				RiskManager.Deactivate();
+			riskManItem.IsEnabled = RiskManager.Instance != null;
+		}
+
+		#region Торговые окна
+
+		/// <summary>
+		/// Новое окно с настройками по умолчанию; security, если задан, - его инструмент.
+		/// Каждое следующее окно смещается на Env.NewWindowOffset от последнего открытого.
+		/// </summary>
+		void OpenNewWindow(Security security)
+		{
+			var settings = new WindowSettings();
+			Finisher.FinishInitialization(typeof(WindowSettings), settings);
+			settings.Id = Quid.Create();
+			if (security != null)
+				settings.Security = security;
+			if (tradeWindows.Count > 0)
+			{
+				var last = tradeWindows[tradeWindows.Count - 1];
+				settings.WindowBounds.Left = last.Left + Env.NewWindowOffset;
+				settings.WindowBounds.Top = last.Top + Env.NewWindowOffset;
+			}
+			OpenTradeWindow(settings);
+		}
+
+		void OpenWindowFile()
+		{
+			var d = new OpenFileDialog();
+			d.Title = "Открыть окно из файла настроек";
+			d.Filter = fileDialogsFilter;
+			if (d.ShowDialog(this) == true)
+				OpenWindowFile(d.FileName, false);
+		}
+
+		/// <summary>
+		/// Окно из файла .qsw. Окно из шаблона получает новый Id, из своего файла - сохраняет
+		/// записанный (и с ним журнал сделок), если окно с таким Id еще не открыто.
+		/// </summary>
+		void OpenWindowFile(string fileName, bool isTemplate)
+		{
+			var settings = (WindowSettings)Serializer.Load(fileName, typeof(WindowSettings), 5);
+			if (settings == null)
+				return;
+			Finisher.FinishInitialization(typeof(WindowSettings), settings);
+			if (isTemplate)
+				settings.Id = Quid.Create();
+			OpenTradeWindow(settings);
+		}
+
+		void FillTemplates(object sender, RoutedEventArgs e)
+		{
+			templatesItem.Items.Clear();
+			string dir = Path.Combine(Program.ExeFolder, Env.Workspace.TemplatesFolder);
+			string[] files = Directory.Exists(dir)
+				? Directory.GetFiles(dir, "*." + Env.WindowFileExt) : new string[0];
+			Array.Sort(files, StringComparer.CurrentCultureIgnoreCase);
+			foreach (string file in files)
+			{
+				string fileName = file;
+				// Без "_" в заголовке: подчеркивание в имени файла не должно стать клавишей доступа.
+				var item = new MenuItem() {
+					Header = new TextBlock() { Text = Path.GetFileNameWithoutExtension(file) }
+				};
+				item.Click += delegate { OpenWindowFile(fileName, true); };
+				templatesItem.Items.Add(item);
+			}
+			if (files.Length == 0)
+				templatesItem.Items.Add(new MenuItem() {
+					Header = "(нет шаблонов в " + Env.Workspace.TemplatesFolder + ")", IsEnabled = false });
+		}
+
+		void OpenTradeWindow(WindowSettings settings)
+		{
+			foreach (var tw in tradeWindows)
+				if (tw.WindowContext.Settings.Id == settings.Id)
+				{
+					settings.Id = Quid.Create();
+					break;
+				}
+
+			var w = new TradeWindow(Env.Workspace.Settings.WindowScheme, settings,
+				TakeWindowData(settings.Id));
+			// Торговые окна принадлежат MainWindow и сворачиваются вместе с ним.
+			w.Owner = Application.Current.MainWindow;
+			w.DublicateClicked += TradeWindowDublicateClicked;
+			w.Closed += TradeWindowClosed;
+			tradeWindows.Add(w);
+			w.Show();
+			AddWindowButton(w);
+		}
+
+		void TradeWindowDublicateClicked(object sender, EventArgs e)
+		{
+			var source = (TradeWindow)sender;
+			// Окно-копия получает новый Id и свой журнал сделок.
+			var settings = source.WindowContext.Settings.Clone();
+			settings.Id = Quid.Create();
+			settings.WindowBounds.Read(source);
+			settings.WindowBounds.Left += Env.NewWindowOffset;
+			settings.WindowBounds.Top += Env.NewWindowOffset;
+			OpenTradeWindow(settings);
+		}
+
+		void TradeWindowClosed(object sender, EventArgs e)
+		{
+			var w = (TradeWindow)sender;
+			w.DublicateClicked -= TradeWindowDublicateClicked;
+			w.Closed -= TradeWindowClosed;
+			tradeWindows.Remove(w);
+			// Журнал сделок записан в WindowData при закрытии (TradeWindow.Dispose).
+			PutWindowData(w.WindowContext.Data);
+		}
+
+		/// <summary>
+		/// Данные окна с заданным Id, сохраненные при его закрытии, или новые; взятые данные
+		/// убираются из рабочего окружения, пока окно открыто.
+		/// </summary>
+		static WindowData TakeWindowData(Quid id)
+		{
+			var list = Env.Workspace.WindowData;
+			if (list != null)
+				for (int i = 0; i < list.Length; i++)
+					if (list[i] != null && list[i].WindowId == id)
+					{
+						var data = list[i];
+						var rest = new WindowData[list.Length - 1];
+						Array.Copy(list, 0, rest, 0, i);
+						Array.Copy(list, i + 1, rest, i, list.Length - i - 1);
+						Env.Workspace.WindowData = rest;
+						return data;
+					}
+			return new WindowData(id);
+		}
+
+		/// <summary>
+		/// Сохраняет данные закрытого окна с датой журнала; окно без сделок не хранится.
+		/// </summary>
+		static void PutWindowData(WindowData data)
+		{
+			if (data.TradeLog == null || data.TradeLog.Length == 0)
+				return;
+			data.TradeLogDate = DateTime.Now;
+			var list = Env.Workspace.WindowData ?? new WindowData[0];
+			var all = new WindowData[list.Length + 1];
+			list.CopyTo(all, 0);
+			all[list.Length] = data;
+			Env.Workspace.WindowData = all;
+		}
+
+		#endregion
+
+		#region Прочие окна
+
+		void AddWindowButton(Window w)
+		{
+			var button = new WindowButton(this, w) { MinWidth = 60, Margin = new Thickness(1) };
+			buttons.Children.Add(button);
+			w.Closed += delegate { buttons.Children.Remove(button); };
+		}
+
+		void ShowPlayer()
+		{
+			if (playerWindow != null)
+			{
+				ActivateWindow(playerWindow);
+				return;
+			}
+			playerWindow = new PlayerWindow(OpenNewWindow);
+			playerWindow.Owner = Application.Current.MainWindow;
+			playerWindow.Closed += delegate { playerWindow = null; };
+			playerWindow.Show();
+			AddWindowButton(playerWindow);
+		}
+
+		void ShowRecorder()
+		{
+			if (recorderWindow != null)
+			{
+				ActivateWindow(recorderWindow);
+				return;
+			}
+			recorderWindow = new RecorderWindow();
+			recorderWindow.Owner = Application.Current.MainWindow;
+			recorderWindow.Closed += delegate { recorderWindow = null; };
+			recorderWindow.Show();
+			AddWindowButton(recorderWindow);
+		}
+
+		void ShowWorkLog()
+		{
+			if (workLogWindow != null)
+			{
+				ActivateWindow(workLogWindow);
+				return;
+			}
+			workLogWindow = new WorkLogWindow();
+			workLogWindow.Owner = Application.Current.MainWindow;
+			workLogWindow.Closed += delegate { workLogWindow = null; };
+			workLogWindow.Show();
+			AddWindowButton(workLogWindow);
+		}
+
+		/// <summary>
+		/// Окно, скрытое своей кнопкой (свернутое), показывается снова.
+		/// </summary>
+		static void ActivateWindow(Window w)
+		{
+			WindowStateHook.RestoreWindow(w);
+			if (w.WindowState == WindowState.Minimized)
+				w.WindowState = WindowState.Normal;
+			w.Activate();
+		}
+
+		void ShowRiskManager()
+		{
+			if (RiskManager.Instance != null)
+				new RiskManWindow(RiskManager.Instance) { Owner = this }.ShowDialog();
+		}
+
+		void ShowSchemeEditor()
+		{
+			var w = new SchemeEditorWindow(Env.Workspace.Settings.WindowScheme) { Owner = this };
+			w.Apply += ApplyScheme;
+			w.ShowDialog();
+		}
+
+		void ApplyScheme(WindowScheme scheme)
+		{
+			Env.Workspace.Settings.WindowScheme = scheme;
+			foreach (var tw in tradeWindows)
+				tw.WindowContext.ApplyScheme(scheme);
+		}
+
+		void ShowSettings()
+		{
+			var w = new MainSettingsWindow() { Owner = this };
+			w.OrientationChanged += UpdateOrientation;
+			w.WindowTopMostChanged += delegate {
+				Topmost = Env.Workspace.Settings.WindowTopmost;
+				Application.Current.MainWindow.Topmost = Env.Workspace.Settings.WindowTopmost;
+			};
+			w.TradeWindowTitleChanged += delegate {
+				foreach (var tw in tradeWindows)
+					tw.UpdateTitle();
+			};
+			w.ShowDialog();
+		}
+
+		protected override void OnPreviewKeyDown(KeyEventArgs e)
+		{
+			var key = e.Key == Key.System ? e.SystemKey : e.Key;
+			if (key == Env.Workspace.FKeyRecord)
+			{
+				ShowRecorder();
+				e.Handled = true;
+			}
+			else if (key == Env.Workspace.FKeyReplay)
+			{
+				ShowPlayer();
+				e.Handled = true;
+			}
+			base.OnPreviewKeyDown(e);
+		}
+
+		#endregion
+
+		#region Закрытие
+
+		/// <summary>
+		/// Выход: по желанию подтверждается, затем закрываются торговые окна (каждое может
+		/// спросить о сохранении и отменить выход). Событие Closing (на него подписано MainWindow)
+		/// поднимается, только если выход не отменен.
+		/// </summary>
+		protected override void OnClosing(CancelEventArgs e)
+		{
+			if (!IsDisposed)
+			{
+				if (Env.Workspace.Settings.ConfirmExit &&
+					MessageBox.Show(this, "Завершить работу TaldaNix?", Program.FullName,
+						MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
+						!= MessageBoxResult.Yes)
+					e.Cancel = true;
+
+				if (!e.Cancel)
+					foreach (var tw in tradeWindows.ToArray())
+					{
+						tw.Close();
+						if (tradeWindows.Contains(tw))
+						{
+							e.Cancel = true;
+							break;
+						}
+					}
+			}
+			if (!e.Cancel)
+				base.OnClosing(e);
+		}
+
+		protected override void OnClosed(EventArgs e)
+		{
+			Dispose();
+			base.OnClosed(e);
+		}
+
+		/// <summary>
+		/// Сохраняет положение окна и данные торговых окон, которые еще открыты (при завершении
+		/// сеанса Windows окна не закрываются).
+		/// </summary>
+		public void Dispose()
+		{
+			if (IsDisposed)
+				return;
+			IsDisposed = true;
+
+			License.Updated -= LicenseUpdated;
+			foreach (var tw in tradeWindows.ToArray())
+			{
+				tw.Dispose();
+				TradeWindowClosed(tw, EventArgs.Empty);
+			}
+			Env.Workspace.Settings.MainWindowLocation.Read(this);
+		}
+
+		#endregion
+	}
+}
