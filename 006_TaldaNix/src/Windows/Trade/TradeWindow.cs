@@ -364,6 +364,9 @@ namespace TaldaNix.Windows.Trade
 					case KeyAction.ClustersBkwd: sv.ClustersScrollLeft(keyEventAction.Id); break;
 					case KeyAction.ClustersFwd: sv.ClustersScrollRight(keyEventAction.Id); break;
 					case KeyAction.ClustersClear: sv.ClustersClear(keyEventAction.Id); break;
+					case KeyAction.FShowMain:
+						foreach (Window w in OwnedWindows) if (w is TaldaNixWindow) w.Activate();
+						break;
 					case KeyAction.FSaveSettings: MenuSaveSettingsClick(this, null); break;
 					case KeyAction.FLoadSettings: MenuLoadSettingsClick(this, null); break;
 					case KeyAction.FCfgOrClose:
