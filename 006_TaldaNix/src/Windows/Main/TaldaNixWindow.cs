@@ -267,13 +267,13 @@ namespace TaldaNix.Windows.Main
 		}
 
 		/// <summary>
-		/// Сохраняет данные закрытого окна с датой журнала; окно без сделок не хранится.
+		/// Сохраняет данные закрытого окна (дату журнала ведет TradeLogView); окно без сделок не
+		/// хранится.
 		/// </summary>
 		static void PutWindowData(WindowData data)
 		{
 			if (data.TradeLog == null || data.TradeLog.Length == 0)
 				return;
-			data.TradeLogDate = DateTime.Now;
 			var list = Env.Workspace.WindowData ?? new WindowData[0];
 			var all = new WindowData[list.Length + 1];
 			list.CopyTo(all, 0);
