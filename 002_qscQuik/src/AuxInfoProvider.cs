@@ -27,12 +27,12 @@ namespace qsc.Quik
 
     protected override void OnLoopStarting(string text)
     {
-      request.PutStatus(StatusType.Information, text);
+      request.PutStatus(StatusType.Connected, text);
     }
 
     protected override void OnLoopStopped(string text)
     {
-      request.PutStatus(StatusType.Warning, text);
+      request.PutStatus(StatusType.Disconnected, text);
     }
 
     protected override void PutError(string text)

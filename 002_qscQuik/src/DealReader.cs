@@ -10,16 +10,23 @@ namespace qsc.Quik
 	{
 		/// <summary>
 		/// Item layout: two fixed string slots of 4 + 28 bytes (64 in total), then seven ints, a
-		/// long, a double and three ints (72). Each item is 136 bytes.
+		/// long, a double and three ints (56). Each item is 120 bytes.
 		/// </summary>
 		private const int maxTickerCodeLenght = 28;
 		private const int dealPrefixSize = 2 * (sizeof(int) + maxTickerCodeLenght);
 		private const int dealBodySize = 10 * sizeof(int) + sizeof(long) + sizeof(double);
 		public const int ItemSize = dealPrefixSize + dealBodySize;
 
+		public static int GetKey(string ticker, string auxcode)
+		{
+			// The complement stops equal ticker and aux code from cancelling to 0: h ^ ~h gives
+			// -1.
+			return ticker.GetHashCode() ^ ~auxcode.GetHashCode();
+		}
+
 		public static int ReadKey(ShMemory mem)
 		{
-			return QuikConnector.GetKey(
+			return GetKey(
 				mem.ReadString(maxTickerCodeLenght),
 				mem.ReadString(maxTickerCodeLenght)
 			);

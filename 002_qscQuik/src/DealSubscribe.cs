@@ -60,7 +60,7 @@ namespace qsc.Quik
       isWorking = false;
       // Wakes a retry loop waiting between attempts so it sees isWorking is false and quits.
       urgent.Set();
-      Request.PutStatus(StatusType.Warning, "Подписка отменена");
+      Request.PutStatus(StatusType.Disconnected, "Подписка отменена");
       ThreadPool.QueueUserWorkItem(Unsubscribe);
     }
 
@@ -69,7 +69,7 @@ namespace qsc.Quik
       while (isWorking) {
         try {
           SendRequest(33);
-          Request.PutStatus(StatusType.Information, "Подписка создана");
+          Request.PutStatus(StatusType.Connected, "Подписка создана");
           break;
         } catch (Exception ex) {
           Request.PutStatus(StatusType.Error, ex.Message);

@@ -31,12 +31,12 @@ namespace qsc.Quik
 		public Type SettingsType { get { return typeof(Settings); } }
 
 		// Вычисляет функцию, позволяющую создавать ключи для коллекций
-		// по строковым идентификаторам ценной бумаги и ее тикера
+		// по строковым идентификаторам ценной бумаги и ее тикера.
+		// The body is in DealReader, so the streams reach it without loading this class (whose
+		// IConfigurable names a WPF type, which Mono cannot load).
 		public static int GetKey(string ticker, string auxcode)
 		{
-			// The complement stops equal ticker and aux code from cancelling to 0: h ^ ~h gives
-			// -1.
-			return ticker.GetHashCode() ^ ~auxcode.GetHashCode();
+			return DealReader.GetKey(ticker, auxcode);
 		}
 
 		public QuikConnector(IConnectorContext context)
@@ -130,7 +130,7 @@ namespace qsc.Quik
 					case FixedDataType.Accounts:
 						new Accounts(amgr, (AccountsRequest)req).ProcessRequest();
 						break;
-					case FixedDataType.DealsHistory:
+					case FixedDataType.DealHistory:
 						new History(amgr, (DealHistoryRequest)req).ProcessRequest();
 						break;
 					default:

@@ -27,12 +27,12 @@ namespace qsc.Quik
 
 		protected override void OnLoopStarting(string text)
 		{
-			request.PutStatus(StatusType.Started, text);
+			request.PutStatus(StatusType.Connected, text);
 		}
 
 		protected override void OnLoopStopped(string text)
 		{
-			request.PutStatus(StatusType.Closed, text);
+			request.PutStatus(StatusType.Disconnected, text);
 		}
 
 		protected override void PutError(string text)
@@ -51,75 +51,75 @@ namespace qsc.Quik
 
 		protected override void ProcessLoop(LckMemory mem)
 		{
-			// Section layout: bid count and bid entries from offset 0, ask count and asks from
+			// Section layout: ask count and ask entries from offset 0, bid count and bids from
 			// Size/2. Each entry is a double price followed by an int volume.
 			var hs = new WaitHandle[] { DataUpdated, mem.Mutex };
 
-			// Смещение в общей памяти до размера очереди предложений
+			// Смещение в общей памяти до размера очереди спроса
 			int offBids = Size / 2;
 
-			// Смещение в общей памяти до элементов очереди предложений
-			int iOffAsks = offBids + sizeof(int);
+			// Смещение в общей памяти до элементов очереди спроса
+			int iOffBids = offBids + sizeof(int);
 
 			while (IsLinked)
 			{
 				if (WaitHandle.WaitAll(hs, StateCheckInterval))
 				{
-					int totb = mem.Accessor.ReadInt32(0);
-					int tota = mem.Accessor.ReadInt32(offBids);
+					int tota = mem.Accessor.ReadInt32(0);
+					int totb = mem.Accessor.ReadInt32(offBids);
 
-					// Bids fill the first totb slots and asks follow. The last bid is treated as
-					// best bid and the first ask as best ask.
-					Quote[] qs = new Quote[totb + tota];
+					// Asks fill the first tota slots and bids follow. The last ask is treated as
+					// best ask and the first bid as best bid.
+					Quote[] qs = new Quote[tota + totb];
 
 					mem.Offset = sizeof(int);
-					for (int j = 0; j < totb; j++)
-					{
-						qs[j].Price = request.Security.GetTicks(mem.ReadDouble());
-						qs[j].Volume = mem.ReadInt32();
-						qs[j].Type = QuoteType.Bid;
-					}
-
-					mem.Offset = iOffAsks;
-					for (int j = totb; j < qs.Length; j++)
+					for (int j = 0; j < tota; j++)
 					{
 						qs[j].Price = request.Security.GetTicks(mem.ReadDouble());
 						qs[j].Volume = mem.ReadInt32();
 						qs[j].Type = QuoteType.Ask;
 					}
+
+					mem.Offset = iOffBids;
+					for (int j = tota; j < qs.Length; j++)
+					{
+						qs[j].Price = request.Security.GetTicks(mem.ReadDouble());
+						qs[j].Volume = mem.ReadInt32();
+						qs[j].Type = QuoteType.Bid;
+					}
 					// Released right after copying, so the agent is not blocked while the snapshot
 					// is built.
 					mem.Mutex.ReleaseMutex();
 
-					int biBid, pxBid, biAsk, pxAsk;
-
-					if (totb != 0)
-					{
-						biBid = totb - 1;
-						pxBid = qs[biBid].Price;
-						qs[biBid].Type = QuoteType.BestBid;
-					}
-					else
-					{
-						// An empty side gets index -1 and a sentinel price: MaxValue for bid,
-						// MinValue for ask.
-						biBid = -1;
-						pxBid = Int32.MaxValue;
-					}
+					int biAsk, pxAsk, biBid, pxBid;
 
 					if (tota != 0)
 					{
-						biAsk = totb;
+						biAsk = tota - 1;
 						pxAsk = qs[biAsk].Price;
 						qs[biAsk].Type = QuoteType.BestAsk;
 					}
 					else
 					{
+						// An empty side gets index -1 and a sentinel price: MaxValue for ask,
+						// MinValue for bid.
 						biAsk = -1;
-						pxAsk = Int32.MinValue;
+						pxAsk = Int32.MaxValue;
 					}
 
-					request.PutData(new Quotes(request, DateTime.UtcNow, qs, pxBid, pxAsk, biBid, biAsk));
+					if (totb != 0)
+					{
+						biBid = tota;
+						pxBid = qs[biBid].Price;
+						qs[biBid].Type = QuoteType.BestBid;
+					}
+					else
+					{
+						biBid = -1;
+						pxBid = Int32.MinValue;
+					}
+
+					request.PutData(new Quotes(request, DateTime.UtcNow, qs, pxAsk, pxBid, biAsk, biBid));
 				}
 			}
 		}

@@ -102,11 +102,11 @@ namespace qsc.Quik
           throw new ConnectorException(
             "Ошибка инициализации трейдера агента"
           );
-        context.PutStatus(StatusType.Information,
+        context.PutStatus(StatusType.Connected,
           "Исполнение заявок активировано"
         );
         base.ProcessLoop(mem);
-        context.PutStatus(StatusType.Warning,
+        context.PutStatus(StatusType.Disconnected,
           "Исполнение заявок остановлено"
         );
       }
