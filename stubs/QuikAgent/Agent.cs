@@ -524,8 +524,12 @@ namespace QuikAgent
 			view.WriteArray(offset, data, 0, data.Length);
 		}
 
+		/// <summary>Stops the agent as a closing terminal does: the connector finds its info mutex
+		/// free.</summary>
 		public void Dispose()
 		{
+			if (stopping)
+				return;
 			stopping = true;
 			thread.Join();
 			lock (sync) {
