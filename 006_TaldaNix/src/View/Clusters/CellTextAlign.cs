@@ -1,5 +1,3 @@
-using TaldaNix.EnumItems;
-
 namespace TaldaNix.View.Clusters
 {
 	/// <summary>
@@ -7,11 +5,8 @@ namespace TaldaNix.View.Clusters
 	/// </summary>
 	public enum CellTextAlign
 	{
-		[Text("Слева")]
 		Left,
-		[Text("По центру")]
 		Center,
-		[Text("Справа")]
 		Right
 	}
 }

@@ -8,17 +8,17 @@ namespace TaldaNix.Workspace.ClusterSet
 	/// </summary>
 	internal enum CellFill
 	{
-		[Text("Без заливки")]
+		[Text("No fill")]
 		None,
-		[Text("Двойная: объём")]
+		[Text("Double: Bought and Sold")]
 		Double,
-		[Text("Дельта: покупки – продажи")]
+		[Text("Delta: Bought – Sold")]
 		Delta,
-		[Text("Баланс: покупки / продажи")]
+		[Text("Balance: Bought / Sold")]
 		BalanceBuySell,
-		[Text("Баланс: продажи / покупки")]
+		[Text("Balance: Sold / Bought")]
 		BalanceSellBuy,
-		[Text("От центра: продажи | покупки")]
+		[Text("Centered: Bought – Sold")]
 		CenteredSellBuy
 	}
 }

@@ -1,5 +1,3 @@
-using TaldaNix.EnumItems;
-
 namespace TaldaNix.Workspace.ClusterSet
 {
 	/// <summary>
@@ -9,15 +7,10 @@ namespace TaldaNix.Workspace.ClusterSet
 	/// </summary>
 	internal enum ClusterBase
 	{
-		[Text("Время, с")]
 		Time,
-		[Text("Объём")]
 		Volume,
-		[Text("Диапазон цен")]
 		Range,
-		[Text("Сделки")]
 		Ticks,
-		[Text("Дельта")]
 		Delta
 	}
 }
