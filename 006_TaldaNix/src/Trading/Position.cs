@@ -77,6 +77,21 @@ namespace TaldaNix.Trading
 			}
 		}
 
+		/// <summary>
+		/// Forgets the position without a trade, as when the window's security changes.
+		/// </summary>
+		public void Clear()
+		{
+			lock (sync)
+			{
+				Quantity = 0;
+				openSum = 0;
+				result = 0;
+				GeneralPrice = 0;
+				ReducedPrice = 0;
+			}
+		}
+
 		private void Open(StreamDataRequest request, OwnTradeReply reply, int q)
 		{
 			Quantity = q;
