@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using TaldaNix.Utils;
 namespace TaldaNix.View.Clusters.Internals {
 internal sealed class CBody: DrawingVisual {
 	private readonly ViewManager vmgr;
