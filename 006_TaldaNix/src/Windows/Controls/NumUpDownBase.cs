@@ -210,9 +210,18 @@ namespace TaldaNix.Windows.Controls
 				nud.ValueChanged(nud, new ValueChangedEventArgs((double)e.OldValue, (double)e.NewValue));
 		}
 
+		/// <summary>
+		/// До DecimalPlaces знаков после запятой, без незначащих нулей.
+		/// </summary>
+		string FormatValue()
+		{
+			return Value.ToString(decimalPlaces > 0 ? "0." + new string('#', decimalPlaces) : "0",
+				CultureInfo.CurrentCulture);
+		}
+
 		void UpdateText()
 		{
-			textBox.Text = Value.ToString("F" + decimalPlaces, CultureInfo.CurrentCulture);
+			textBox.Text = FormatValue();
 		}
 
 		void TextBoxPreviewKeyDown(object sender, KeyEventArgs e)
@@ -225,7 +234,7 @@ namespace TaldaNix.Windows.Controls
 					textBox.SelectAll();
 					return;
 				case Key.Escape:
-					if (textBox.Text == Value.ToString("F" + decimalPlaces, CultureInfo.CurrentCulture))
+					if (textBox.Text == FormatValue())
 						return;
 					UpdateText();
 					textBox.SelectAll();
