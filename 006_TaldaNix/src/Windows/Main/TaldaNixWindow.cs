@@ -438,7 +438,7 @@ namespace TaldaNix.Windows.Main
 
 		/// <summary>
 		/// Сохраняет положение окна и данные торговых окон, которые еще открыты (при завершении
-		/// сеанса Windows окна не закрываются).
+		/// сеанса Windows окна не закрываются), и закрывает общий журнал сделок.
 		/// </summary>
 		public void Dispose()
 		{
@@ -453,6 +453,7 @@ namespace TaldaNix.Windows.Main
 				TradeWindowClosed(tw, EventArgs.Empty);
 			}
 			Env.Workspace.Settings.MainWindowLocation.Read(this);
+			TradeLog.TradeLogStore.Close();
 		}
 
 		#endregion
