@@ -511,7 +511,6 @@ namespace TaldaNix.View.Clusters
                 cCluster.Add(dTmp, oiTmp);
                 deal = dTmp.Separate(deal.Volume - addSize);
                 oiChange = oiChange - oiTmp;
-                deal = dTmp;
             }
             CreateCluster(deal.DateTime, deal.Price);
         }
