@@ -458,7 +458,8 @@ namespace TaldaNix.Trading
 		/// <summary>
 		/// Similar waits for the trades of the filled orders before it, Position for the profit
 		/// (Value >= 0) or the loss (Value &lt; 0) of the position in points, any other quote for
-		/// the actions before it with ID = Value, or all of them when Value is 0.
+		/// the actions before it with ID = Value, or all of them when Value is 0 (standing stops
+		/// aside).
 		/// </summary>
 		private bool WaitDone(Transaction t)
 		{
@@ -482,8 +483,11 @@ namespace TaldaNix.Trading
 					return a.Value >= 0 ? profit >= a.Value : profit <= a.Value;
 
 				default:
+					// Waiting for all does not wait for standing stops, which may never trigger
 					for (Transaction x = t.Previous; x != null; x = x.Previous)
-						if (a.Value == 0 || x.Source.Id == a.Value)
+						if (a.Value == 0
+							? !(x.Source.StopType != StopType.None && x.State == Transaction.States.Passive)
+							: x.Source.Id == a.Value)
 							return false;
 					return true;
 			}
