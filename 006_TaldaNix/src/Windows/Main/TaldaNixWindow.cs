@@ -67,7 +67,8 @@ namespace TaldaNix.Windows.Main
 			menuItem.Items.Add(CreateItem("Протокол _работы", delegate { ShowWorkLog(); }));
 			menuItem.Items.Add(CreateItem("_Настройки...", delegate { ShowSettings(); }));
 			menuItem.Items.Add(new Separator());
-			menuItem.Items.Add(CreateItem("_Выход", delegate { Close(); }));
+			// Выход через MainWindow: оно закрывает это окно, а затем закрывается само.
+			menuItem.Items.Add(CreateItem("_Выход", delegate { Application.Current.MainWindow.Close(); }));
 
 			var menu = new Menu() { VerticalAlignment = VerticalAlignment.Center };
 			menu.Items.Add(menuItem);
