@@ -100,7 +100,7 @@ namespace TaldaNix.Context.Statuses
 
             // In real trading the status is connected only when every connector and every request
             // reports connected. Any request waiting under ConnectorContainer.Null makes it false.
-            if (TraderProvider.TradeMode == TradeMode.Real)
+            if (TraderProvider.TradeMode == TradeMode.Normal)
             {
                 bool connected = true;
                 foreach (KeyValuePair<ConnectorContainer, RequestList> maps in cList)
@@ -169,7 +169,7 @@ namespace TaldaNix.Context.Statuses
             BuildStatus();
             IsWarning = false;
 
-            if (TraderProvider.TradeMode == TradeMode.Real)
+            if (TraderProvider.TradeMode == TradeMode.Normal)
                 SetError();
         }
 
@@ -177,7 +177,7 @@ namespace TaldaNix.Context.Statuses
         {
             BuildStatus();
 
-            if (TraderProvider.TradeMode == TradeMode.Real)
+            if (TraderProvider.TradeMode == TradeMode.Normal)
                 SetError();
         }
 
