@@ -28,7 +28,7 @@ namespace TaldaNix
 		/// Отступы текста от краев ячеек по горизонтали и вертикали.
 		/// </summary>
 		public double TextHMargin = 3;
-		public double TextVMargin = 1;
+		public double TextVMargin = 2;
 
 		public OrderBookScheme OrderBook = new OrderBookScheme(null);
 		public TickerTapeScheme TickerTape = new TickerTapeScheme(null);
