@@ -97,11 +97,54 @@ namespace qsc.SmartCom {
 					}
 				}
 
-				context.PutStatus(StatusType.Warn, "Исполнение заявок остановлено");
+				context.PutStatus(StatusType.Disconnected, "Исполнение заявок остановлено");
 			}
 			catch(Exception exc) { context.PutStatus(StatusType.Error, exc.Message); }
 		}
 
+		private void StartListen() {
+			if(isListening) return;
+
+			try {
+				int refcount;
+
+				lock(listening) {
+					listening.TryGetValue(portfolio, out refcount);
+					// Only the first trader of a portfolio subscribes it on the server.
+					if(refcount == 0) server.ListenPortfolio(portfolio);
+					listening[portfolio] = refcount + 1;
+				}
+				isListening = true;
+
+				context.PutStatus(StatusType.Connected, "Исполнение заявок активировано");
+			}
+			catch(Exception exc) { context.PutStatus(StatusType.Error, exc.Message); }
+		}
+
+		void TaldaNix.Shared.IConnectionConsumer.OnConnected() {
+			if(server != null) return;
+
+			server = SmartCom.Server;
+			if(server == null) {
+				context.PutStatus(StatusType.Error, "Нет экземпляра SmartCOM"); return;
+			}
+
+			server.UpdateOrder += UpdateOrder;
+			server.AddTrade += AddTrade;
+			server.OrderFailed += OrderFailed;
+			server.OrderCancelFailed += OrderCancelFailed;
+			StartListen();
+		}
+		void TaldaNix.Shared.IConnectionConsumer.OnDisconnected(bool cleanup) {
+			if(server == null) return;
+
+			StopListen();
+			server.UpdateOrder -= UpdateOrder;
+			server.AddTrade -= AddTrade;
+			server.OrderFailed -= OrderFailed;
+			server.OrderCancelFailed -= OrderCancelFailed;
+			server = null;
+		}
 		void TaldaNix.Shared.IConnectionConsumer.OnError(string text) {
 		}
 

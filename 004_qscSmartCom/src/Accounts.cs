@@ -12,6 +12,16 @@ namespace qsc.SmartCom
 			this.request = request;
 		}
 
+		protected override void AddHandler()
+		{
+			Server.AddPortfolio += AddPortfolio;
+		}
+
+		protected override void RmvHandler()
+		{
+			Server.AddPortfolio -= AddPortfolio;
+		}
+
 		protected override void RequestData()
 		{
 			receivedRows = 0;

@@ -16,6 +16,8 @@ namespace qsc.SmartCom {
 			return new QuotesBundle(request);
 		}
 
+		protected override void AddHandler() { Server.UpdateBidAsk += UpdateBidAsk; }
+		protected override void RmvHandler() { Server.UpdateBidAsk -= UpdateBidAsk; }
 		protected override void StartListen(RequestBundle rb) {
 			Server.ListenBidAsks(rb.Request.Security.Ticker);
 		}

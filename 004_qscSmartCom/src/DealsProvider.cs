@@ -4,6 +4,8 @@ using TaldaNix.Shared;
 
 namespace qsc.SmartCom {
 	internal sealed class DealsProvider: StmChannel {
+		protected override void AddHandler() { Server.AddTick += AddTick; }
+		protected override void RmvHandler() { Server.AddTick -= AddTick; }
 		protected override void StartListen(RequestBundle rb) {
 			Server.ListenTicks(rb.Request.Security.Ticker);
 		}

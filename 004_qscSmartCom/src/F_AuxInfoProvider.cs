@@ -14,6 +14,8 @@ namespace qsc.SmartCom {
 			return new AuxInfoBundle(request);
 		}
 
+		protected override void AddHandler() { Server.UpdateQuote += UpdateQuote; }
+		protected override void RmvHandler() { Server.UpdateQuote -= UpdateQuote; }
 		protected override void StartListen(RequestBundle rb) {
 			Server.ListenQuotes(rb.Request.Security.Ticker);
 		}

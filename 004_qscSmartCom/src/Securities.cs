@@ -35,6 +35,16 @@ namespace qsc.SmartCom
 			this.request = request;
 		}
 
+		protected override void AddHandler()
+		{
+			Server.AddSymbol += AddSymbol;
+		}
+
+		protected override void RmvHandler()
+		{
+			Server.AddSymbol -= AddSymbol;
+		}
+
 		protected override void RequestData()
 		{
 			// Instruments expiring more than two days ago are dropped; undated ones

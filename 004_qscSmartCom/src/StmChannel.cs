@@ -43,14 +43,14 @@ namespace qsc.SmartCom {
 			try {
 				StartListen(rb);
 				listening.Add(rb);
-				rb.Request.PutStatus(StatusType.Info, "Подписка создана");
+				rb.Request.PutStatus(StatusType.Connected, "Подписка создана");
 			}
 			catch(Exception exc) { rb.Request.PutStatus(StatusType.Error, exc.Message); }
 		}
 		private void InternalStopListen(RequestBundle rb) {
 			try {
 				StopListen(rb);
-				rb.Request.PutStatus(StatusType.Warn, "Подписка отменена");
+				rb.Request.PutStatus(StatusType.Disconnected, "Подписка отменена");
 			}
 			catch(Exception exc) { rb.Request.PutStatus(StatusType.Error, exc.Message); }
 		}
@@ -95,7 +95,7 @@ namespace qsc.SmartCom {
 				// cancel calls are made.
 				if(cleanup) foreach(var rb in listening) InternalStopListen(rb);
 				else foreach(var rb in listening) rb.Request.PutStatus(
-					StatusType.Warn, "Подписка прекращена");
+					StatusType.Disconnected, "Подписка прекращена");
 				listening.Clear();
 
 				try { RmvHandler(); }
