@@ -1,5 +1,4 @@
 using TaldaNix.Context;
-using TaldaNix.Workspace;
 
 namespace TaldaNix.View
 {

@@ -34,7 +34,7 @@ namespace TaldaNix.View.Graphics
 		public readonly double RectPenThikness;
 		public readonly double HalfRectPenThikness;
 		/// <summary>
-		/// Printed volumes are divided by Volume3Div (when it is above 1), e.g. 2500 with 1000
+		/// Printed volumes are divided by Volume3Div (1 divides by nothing), e.g. 2500 with 1000
 		/// prints as 3.
 		/// </summary>
 		public readonly double VolumeMultiplier;
@@ -55,7 +55,7 @@ namespace TaldaNix.View.Graphics
 			DoubleTextHMargin = vmgr.Scheme.TextHMargin * 2;
 			RectPenThikness = Scheme.RectPen.Thickness;
 			HalfRectPenThikness = RectPenThikness / 2;
-			VolumeMultiplier = Settings.Volume3Div > 1 ? 1.0 / Settings.Volume3Div : 1.0;
+			VolumeMultiplier = Settings.Volume3Div > 0 ? 1.0 / Settings.Volume3Div : 1.0;
 		}
 	}
 }
