@@ -137,7 +137,7 @@ namespace TXml
         public int Quantity;
         /// <summary>
         /// Kept as raw text. DealsProvider maps only "B" and "S"; any other value becomes
-        /// DealType.None.
+        /// DealType.Unknown.
         /// </summary>
         public string BuySell;
         public int OpenInterest;

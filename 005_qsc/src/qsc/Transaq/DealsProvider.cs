@@ -34,7 +34,7 @@ namespace qsc.Transaq
             var key = TransaqConnector.GetKey(t.SecCode, t.Board);
             RequestBundle rb;
             if (!Requests.TryGetValue(key, out rb)) return;
-            var buySell = DealType.None;
+            var buySell = DealType.Unknown;
             switch (t.BuySell)
             {
                 case "B": buySell = DealType.Buy; break;

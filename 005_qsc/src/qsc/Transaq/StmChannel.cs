@@ -71,7 +71,7 @@ namespace qsc.Transaq {
 		private void InternalSubscribe(StreamDataRequest request) {
 			try {
 				Core.Commander.Subscribe(Entity, request.Security.AuxCode, request.Security.Ticker);
-				request.PutStatus(StatusType.Ok, "Подписка создана");
+				request.PutStatus(StatusType.Connected, "Подписка создана");
 			}
 			catch (Exception exc) {
 				request.PutStatus(StatusType.Warning, exc.Message);
@@ -85,7 +85,7 @@ namespace qsc.Transaq {
 		private void InternalUnsubscribe(StreamDataRequest request) {
 			try {
 				Core.Commander.Unsubscribe(Entity, request.Security.AuxCode, request.Security.Ticker);
-				request.PutStatus(StatusType.Unavailable, "Подписка отменена");
+				request.PutStatus(StatusType.Disconnected, "Подписка отменена");
 			}
 			catch (Exception exc) {
 				request.PutStatus(StatusType.Warning, exc.Message);
@@ -127,7 +127,7 @@ namespace qsc.Transaq {
 					}
 					else {
 						foreach (var rb in Requests.Values) {
-							rb.Request.PutStatus(StatusType.Unavailable, "Подписка прекращена");
+							rb.Request.PutStatus(StatusType.Disconnected, "Подписка прекращена");
 						}
 					}
 				}

@@ -127,7 +127,7 @@ namespace qsc.Transaq {
 		void IConnectionConsumer.OnConnected() {
 			if (!isConnected) {
 				isConnected = true;
-				context.PutStatus(StatusType.Ok, "Исполнение заявок активировано");
+				context.PutStatus(StatusType.Connected, "Исполнение заявок активировано");
 			}
 		}
 
@@ -138,7 +138,7 @@ namespace qsc.Transaq {
 		void IConnectionConsumer.OnDisconnected(bool cleanup) {
 			if (isConnected) {
 				isConnected = false;
-				context.PutStatus(StatusType.Unavailable, "Исполнение заявок остановлено");
+				context.PutStatus(StatusType.Disconnected, "Исполнение заявок остановлено");
 			}
 		}
 
