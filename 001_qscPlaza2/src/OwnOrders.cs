@@ -83,7 +83,7 @@ namespace qsc.Plaza2
 			{
 				connectedText = text;
 				foreach (var trader in traders)
-					trader.PutOwnOrdersStatus(StatusType.OK, text);
+					trader.PutOwnOrdersStatus(StatusType.Connected, text);
 			}
 		}
 
@@ -93,7 +93,7 @@ namespace qsc.Plaza2
 			{
 				connectedText = null;
 				foreach (var trader in traders)
-					trader.PutOwnOrdersStatus(StatusType.Fail, text);
+					trader.PutOwnOrdersStatus(StatusType.Disconnected, text);
 			}
 		}
 
@@ -105,11 +105,11 @@ namespace qsc.Plaza2
 
 		public void Subscribe(Trader trader)
 		{
-			// A late subscriber immediately gets the current OK status; the first subscriber
+			// A late subscriber immediately gets the current Connected status; the first subscriber
 			// attaches this stream to the connection.
 			ArrayUtils.AddItem(ref traders, trader);
 			if (connectedText != null)
-				trader.PutOwnOrdersStatus(StatusType.OK, connectedText);
+				trader.PutOwnOrdersStatus(StatusType.Connected, connectedText);
 
 			if (traders.Length == 1)
 				plaza2.Attach(this);
@@ -119,7 +119,7 @@ namespace qsc.Plaza2
 		{
 			ArrayUtils.RemoveItem(ref traders, trader);
 			if (connectedText != null)
-				trader.PutOwnOrdersStatus(StatusType.Fail, @"Подписка отменена");
+				trader.PutOwnOrdersStatus(StatusType.Disconnected, @"Подписка отменена");
 			if (traders.Length == 0)
 				plaza2.Detach(this);
 		}

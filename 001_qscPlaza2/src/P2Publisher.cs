@@ -42,44 +42,44 @@ namespace qsc.Plaza2
 
 								switch (state)
 								{
-									case State.CLOSED:
+									case State.Closed:
 										conn.Open();
 										break;
 
 									// An object in ERROR is closed here and reopened from CLOSED
 									// on a later pass; the delay keeps a failing gateway from
 									// being retried in a tight loop.
-									case State.ERROR:
+									case State.Error:
 										conn.Close();
 										DelayNextIteration();
 										break;
 
-									case State.OPENING:
+									case State.Opening:
 										ProcessMessages(conn, 0);
 										break;
 
-									case State.ACTIVE:
+									case State.Active:
 										ProcessMessages(conn, 0);
 
 										switch (Publisher.State)
 										{
-											case State.CLOSED:
+											case State.Closed:
 												Publisher.Open();
 												break;
 
-											case State.ERROR:
+											case State.Error:
 												Publisher.Close();
 												DelayNextIteration();
 												break;
 
-											case State.ACTIVE:
+											case State.Active:
 												switch (lsn.State)
 												{
-													case State.CLOSED:
+													case State.Closed:
 														lsn.Open();
 														break;
 
-													case State.ERROR:
+													case State.Error:
 														lsn.Close();
 														DelayNextIteration();
 														break;

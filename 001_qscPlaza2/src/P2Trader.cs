@@ -3,6 +3,9 @@ using ru.micexrts.cgate;
 using ru.micexrts.cgate.message;
 using TaldaNix.Data;
 using TaldaNix.Shared;
+// TaldaNix.Data has a Message and a MessageType of its own.
+using Message = ru.micexrts.cgate.message.Message;
+using MessageType = ru.micexrts.cgate.message.MessageType;
 
 namespace qsc.Plaza2
 {

@@ -112,7 +112,7 @@ namespace qsc.Plaza2
             {
                 // Данные индексов только в виде "тиков" Deal, т.к. индекс не торгуется, 
                 // то аналогия с любой другой свечкой или стаканом неочевидна:
-                if(request.Type == StreamDataRequestType.Deal)
+                if(request.Type == StreamDataRequestType.Deals)
                     idxProvider.Subscribe(request);
                 else throw new RequestNotSupportedException();
             }
@@ -122,7 +122,7 @@ namespace qsc.Plaza2
                 switch(request.Type)
                 {
                     case StreamDataRequestType.Quotes: quotesProvider.Subscribe(request); break;
-                    case StreamDataRequestType.Deal: dealsProvider.Subscribe(request); break;
+                    case StreamDataRequestType.Deals: dealsProvider.Subscribe(request); break;
                     case StreamDataRequestType.AuxInfo: auxInfoProvider.Subscribe(request); break;
                     default: throw new RequestNotSupportedException();
                 }
@@ -133,7 +133,7 @@ namespace qsc.Plaza2
                 switch(request.Type)
                 {
                     case StreamDataRequestType.Quotes: mxQuotesProvider.Subscribe(request); break;
-                    case StreamDataRequestType.Deal: mxDealsProvider.Subscribe(request); break;
+                    case StreamDataRequestType.Deals: mxDealsProvider.Subscribe(request); break;
                     case StreamDataRequestType.AuxInfo: mxAuxInfoProvider.Subscribe(request); break;
                     default: throw new RequestNotSupportedException();
                 }
@@ -150,7 +150,7 @@ namespace qsc.Plaza2
 
             if(auxCode == IdxSecurities.AuxCode)
             {
-                if(request.Type == StreamDataRequestType.Deal)
+                if(request.Type == StreamDataRequestType.Deals)
                     idxProvider.Unsubscribe(request);
                 else throw new RequestNotSupportedException();
             }
@@ -159,7 +159,7 @@ namespace qsc.Plaza2
                 switch(request.Type)
                 {
                     case StreamDataRequestType.Quotes: quotesProvider.Unsubscribe(request); break;
-                    case StreamDataRequestType.Deal: dealsProvider.Unsubscribe(request); break;
+                    case StreamDataRequestType.Deals: dealsProvider.Unsubscribe(request); break;
                     case StreamDataRequestType.AuxInfo: auxInfoProvider.Unsubscribe(request); break;
                     default: throw new RequestNotSupportedException();
                 }
@@ -169,7 +169,7 @@ namespace qsc.Plaza2
                 switch(request.Type)
                 {
                     case StreamDataRequestType.Quotes: mxQuotesProvider.Unsubscribe(request); break;
-                    case StreamDataRequestType.Deal: mxDealsProvider.Unsubscribe(request); break;
+                    case StreamDataRequestType.Deals: mxDealsProvider.Unsubscribe(request); break;
                     case StreamDataRequestType.AuxInfo: mxAuxInfoProvider.Unsubscribe(request); break;
                     default: throw new RequestNotSupportedException();
                 }

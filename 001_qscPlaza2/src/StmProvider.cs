@@ -62,7 +62,7 @@ namespace qsc.Plaza2
 			{
 				connectedText = text;
 				foreach (var bundle in Requests.Values)
-					bundle.Request.PutStatus(StatusType.OK, text);
+					bundle.Request.PutStatus(StatusType.Connected, text);
 			}
 		}
 
@@ -72,7 +72,7 @@ namespace qsc.Plaza2
 			{
 				connectedText = null;
 				foreach (var bundle in Requests.Values)
-					bundle.Request.PutStatus(StatusType.Fail, text);
+					bundle.Request.PutStatus(StatusType.Disconnected, text);
 			}
 		}
 
@@ -94,7 +94,7 @@ namespace qsc.Plaza2
 				Requests = requests;
 
 				if (connectedText != null)
-					request.PutStatus(StatusType.OK, connectedText);
+					request.PutStatus(StatusType.Connected, connectedText);
 
 				if (requests.Count == 1)
 					Plaza2.Attach(this);
@@ -111,7 +111,7 @@ namespace qsc.Plaza2
 					Requests = requests;
 
 					if (connectedText != null)
-						request.PutStatus(StatusType.Fail, @"Подписка отменена");
+						request.PutStatus(StatusType.Disconnected, @"Подписка отменена");
 
 					if (Requests.Count == 0)
 						Plaza2.Detach(this);

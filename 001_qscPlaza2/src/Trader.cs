@@ -66,7 +66,7 @@ namespace qsc.Plaza2
 		}
 
 		/// <summary>
-		/// Reports OK only once, on the transition to fully connected; repeated OK statuses from
+		/// Reports Connected only once, on the transition to fully connected; repeated Connected statuses from
 		/// either source do not repeat the message.
 		/// </summary>
 		void TryNotifyConnect()
@@ -76,7 +76,7 @@ namespace qsc.Plaza2
 				msgAddOrder != null && msgDelOrder != null)
 			{
 				fullConnected = true;
-				context.PutStatus(StatusType.OK, @"Исполнение заявок активировано");
+				context.PutStatus(StatusType.Connected, @"Исполнение заявок активировано");
 			}
 		}
 
@@ -85,7 +85,7 @@ namespace qsc.Plaza2
 			if (fullConnected)
 			{
 				fullConnected = false;
-				context.PutStatus(StatusType.Fail, @"Исполнение заявок остановлено");
+				context.PutStatus(StatusType.Disconnected, @"Исполнение заявок остановлено");
 			}
 		}
 
@@ -93,10 +93,10 @@ namespace qsc.Plaza2
 		{
 			// Each source status first invalidates the shown status, so the text is shown without
 			// itself deciding readiness.
-			context.PutStatus(StatusType.Invalidate, text);
+			context.PutStatus(StatusType.Information, text);
 			switch (type)
 			{
-				case StatusType.OK:
+				case StatusType.Connected:
 					p2traderConnected = true;
 					try
 					{
@@ -128,10 +128,10 @@ namespace qsc.Plaza2
 					TryNotifyConnect();
 					break;
 
-				case StatusType.Fail:
+				case StatusType.Disconnected:
 					p2traderConnected = false;
 					// Messages belong to the publisher of the lost connection, so they are
-					// disposed and rebuilt on the next OK.
+					// disposed and rebuilt on the next Connected.
 					if (msgAddOrder != null)
 					{
 						msgAddOrder.Dispose(); msgAddOrder = null;
@@ -147,15 +147,15 @@ namespace qsc.Plaza2
 
 		public void PutOwnOrdersStatus(StatusType type, string text)
 		{
-			context.PutStatus(StatusType.Invalidate, text);
+			context.PutStatus(StatusType.Information, text);
 			switch (type)
 			{
-				case StatusType.OK:
+				case StatusType.Connected:
 					ownOrdersConnected = true;
 					TryNotifyConnect();
 					break;
 
-				case StatusType.Fail:
+				case StatusType.Disconnected:
 					ownOrdersConnected = false;
 					NotifyDisconnect();
 					break;

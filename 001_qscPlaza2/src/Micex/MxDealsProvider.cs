@@ -80,7 +80,7 @@ protected override void OnStreamData(StreamDataMessage msg)
 		{
 		case "B": type = DealType.Buy; break;
 		case "S": type = DealType.Sell; break;
-		default: type = DealType.None; break;
+		default: type = DealType.Unknown; break;
 		}
 		// Local receive time is passed alongside the exchange trade time.
 		Deal deal = new Deal(rb.Request, DateTime.UtcNow,
