@@ -4,7 +4,7 @@ using TaldaNix.Data.History;
 using TaldaNix.Workspace;
 
 namespace TaldaNix.Context {
-    public delegate void WindowContextEventHandler
+    internal delegate void WindowContextEventHandler
         (WindowContext wc,
         WindowContextEventArgs e);
 
