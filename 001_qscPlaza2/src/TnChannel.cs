@@ -23,6 +23,10 @@ namespace qsc.Plaza2
 
 		private string error;
 
+		// Set with the second signal: when open and online come close together the two Sets of Done
+		// make one, and the wait for data must not start.
+		private volatile bool online;
+
 		protected abstract object LockObject { get; }
 		
 		protected TnChannel(Plaza2 plaza2, string appName, string p2repl)
@@ -75,6 +79,7 @@ namespace qsc.Plaza2
 
 		protected override void OnOnline()
 		{
+			online = true;
 			Done.Set();
 		}
 
@@ -83,6 +88,7 @@ namespace qsc.Plaza2
 		public string ProcessRequest()
 		{
 			error = null;	// На случай, если этот список переиспользуется
+			online = false;
 
 			string ret;
 
@@ -93,7 +99,7 @@ namespace qsc.Plaza2
 				// The first signal comes from OnOpen in the subclasses. The second waits up to 60
 				// s for OnOnline, which is skipped if the open already failed.
 				if(!Done.WaitOne(waitForOpen)) error = "Истекло время ожидания подключения";
-				else if(error == null && !Done.WaitOne(waitForDone)) error = "Истекло время ожидания данных";
+				else if(error == null && !online && !Done.WaitOne(waitForDone)) error = "Истекло время ожидания данных";
 				ret = error;
 				// Cleared before leaving, so a late callback on this object does not leak an old
 				// error.

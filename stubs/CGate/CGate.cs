@@ -22,13 +22,16 @@ namespace ru.micexrts.cgate
 		public CGateException(ErrorCode code, string message) : base(message) { ErrCode = code; }
 	}
 
-	/// <summary>The library's environment: opened once with "ini=path;key=..." before any connection.</summary>
+	/// <summary>
+	/// The library's environment: opened with "ini=path;key=..." before any connection; each Open is
+	/// matched by a Close.
+	/// </summary>
 	public static class CGate
 	{
 		static readonly object sync = new object();
-		static bool opened;
+		static int opened;
 
-		internal static bool IsOpened { get { lock (sync) return opened; } }
+		internal static bool IsOpened { get { lock (sync) return opened > 0; } }
 
 		public static void Open(string settings)
 		{
@@ -39,15 +42,15 @@ namespace ru.micexrts.cgate
 			if (!p.TryGetValue("key", out key) || key.Length == 0)
 				throw new CGateException(ErrorCode.InvalidArgument, "Не задан ключ");
 			IniText.Load(ini);
-			lock (sync) opened = true;
+			lock (sync) opened++;
 		}
 
 		public static void Close()
 		{
 			lock (sync)
 			{
-				if (!opened) throw new CGateException(ErrorCode.IncorrectState, "CGate не открыт");
-				opened = false;
+				if (opened == 0) throw new CGateException(ErrorCode.IncorrectState, "CGate не открыт");
+				opened--;
 			}
 		}
 	}

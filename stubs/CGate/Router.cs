@@ -220,7 +220,7 @@ namespace ru.micexrts.cgate
 			{
 				if (p.Kind == "p2sys")
 				{
-					if (m.MsgId == 1) Login((string)m.Get("loginstr"));
+					if (m.MsgId == 1) Login(p.Conn, (string)m.Get("loginstr"));
 					else if (m.MsgId == 2 && loggedIn)
 					{
 						loggedIn = false;
@@ -254,7 +254,8 @@ namespace ru.micexrts.cgate
 			}
 		}
 
-		void Login(string loginstr)
+		/// <summary>The result goes to the connection that sent the login; a failed one leaves the router's state.</summary>
+		void Login(Connection c, string loginstr)
 		{
 			string user = null, pass = null;
 			foreach (var part in (loginstr ?? "").Split(';'))
@@ -269,8 +270,10 @@ namespace ru.micexrts.cgate
 				}
 			}
 			string known;
-			loggedIn = user != null && users.TryGetValue(user, out known) && known == pass;
-			SendSys(loggedIn ? Result.ConnectionConnected : Result.LoginFailed);
+			var ok = user != null && users.TryGetValue(user, out known) && known == pass;
+			if (ok) loggedIn = true;
+			foreach (var l in sysListeners)
+				if (l.Conn == c) l.Post(ResultMessage(ok ? Result.ConnectionConnected : Result.LoginFailed));
 		}
 
 		static DataMessage ResultMessage(Result id)
