@@ -145,6 +145,7 @@ namespace qsc.Plaza2
 			fAmountRest = -1;
 			fComment = -1;
 			fExtId = -1;
+			fIdDeal = -1;
 			fDealPrice = -1;
 
 			if (schemeDesc != null)

@@ -72,7 +72,8 @@ namespace qsc.Plaza2.Micex
 		{
 			// A new request restarts the stream, so the book is rebuilt from a fresh snapshot that
 			// includes the new instrument.
-			Stop();
+			Plaza2.Detach(this);
+			if (Requests.Count > 0) Plaza2.Attach(this);
 			return new QuotesBundle(request);
 		}
 
