@@ -4,13 +4,17 @@ namespace TaldaNix
 {
     /// <summary>
     /// Действие, назначенное клавише (KeyBinding.Action). Тексты показывают диалог назначения
-    /// клавиш и таблица привязок; None - привязка без действия, в диалоге не предлагается.
+    /// клавиш и таблица привязок.
     /// </summary>
     internal enum KeyAction
     {
-        None,
-        /// <summary>Выполнить операцию с ID = KeyBinding.Id.</summary>
-        [Text("Выполнить операцию")] Operation,
+        /// <summary>
+        /// Привязка без особого действия выполняет операцию с ID = KeyBinding.Id: None и Operation -
+        /// одно значение (TradeWindow ищет операцию для None, настройки и диалог пишут Operation;
+        /// новая привязка, default(KeyBinding), - тоже операция).
+        /// </summary>
+        [Text("Выполнить операцию")] None,
+        [Text("Выполнить операцию")] Operation = None,
         [Text("Блокировать клавиатуру")] KeyOpBlock,
         [Text("Разблокировать клавиатуру")] KeyOpUnblock,
         [Text("Центрировать спрэд")] CenterSpread,
