@@ -8,13 +8,10 @@ namespace TaldaNix
     /// </summary>
     internal enum KeyAction
     {
-        /// <summary>
-        /// Привязка без особого действия выполняет операцию с ID = KeyBinding.Id: None и Operation -
-        /// одно значение (TradeWindow ищет операцию для None, настройки и диалог пишут Operation;
-        /// новая привязка, default(KeyBinding), - тоже операция).
-        /// </summary>
-        [Text("Выполнить операцию")] None,
-        [Text("Выполнить операцию")] Operation = None,
+        /// <summary>Нет действия.</summary>
+        [Text("Нет")] None,
+        /// <summary>Выполнить операцию с ID = KeyBinding.Id.</summary>
+        [Text("Выполнить операцию")] Operation,
         [Text("Блокировать клавиатуру")] KeyOpBlock,
         [Text("Разблокировать клавиатуру")] KeyOpUnblock,
         [Text("Центрировать спрэд")] CenterSpread,

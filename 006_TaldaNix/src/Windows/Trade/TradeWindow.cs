@@ -225,9 +225,9 @@ namespace TaldaNix.Windows.Trade
 			foreach (var binding in bindings)
 			{
 				// A binding with an explicit action is stored by its action and Id. A binding with
-				// KeyAction.None refers to a configured operation. If no operation exists for its
-				// Id, the binding is silently dropped.
-				if (binding.Action != KeyAction.None)
+				// KeyAction.Operation refers to a configured operation. If no operation exists for
+				// its Id, the binding is silently dropped.
+				if (binding.Action != KeyAction.Operation)
 					keyActions[binding.Key] = new KeyEventAction(binding.Action, binding.Id);
 				else if (wc.Settings.Operations.TryGetValue(binding.Id, out op))
 					keyActions[binding.Key] = new KeyEventAction(binding.Action, op.Actions);
