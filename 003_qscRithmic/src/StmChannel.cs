@@ -59,7 +59,7 @@ namespace qsc.Rithmic
 			try
 			{
 				Subscribe(rb);
-				rb.Request.PutStatus(StatusType.Started, "Подписка создана");
+				rb.Request.PutStatus(StatusType.Connected, "Подписка создана");
 			}
 			catch (Exception ex)
 			{
@@ -72,7 +72,7 @@ namespace qsc.Rithmic
 			try
 			{
 				Unsubscribe(rb);
-				rb.Request.PutStatus(StatusType.Finished, "Подписка отменена");
+				rb.Request.PutStatus(StatusType.Disconnected, "Подписка отменена");
 			}
 			catch (Exception ex)
 			{
@@ -135,7 +135,7 @@ namespace qsc.Rithmic
 					{
 						foreach (RequestBundle rb in Requests.Values)
 						{
-							rb.Request.PutStatus(StatusType.Finished, "Подписка прекращена");
+							rb.Request.PutStatus(StatusType.Disconnected, "Подписка прекращена");
 						}
 					}
 					try

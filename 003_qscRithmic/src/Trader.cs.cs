@@ -85,7 +85,7 @@ namespace qsc.Rithmic
             try
             {
                 Rithmic.SubscribeOrders(accInfo);
-                context.PutStatus(StatusType.Normal, "Исполнение заявок активировано");
+                context.PutStatus(StatusType.Connected, "Исполнение заявок активировано");
             }
             catch (Exception ex)
             {
@@ -105,7 +105,7 @@ namespace qsc.Rithmic
             }
 
             // Disabled status is posted even when unsubscribing throws.
-            context.PutStatus(StatusType.Disabled, "Исполнение заявок остановлено");
+            context.PutStatus(StatusType.Disconnected, "Исполнение заявок остановлено");
         }
         
         void IConnectionConsumer.OnError(string text)
