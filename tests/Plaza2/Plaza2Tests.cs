@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using qsc.Plaza2;
 using qsc.Plaza2.Indices;
+using qsc.Plaza2.Micex;
 using ru.micexrts.cgate;
 using TaldaNix;
 using TaldaNix.Connector;
@@ -114,6 +115,35 @@ namespace Tests.Plaza2
             r.Log.WaitFor(StatusType.Disconnected, "Подписка отменена");
             Assert.Throws<NotSubscribedException>(() => qp.Unsubscribe(r));
             qp.Dispose();
+        }
+
+        [Fact]
+        public void AStockBookStreamRestartsForANewSubscription()
+        {
+            const string mx = "MCXSPOT_AGGR_REPL";
+            Order(mx, "GAZP", 150.25, 10, "S");
+            Order(mx, "GAZP", 150.20, 4, "B");
+            Order(mx, "SBER", 300.5, 7, "S");
+
+            var mp = new MxQuotesProvider(s.Plaza2);
+            var gazp = new Req(StreamDataRequestType.Quotes, new Security("Газпром", "GAZP", "TQBR", 0, 0.01));
+            var sber = new Req(StreamDataRequestType.Quotes, new Security("Сбербанк", "SBER", "TQBR", 0, 0.01));
+            mp.Subscribe(gazp);
+            gazp.Log.WaitFor<Quotes>(x => x.Ask == 15025 && x.Bid == 15020);
+            mp.Subscribe(sber);
+            sber.Log.WaitFor<Quotes>(x => x.Ask == 30050 && x.Count == 1);
+            Order(mx, "GAZP", 150.22, 2, "B");
+            gazp.Log.WaitFor<Quotes>(x => x.Bid == 15022 && x.Count == 3);
+
+            mp.Unsubscribe(gazp);
+            mp.Unsubscribe(sber);
+            mp.Dispose();
+        }
+
+        private void Order(string stream, string code, double price, long quantity, string side)
+        {
+            s.Router.Insert(stream, "ORDERBOOK", ("SECBOARD", "TQBR"), ("SECCODE", code), ("PRICE", price),
+                ("QUANTITY", quantity), ("BUYSELL", side));
         }
 
         [Fact]
