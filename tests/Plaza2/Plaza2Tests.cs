@@ -86,6 +86,27 @@ namespace Tests.Plaza2
         }
 
         [Fact]
+        public void ReconnectsWhenTheRouterComesBack()
+        {
+            var router = new Router("127.0.0.1:4002");
+            router.AddUser("trader", "secret");
+            var log = new Log();
+            var p = new P2(new Ctx(log));
+            p.Settings = new Settings { UsePrivateRouter = false, Address = router.Address, Login = "trader", Password = "secret" };
+            log.WaitFor(StatusType.Connected, "Соединение установлено");
+
+            router.Dispose();
+            log.WaitFor(StatusType.Disconnected, "Соединение с роутером закрыто");
+            router = new Router("127.0.0.1:4002");
+            router.AddUser("trader", "secret");
+            log.WaitFor<Status>(x => x.Type == StatusType.Connected && log.All<Status>().Count(y => y.Type == StatusType.Connected) == 2);
+
+            p.Dispose();
+            log.WaitFor(StatusType.Information, "Коннектор остановлен");
+            router.Dispose();
+        }
+
+        [Fact]
         public void BuildsTheBookFromTheAggregatedStream()
         {
             const string aggr = "FORTS_FUTAGGR50_REPL";
