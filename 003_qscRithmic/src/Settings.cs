@@ -14,6 +14,7 @@ namespace qsc.Rithmic
         public Settings()
         {
             User = string.Empty;
+            Password = string.Empty;
             System = "Rithmic01";
         }
         
