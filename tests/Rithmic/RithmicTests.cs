@@ -135,8 +135,11 @@ namespace Tests.Rithmic
             system.Log.Clear();
             qsc.Rithmic.Rithmic.Settings = new Settings { User = "trader" };
             system.Log.WaitFor(StatusType.Error, "Подключение не настроено");
+            qsc.Rithmic.Rithmic.Settings = new Settings { User = "trader", Password = "secret", System = "Nope" };
+            system.Log.WaitFor(StatusType.Error, "Не найдена конфигурация для системы 'Nope'");
 
-            system.Connect("trader", "secret");
+            // Aggregated quotes asked for, but the system has no such point: the plain one serves.
+            qsc.Rithmic.Rithmic.Settings = new Settings { User = "trader", Password = "secret", AggrQuotes = true };
             system.Log.WaitFor(StatusType.Connected, "Соединение установлено");
         }
 
