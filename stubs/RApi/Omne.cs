@@ -11,7 +11,6 @@ namespace com.omnesys.omne.om
         public const int PERMISSION_DENIED = 13;
         public const int NO_SERVICE = 21;
         public const int NOT_LOGGED_IN = 22;
-        public const int BAD_PARAMETER = 23;
 
         public static string OMgetErrorDesc(int code)
         {
@@ -22,7 +21,6 @@ namespace com.omnesys.omne.om
                 case PERMISSION_DENIED: return "permission denied: bad user name or password";
                 case NO_SERVICE: return "no such service";
                 case NOT_LOGGED_IN: return "not logged in";
-                case BAD_PARAMETER: return "bad parameter";
                 default: return "error " + code;
             }
         }
@@ -33,8 +31,6 @@ namespace com.omnesys.omne.om
         public OmneException(int code, string what)
             : base(what + ": " + OMErrors.OMgetErrorDesc(code))
         {
-            Code = code;
         }
-        public int Code { get; private set; }
     }
 }

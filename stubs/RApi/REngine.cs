@@ -126,7 +126,7 @@ namespace com.omnesys.rapi
         /// <summary>Trades of the session between start and end (seconds since the epoch, 0 = open end).</summary>
         public void replayTrades(string exchange, string symbol, int start, int end, object context)
         {
-            server.ReplayTrades(this, exchange, symbol, start, end, context);
+            server.ReplayTrades(this, exchange, symbol, start, end);
         }
         public void getInstrumentByUnderlying(string underlying, string exchange, string expiration, object context)
         {

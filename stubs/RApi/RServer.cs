@@ -358,7 +358,7 @@ namespace com.omnesys.rapi
         }
 
         /// <summary>The trades in range, the latest first, then the end of the replay.</summary>
-        internal void ReplayTrades(REngine e, string exchange, string symbol, int start, int end, object context)
+        internal void ReplayTrades(REngine e, string exchange, string symbol, int start, int end)
         {
             lock (sync)
             {
@@ -376,7 +376,7 @@ namespace com.omnesys.rapi
                     };
                     e.Call(c => c.TradePrint(r));
                 }
-                TradeReplayInfo done = new TradeReplayInfo { Symbol = symbol, Exchange = exchange, Context = context };
+                TradeReplayInfo done = new TradeReplayInfo { Symbol = symbol, Exchange = exchange };
                 e.Call(c => c.TradeReplay(done));
             }
         }
@@ -409,12 +409,7 @@ namespace com.omnesys.rapi
             {
                 User(e, ConnectionId.MarketData);
                 Instrument ins = Get(exchange, symbol);
-                RefDataInfo info = new RefDataInfo
-                {
-                    Symbol = symbol, Exchange = exchange, Context = context,
-                    Description = ins == null ? null : ins.Description,
-                    RpCode = ins == null ? OMErrors.NOT_FOUND : OMErrors.OK
-                };
+                RefDataInfo info = new RefDataInfo { Context = context, Description = ins == null ? null : ins.Description };
                 e.Call(c => c.RefData(info));
             }
         }
@@ -427,7 +422,7 @@ namespace com.omnesys.rapi
                 Instrument ins = Get(exchange, symbol);
                 PriceIncrInfo info = new PriceIncrInfo
                 {
-                    Symbol = symbol, Exchange = exchange, Context = context,
+                    Context = context,
                     Rows = ins == null ? new List<PriceIncrRow>() : ins.Incrs.Select(x => new PriceIncrRow { PriceIncr = x }).ToList()
                 };
                 e.Call(c => c.PriceIncrUpdate(info));

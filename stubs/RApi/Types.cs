@@ -121,7 +121,6 @@ namespace com.omnesys.rapi
     {
         public string Symbol { get; internal set; }
         public string Exchange { get; internal set; }
-        public object Context { get; internal set; }
     }
 
     public sealed class InstrumentByUnderlyingInfo
@@ -133,10 +132,8 @@ namespace com.omnesys.rapi
 
     public sealed class RefDataInfo
     {
-        public string Symbol { get; internal set; }
-        public string Exchange { get; internal set; }
+        /// <summary>Null for an instrument the system doesn't list.</summary>
         public string Description { get; internal set; }
-        public int RpCode { get; internal set; }
         public object Context { get; internal set; }
     }
 
@@ -147,8 +144,7 @@ namespace com.omnesys.rapi
 
     public sealed class PriceIncrInfo
     {
-        public string Symbol { get; internal set; }
-        public string Exchange { get; internal set; }
+        /// <summary>Empty for an instrument the system doesn't list.</summary>
         public IList<PriceIncrRow> Rows { get; internal set; }
         public object Context { get; internal set; }
     }
