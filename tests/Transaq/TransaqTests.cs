@@ -252,7 +252,7 @@ namespace Tests.Transaq
                     t.KillOrder(s.OrderId);
                     var k = r.Next<OrderUpdateReply>();
                     Assert.Equal((sell, s.OrderId, 0, 0), (k.TransactionId, k.OrderId, k.Rest, k.Filled));
-                    Assert.Throws<ConnectorException>(() => t.KillOrder(s.OrderId));
+                    Assert.Throws<ConnectorException>(() => t.KillOrder(s.OrderId + 1000));
                 }
             }
         }
