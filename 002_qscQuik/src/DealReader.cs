@@ -17,16 +17,9 @@ namespace qsc.Quik
 		private const int dealBodySize = 10 * sizeof(int) + sizeof(long) + sizeof(double);
 		public const int ItemSize = dealPrefixSize + dealBodySize;
 
-		public static int GetKey(string ticker, string auxcode)
-		{
-			// The complement stops equal ticker and aux code from cancelling to 0: h ^ ~h gives
-			// -1.
-			return ticker.GetHashCode() ^ ~auxcode.GetHashCode();
-		}
-
 		public static int ReadKey(ShMemory mem)
 		{
-			return GetKey(
+			return QuikConnector.GetKey(
 				mem.ReadString(maxTickerCodeLenght),
 				mem.ReadString(maxTickerCodeLenght)
 			);

@@ -28,7 +28,7 @@ namespace qsc.Quik
 				// Copy-on-write: ReadItem uses subscribes without the lock, so the dictionary is
 				// replaced rather than changed in place.
 				var subscrs = new Dictionary<int, DealSubscribe>(subscribes);
-				int key = DealReader.GetKey(request.Security.Ticker, request.Security.AuxCode);
+				int key = QuikConnector.GetKey(request.Security.Ticker, request.Security.AuxCode);
 				var subscr = new DealSubscribe(amgr, request);
 				// Add throws on a duplicate security key before the field is replaced.
 				subscrs.Add(key, subscr);
@@ -50,7 +50,7 @@ namespace qsc.Quik
 		{
 			lock (sync)
 			{
-				int key = DealReader.GetKey(request.Security.Ticker, request.Security.AuxCode);
+				int key = QuikConnector.GetKey(request.Security.Ticker, request.Security.AuxCode);
 
 				DealSubscribe s;
 				if (subscribes.TryGetValue(key, out s))

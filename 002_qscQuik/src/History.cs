@@ -26,7 +26,7 @@ namespace qsc.Quik
 			{
 				// Add throws if two requests share a security key.
 				requests.Add(
-					DealReader.GetKey(r.Security.Ticker, r.Security.AuxCode),
+					QuikConnector.GetKey(r.Security.Ticker, r.Security.AuxCode),
 					r
 				);
 			}

@@ -31,12 +31,12 @@ namespace qsc.Quik
 		public Type SettingsType { get { return typeof(Settings); } }
 
 		// Вычисляет функцию, позволяющую создавать ключи для коллекций
-		// по строковым идентификаторам ценной бумаги и ее тикера.
-		// The body is in DealReader, so the streams reach it without loading this class (whose
-		// IConfigurable names a WPF type, which Mono cannot load).
+		// по строковым идентификаторам ценной бумаги и ее тикера
 		public static int GetKey(string ticker, string auxcode)
 		{
-			return DealReader.GetKey(ticker, auxcode);
+			// The complement stops equal ticker and aux code from cancelling to 0: h ^ ~h gives
+			// -1.
+			return ticker.GetHashCode() ^ ~auxcode.GetHashCode();
 		}
 
 		public QuikConnector(IConnectorContext context)

@@ -15,11 +15,13 @@ using Xunit;
 namespace Tests.Quik
 {
     /// <summary>
-    /// qsc.Quik's own classes below QuikConnector (Mono can't load QuikConnector: IConfigurable names a
-    /// WPF type), against the agent stand-in of stubs/QuikAgent running in this process.
+    /// qsc.Quik's own classes below QuikConnector (Mono can't load QuikConnector's WPF member),
+    /// against the agent stand-in of stubs/QuikAgent running in this process.
     /// </summary>
     public sealed class QuikTests : IDisposable
     {
+        static QuikTests() { MonoWpf.Ensure(); }
+
         private const int Wait = 5000;
         private static readonly Security Ri = new Security("RTS-12.26", "RIZ6", "SPBFUT", 0, 10);
         private static readonly Security Gazp = new Security("Газпром", "GAZP", "TQBR", 0, 0.01);

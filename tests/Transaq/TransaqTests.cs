@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Reflection;
-using System.Reflection.Emit;
 using qsc.Transaq;
 using TaldaNix;
 using TaldaNix.Connector;
@@ -21,28 +19,7 @@ namespace Tests.Transaq
     {
         const int Wait = 5000;
 
-        static TransaqTests()
-        {
-            // Mono has no WPF. TransaqConnector, whose GetKey the channels call, loads only once
-            // FrameworkElement (named by IConfigurable) resolves: an empty type stands for it.
-            Assembly wpf = null;
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
-            {
-                if (!e.Name.StartsWith("PresentationFramework,")) return null;
-                lock (typeof(TransaqTests))
-                {
-                    if (wpf == null)
-                    {
-                        var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(
-                            new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run);
-                        ab.DefineDynamicModule("m").DefineType("System.Windows.FrameworkElement",
-                            TypeAttributes.Public).CreateType();
-                        wpf = ab;
-                    }
-                    return wpf;
-                }
-            };
-        }
+        static TransaqTests() { MonoWpf.Ensure(); }
 
         sealed class Context : IConnectorContext, ITraderContext
         {
