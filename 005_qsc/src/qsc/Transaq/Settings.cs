@@ -84,6 +84,7 @@ namespace qsc.Transaq {
 			// Default server name used until the user picks another one.
 			Server = "Finam2";
 			Login = string.Empty;
+			Password = string.Empty;
 
 			ProxyType = string.Empty;
 			ProxyAddr = string.Empty;
