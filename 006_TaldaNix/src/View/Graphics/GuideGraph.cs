@@ -129,13 +129,13 @@ namespace TaldaNix.View.Graphics
 				double mid = vmgr.QuoteHeight / 2;
 				double x = size.Width - scheme.RightOffset;
 				double tw = vmgr.Settings.GuideGraph.TickWidth;
-				var head = new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[points.Count - 1]) - mid);
+				var head = new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[points.Count - 1]) + mid);
 				var geometry = new StreamGeometry();
 				using (StreamGeometryContext g = geometry.Open()) {
 					g.BeginFigure(head, false, false);
 					for (int i = points.Count - 2; i >= 0; i--) {
 						x -= tw;
-						g.LineTo(new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[i]) - mid), true, true);
+						g.LineTo(new Point(x, vmgr.BaseY + vmgr.PriceOffset(points[i]) + mid), true, true);
 					}
 				}
 				geometry.Freeze();
