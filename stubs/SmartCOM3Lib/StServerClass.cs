@@ -137,11 +137,6 @@ namespace SmartCOM3Lib
 			var d = Disconnected; if(d != null) d(reason ?? string.Empty);
 		}
 
-		public bool IsConnected()
-		{
-			return host != null;
-		}
-
 		#endregion
 
 		#region Subscriptions and lists

@@ -114,7 +114,6 @@ namespace Tests.SmartCom
         public void ConnectsWithTheRightLoginAndIsRefusedAWrongPassword()
         {
             server.Log.WaitFor(StatusType.Connected, "Соединение установлено");
-            Assert.True(qsc.SmartCom.SmartCom.Server.IsConnected());
 
             server.Log.Clear();
             server.Connect("wrong");
