@@ -61,7 +61,7 @@ namespace ru.micexrts.cgate.message
 		internal readonly MessageDesc Desc;
 
 		public uint MsgId { get { return Desc.Id; } }
-		public string MsgName { get { return Desc.Name; } }
+		internal string MsgName { get { return Desc.Name; } }
 		public uint UserId { get; set; }
 		public readonly Value[] Fields;
 
@@ -91,12 +91,10 @@ namespace ru.micexrts.cgate.message
 	/// <summary>A row of a replication stream, laid out by the listener's scheme.</summary>
 	public sealed class StreamDataMessage : Message
 	{
-		public readonly string MsgName;
 		public readonly Value[] Fields;
 
 		internal StreamDataMessage(MessageDesc desc, Func<string, object> get) : base(MessageType.MSG_STREAM_DATA)
 		{
-			MsgName = desc.Name;
 			Fields = Value.Make(desc, get);
 		}
 	}
