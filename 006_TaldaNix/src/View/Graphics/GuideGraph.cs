@@ -72,11 +72,25 @@ namespace TaldaNix.View.Graphics
 			sources = new Source[0];
 		}
 
+		/// <summary>
+		/// Only a new security or other sources start the graph anew (sources compared as
+		/// MarketTone compares its own); any other change redraws it.
+		/// </summary>
 		private void ContextChanged(ViewManager vmgr, ViewContextEventArgs e)
 		{
-			Disposing();
-			Clear();
-			Connect();
+			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources ?? new GuideSource[0];
+			bool rebuild = e.SecurityChanged || settings.Length != sources.Length;
+			for (int i = 0; !rebuild && i < settings.Length; i++)
+				rebuild = !GuideSource.Equals(settings[i], sources[i].Settings);
+			if (rebuild) {
+				Disposing();
+				Clear();
+				Connect();
+			}
+			else {
+				ticker.Interval = TimeSpan.FromMilliseconds(Math.Max(vmgr.Settings.GuideGraph.MinTickInterval, 50));
+				Redraw();
+			}
 		}
 
 		public void ResizeView(Size size)
