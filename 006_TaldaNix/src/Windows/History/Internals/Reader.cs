@@ -24,7 +24,7 @@ namespace TaldaNix.Windows.History.Internals
 
 		public event PropertyChangedEventHandler PropertyChanged;
 
-		public readonly string FilePath;
+		public string FilePath { get; private set; }
 		public string FileName { get; private set; }
 		public DateTime RecDateTime
 		{
