@@ -21,6 +21,14 @@ namespace TaldaNix.Data.Requests
 			Status = new StatusRequest(security.ToString("c/t") + " " + type + ": ");
 		}
 
+		/// <summary>
+		/// Инструмент запроса; так запрос показан в списке источников проигрывателя истории.
+		/// </summary>
+		public override string ToString()
+		{
+			return Security.ToString("c / t");
+		}
+
 		public override void PutData(StreamData data)
 		{
 			ConnectorContainer.LastDataReceive = DateTime.UtcNow;
