@@ -52,7 +52,7 @@ namespace TaldaNix.View.Graphics
 
 		private void Connect()
 		{
-			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources ?? new GuideSource[0];
+			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources;
 			sources = new Source[settings.Length];
 			for (int i = 0; i < settings.Length; i++) {
 				sources[i] = new Source(settings[i]);
@@ -78,7 +78,7 @@ namespace TaldaNix.View.Graphics
 		/// </summary>
 		private void ContextChanged(ViewManager vmgr, ViewContextEventArgs e)
 		{
-			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources ?? new GuideSource[0];
+			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources;
 			bool rebuild = e.SecurityChanged || settings.Length != sources.Length;
 			for (int i = 0; !rebuild && i < settings.Length; i++)
 				rebuild = !GuideSource.Equals(settings[i], sources[i].Settings);
