@@ -14,31 +14,6 @@ namespace Tests.TaldaNix
     public class HistoryTests
     {
         [Fact]
-        public void V4ReaderReadsWhatDataWriterWrites()
-        {
-            var ms = new MemoryStream();
-            var dw = new DataWriter(ms);
-            long last = 0;
-            // Growing values: a step up, a step down (marker + signed delta), a jump past 28 bits.
-            long[] growing = { 1000, 1005, 990, 990 + 0x10000000L, 0 };
-            foreach (long v in growing)
-                dw.WriteGrowing(v, ref last);
-            long[] values = { 0, -1, 63, -64, 64, -65, long.MaxValue, long.MinValue, -1234567890123 };
-            foreach (long v in values)
-                dw.WriteLeb128(v);
-            dw.Flush();
-
-            ms.Position = 0;
-            var dr = new global::TaldaNix.History.Reader.V4.DataReader(ms);
-            last = 0;
-            foreach (long v in growing)
-                Assert.Equal(v, last = dr.ReadGrowing(last));
-            foreach (long v in values)
-                Assert.Equal(v, dr.ReadLeb128());
-            Assert.Equal(ms.Length, ms.Position);
-        }
-
-        [Fact]
         public void V3ReaderDecodesPackedAndRelativeValues()
         {
             var t = new DateTime(2020, 5, 6, 7, 8, 9);

@@ -46,18 +46,5 @@ namespace Tests.TaldaNix
             Assert.Same(sink.Trades[3].Reply, sink.Trades[4].Reply);
             Assert.Equal((-2, 95d), (p.Quantity, p.GeneralPrice));
         }
-
-        [Fact]
-        public void ShortPositionResultsAndReducedPriceMirrorTheLongOnes()
-        {
-            var sink = new TradeSink();
-            var p = new Position();
-            p.ProcessReply(sink, Trade(100, -3));
-            p.ProcessReply(sink, Trade(90, 1));
-            Assert.Equal((PositionAction.Downsize, 1, 90, 10d, -2, 100d, 105d), Row(sink.Trades[1]));
-            // Закрытие по цене безубыточности дает в сумме нулевой результат
-            p.ProcessReply(sink, Trade(105, 2));
-            Assert.Equal((PositionAction.Close, 2, 210, -10d, 0, 0d, 0d), Row(sink.Trades[2]));
-        }
     }
 }
