@@ -259,9 +259,6 @@ namespace TXmlStub {
 				s.Subscriptions.Clear();
 				Post(s, "<server_status connected=\"false\"/>");
 				return ok;
-			case "server_status":
-				Post(s, "<server_status connected=\"true\"/>");
-				return ok;
 			case "get_securities":
 				Post(s, "<securities>" + string.Concat(instruments.Select(i => "<security><seccode>" + i.SecCode +
 					"</seccode><board>" + i.Board + "</board><shortname>" + SecurityElement.Escape(i.ShortName) +
