@@ -377,10 +377,7 @@ namespace QuikAgent
 						Account = c.Str(), ClientCode = c.Str(), Ticker = c.Str(), AuxCode = c.Str(),
 						IsStop = cmd == TRADER_SENDSTOPORDER
 					};
-					string op = c.Str();
-					if (op != "B" && op != "S")
-						throw new ArgumentException("Неверное направление: " + op);
-					o.Buy = op == "B";
+					o.Buy = c.Str() == "B";
 					if (o.IsStop)
 						o.StopPrice = ParsePrice(c.Str());
 					o.Price = ParsePrice(c.Str());
