@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using qsc.Quik;
@@ -11,6 +10,8 @@ using TaldaNix.Connector;
 using TaldaNix.Data;
 using TaldaNix.Data.Fixed;
 using Xunit;
+using Tests.Connectors;
+using static Tests.Connectors.Waits;
 
 namespace Tests.Quik
 {
@@ -22,12 +23,11 @@ namespace Tests.Quik
     {
         static QuikTests() { MonoWpf.Ensure(); }
 
-        private const int Wait = 5000;
         private static readonly Security Ri = new Security("RTS-12.26", "RIZ6", "SPBFUT", 0, 10);
         private static readonly Security Gazp = new Security("Газпром", "GAZP", "TQBR", 0, 0.01);
         private static readonly DateTime T = new DateTime(2026, 12, 14, 10, 0, 1, 250);
 
-        private readonly Context context = new Context();
+        private readonly Statuses log = new Statuses();
         private readonly string folder = @"C:\QUIK\" + Guid.NewGuid().ToString("N");
         private readonly Agent agent;
         private readonly AgentManager amgr;
@@ -35,7 +35,7 @@ namespace Tests.Quik
         public QuikTests()
         {
             agent = new Agent(folder, new Version(8, 11, 2));
-            amgr = new AgentManager(context);
+            amgr = new AgentManager(new Context(log));
             amgr.Settings = new qsc.Quik.Settings { QuikFolder = folder };
         }
 
@@ -57,19 +57,19 @@ namespace Tests.Quik
         [Fact]
         public void ConnectsToTheAgentAndNoticesItStopping()
         {
-            context.Log.WaitFor(StatusType.Connected, "Соединение установлено");
-            context.Log.WaitFor(StatusType.Information, "Подключение к QUIK 8.11.2...");
+            log.WaitFor(StatusType.Connected, "Соединение установлено");
+            log.WaitFor(StatusType.Information, "Подключение к QUIK 8.11.2...");
             Assert.NotNull(amgr.CmdChannel);
 
             agent.Dispose();
-            context.Log.WaitFor(StatusType.Error, "Агент остановлен");
-            context.Log.WaitFor(StatusType.Disconnected, "Соединение разорвано");
+            log.WaitFor(StatusType.Error, "Агент остановлен");
+            log.WaitFor(StatusType.Disconnected, "Соединение разорвано");
 
             // A folder no agent serves.
-            var other = new Context();
-            var m = new AgentManager(other);
+            var other = new Statuses();
+            var m = new AgentManager(new Context(other));
             m.Settings = new qsc.Quik.Settings { QuikFolder = folder + "-none" };
-            other.Log.WaitFor(StatusType.Error, "Терминал по заданному пути не запущен");
+            other.WaitFor(StatusType.Error, "Терминал по заданному пути не запущен");
             m.Dispose();
         }
 
@@ -219,12 +219,6 @@ namespace Tests.Quik
             return (tr, replies);
         }
 
-        private static T Next<T>(BlockingCollection<TraderReply> replies) where T : TraderReply
-        {
-            Assert.True(replies.TryTake(out var r, Wait), "no reply " + typeof(T).Name);
-            return Assert.IsType<T>(r);
-        }
-
         private void FeedInstrumentAndAccount()
         {
             agent.AddSecurity("RIZ6", "SPBFUT", "RTS-12.26", "Фьючерсы", 10);
@@ -316,64 +310,6 @@ namespace Tests.Quik
         }
 
         #region Test doubles of the program's side
-
-        internal sealed class Statuses
-        {
-            private readonly List<(StatusType Type, string Text)> list = new List<(StatusType, string)>();
-
-            public void Put(StatusType type, string text)
-            {
-                lock (list) {
-                    list.Add((type, text));
-                    Monitor.PulseAll(list);
-                }
-            }
-
-            public void WaitFor(StatusType type, string text)
-            {
-                var until = DateTime.UtcNow.AddMilliseconds(Wait);
-                lock (list)
-                    while (!list.Contains((type, text)))
-                        Assert.True(Monitor.Wait(list, Math.Max(0, (int)(until - DateTime.UtcNow).TotalMilliseconds)),
-                            "no status " + type + " " + text + "; got: " + string.Join("; ", list));
-            }
-        }
-
-        private sealed class Context : IConnectorContext
-        {
-            public readonly Statuses Log = new Statuses();
-            public int InstanceId { get { return 1; } }
-            public string AppName { get { return "TaldaNix"; } }
-            public Version AppVersion { get { return new Version(1, 2, 3); } }
-            public string WorkPath { get { return Path.GetTempPath(); } }
-            public string LogPath { get { return Path.GetTempPath(); } }
-            public int LogFilesTtl { get { return 1; } }
-            public void PutStatus(StatusType type, string text) { Log.Put(type, text); }
-        }
-
-        private sealed class TraderCtx : ITraderContext
-        {
-            public readonly Statuses Log = new Statuses();
-            public TraderCtx(Security security, Account account) { Security = security; Account = account; }
-            public Security Security { get; }
-            public Account Account { get; }
-            public void PutStatus(StatusType type, string text) { Log.Put(type, text); }
-        }
-
-        private sealed class Req : StreamDataRequest
-        {
-            public readonly Statuses Log = new Statuses();
-            public readonly BlockingCollection<StreamData> Data = new BlockingCollection<StreamData>();
-            public Req(StreamDataRequestType type, Security security) : base(type, security) { }
-            public override void PutData(StreamData data) { Data.Add(data); }
-            public override void PutStatus(StatusType type, string text) { Log.Put(type, text); }
-
-            public T Next<T>() where T : StreamData
-            {
-                Assert.True(Data.TryTake(out var d, Wait), "no " + typeof(T).Name);
-                return Assert.IsType<T>(d);
-            }
-        }
 
         private sealed class SecReq : SecuritiesRequest
         {
