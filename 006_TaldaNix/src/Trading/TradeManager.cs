@@ -185,17 +185,26 @@ namespace TaldaNix.Trading
 					action.Type + " @" + action.Quote + ":" + action.Value + " " +
 					action.QtyType + ":" + action.Quantity + " [" + price + "]");
 
-				if (IsOrder(action.Type) && !TraderProvider.CanTrade)
-				{
-					Program.Log.Put(wc.IdText + " Исполнение заявок недоступно: " + TraderProvider.TraderName);
-					wc.DataProvider.PutMessage(MessageType.Warning,
-						"Исполнение заявок недоступно (" + TraderProvider.TraderName + ")");
+				if (Refused(action))
 					return;
-				}
 
 				tlist.AddLast(new Transaction(descr, action, price));
 				Run();
 			}
+		}
+
+		/// <summary>
+		/// An order is not taken while trading is unavailable (no connection, licence, the risk
+		/// manager's lock); that holds for the actions of an operation run by an action too.
+		/// </summary>
+		private bool Refused(OwnAction action)
+		{
+			if (!IsOrder(action.Type) || TraderProvider.CanTrade)
+				return false;
+			Program.Log.Put(wc.IdText + " Исполнение заявок недоступно: " + TraderProvider.TraderName);
+			wc.DataProvider.PutMessage(MessageType.Warning,
+				"Исполнение заявок недоступно (" + TraderProvider.TraderName + ")");
+			return true;
 		}
 
 		/// <summary>
@@ -429,6 +438,8 @@ namespace TaldaNix.Trading
 						Transaction prev = t;
 						foreach (OwnAction oa in op.Actions)
 						{
+							if (Refused(oa))
+								continue;
 							var n = new Transaction(t.Descr + "/" + op.Name, oa, t.StatedPrice);
 							tlist.AddAfter(prev, n);
 							prev = n;
