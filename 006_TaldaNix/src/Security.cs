@@ -64,7 +64,6 @@ namespace TaldaNix
 
 		private static int GetPrecision(double step)
 		{
-			if (step <= 0 || double.IsNaN(step) || double.IsInfinity(step)) return 0;
 			string s = ((decimal)step).ToString(CultureInfo.InvariantCulture);
 			int point = s.IndexOf('.');
 			return point < 0 ? 0 : s.Length - point - 1;
