@@ -60,7 +60,6 @@ namespace TXmlStub {
 		private readonly List<KeyValuePair<string, string>> clients = new List<KeyValuePair<string, string>>();
 		private readonly List<Instrument> instruments = new List<Instrument>();
 		private readonly List<Order> orders = new List<Order>();
-		private readonly Dictionary<string, int> positions = new Dictionary<string, int>();
 
 		/// <summary>A server that accepts this login and password</summary>
 		public TXmlServer(string login, string password) {
@@ -103,7 +102,7 @@ namespace TXmlStub {
 		public void Trade(string board, string secCode, double price, int quantity, string buySell, DateTime time) {
 			lock (sync) {
 				var i = Find(board, secCode);
-				var t = "<trade><secid>0</secid><tradeno>" + (++lastTradeNo) + "</tradeno><time>" + Time(time) +
+				var t = "<trade><tradeno>" + (++lastTradeNo) + "</tradeno><time>" + Time(time) +
 					"</time><board>" + i.Board + "</board><seccode>" + i.SecCode + "</seccode><price>" + Num(price) +
 					"</price><quantity>" + quantity + "</quantity><buysell>" + buySell + "</buysell></trade>";
 				i.Trades.Add(t);
@@ -116,10 +115,6 @@ namespace TXmlStub {
 					rest -= q;
 					o.Balance -= q;
 					if (o.Balance == 0) o.Status = "matched";
-					string key = o.Client + "/" + i.Board + "/" + i.SecCode;
-					int pos;
-					positions.TryGetValue(key, out pos);
-					positions[key] = pos + (o.BuySell == "B" ? q : -q);
 					SendOwn("<trades><trade><tradeno>" + (++lastTradeNo) + "</tradeno><orderno>" + o.OrderNo +
 						"</orderno><board>" + i.Board + "</board><seccode>" + i.SecCode + "</seccode><client>" +
 						o.Client + "</client><buysell>" + o.BuySell + "</buysell><time>" + Time(time) +
@@ -245,11 +240,8 @@ namespace TXmlStub {
 				"\"><name>" + g.Key + "</name><market>" + g.First().Market + "</market></board>")) + "</boards>");
 			foreach (var c in clients)
 				Post(s, "<client id=\"" + c.Key + "\" remove=\"false\"><type>" + c.Value + "</type></client>");
-			Post(s, "<positions>" + string.Concat(positions.Where(p => p.Value != 0).Select(p => {
-				var k = p.Key.Split('/');
-				return "<sec_position><client>" + k[0] + "</client><board>" + k[1] + "</board><seccode>" + k[2] +
-					"</seccode><saldo>" + p.Value + "</saldo></sec_position>";
-			})) + "</positions>");
+			// The connector takes the first positions as the server being ready and reads nothing in them.
+			Post(s, "<positions/>");
 		}
 
 		private string Execute(Session s, string id, XElement c) {
