@@ -7,6 +7,7 @@ using global::TaldaNix.Data.Requests;
 using global::TaldaNix.History;
 using global::TaldaNix.History.Reader;
 using global::TaldaNix.History.Writer;
+using global::TaldaNix.Trading;
 using Xunit;
 
 namespace Tests.TaldaNix
@@ -62,13 +63,14 @@ namespace Tests.TaldaNix
             string path = Path.GetTempFileName();
             try
             {
-                using (var w = new QshWriter(path, compress, "app", "note", t0, 5))
+                using (var w = new QshWriter(path, compress, "app", "note", t0, 6))
                 {
                     var qs = w.CreateQuotesStream(s);
                     var ds = w.CreateDealsStream(s);
                     var ax = w.CreateAuxInfoStream(s);
                     var oo = w.CreateOwnOrdersStream(s);
                     var ms = w.CreateMessagesStream();
+                    var ot = w.CreateOwnTradesStream(s);
                     qs.Write(t0, new Quotes(src, t0, new[] { new Quote(102, 3, QuoteType.Ask),
                         new Quote(101, 1, QuoteType.BestAsk), new Quote(100, 4, QuoteType.BestBid) }, 101, 100, 1, 2));
                     ds.Write(t0.AddMilliseconds(6), new Deal(src, t0, t0.AddMilliseconds(-3), 7000000001, 101, 2, DealType.Buy, 55));
@@ -76,11 +78,18 @@ namespace Tests.TaldaNix
                     ax.Write(t0.AddMilliseconds(7), new AuxInfo(src, t0, t0, 101, 10, 20, 30, 120, 80));
                     oo.Write(t0.AddMilliseconds(8), new OwnOrder(src, OwnOrderType.Stop, -12, 98, 3, null));
                     oo.Write(t0.AddMilliseconds(8), new OwnOrder(src, OwnOrderType.Cleaner, 0, 0, 0, null));
+                    // A trade through zero comes from Position as a close and an open of one reply.
+                    var trades = new Req(StreamDataRequestType.None, s);
+                    var pos = new Position();
+                    pos.ProcessReply(trades, new OwnTradeReply(OwnTradeSource.Emulator, t0, 1, 10, 100, 3));
+                    pos.ProcessReply(trades, new OwnTradeReply(OwnTradeSource.Emulator, t0, 2, 11, 104, -5));
+                    foreach (StreamData t in trades.Got)
+                        ot.Write(t0.AddMilliseconds(9), t);
                     // 101 leaves the book, 102 changes, 100 stays: only two levels are written.
                     qs.Write(t0.AddHours(2), new Quotes(src, t0, new[] { new Quote(102, 5, QuoteType.BestAsk),
                         new Quote(100, 4, QuoteType.BestBid) }, 102, 100, 0, 1));
                     ms.Write(t0.AddHours(2), new Message(src, t0, MessageType.Warning, "текст"));
-                    Assert.Equal(8, w.RecordCount);
+                    Assert.Equal(11, w.RecordCount);
                     Assert.Equal(t0.AddHours(2), w.LastDateTime);
                 }
 
@@ -94,17 +103,20 @@ namespace Tests.TaldaNix
                     Assert.Equal("note", r.Comment);
                     Assert.Equal(t0, r.RecDateTime);
                     Assert.Equal(new[] { QshStreamType.Quotes, QshStreamType.Deals, QshStreamType.AuxInfo,
-                        QshStreamType.OwnOrders, QshStreamType.Messages },
-                        new[] { r[0].Type, r[1].Type, r[2].Type, r[3].Type, r[4].Type });
+                        QshStreamType.OwnOrders, QshStreamType.Messages, QshStreamType.OwnTrades },
+                        new[] { r[0].Type, r[1].Type, r[2].Type, r[3].Type, r[4].Type, r[5].Type });
                     Assert.Equal(s.Entry, r[3].Security.Entry);
                     for (int i = 0; i < 3; i++)
                         r[i].Subscribe(md[i]);
                     var lo = new LocalDataRequest(LocalDataType.OwnOrder, s, null);
                     var lm = new LocalDataRequest(LocalDataType.Message, Security.Empty, null);
                     lo.RealTimeHandler += local.Add;
+                    var lt = new LocalDataRequest(LocalDataType.OwnTrade, s, null);
                     lm.RealTimeHandler += local.Add;
+                    lt.RealTimeHandler += local.Add;
                     r[3].Subscribe(lo);
                     r[4].Subscribe(lm);
+                    r[5].Subscribe(lt);
                     r.Read(false); // the first book is taken in, but not passed on
                     while (r.CurrentDateTime != DateTime.MaxValue)
                     {
@@ -114,7 +126,7 @@ namespace Tests.TaldaNix
                     Assert.Equal(r.FileSize, r.FilePosition);
                 }
 
-                Assert.Equal(new[] { 6, 6, 7, 8, 8, 7200000, 7200000 },
+                Assert.Equal(new[] { 6, 6, 7, 8, 8, 9, 9, 9, 7200000, 7200000 },
                     times.ConvertAll(t => (int)(t - t0).TotalMilliseconds).ToArray());
                 var q = (Quotes)Assert.Single(md[0].Got);
                 Assert.Equal(2, q.Count);
@@ -128,7 +140,11 @@ namespace Tests.TaldaNix
                 var o = (OwnOrder)local[0];
                 Assert.Equal(new object[] { OwnOrderType.Stop, -12L, 98, 3 }, new object[] { o.Type, o.Id, o.Price, o.Quantity });
                 Assert.Equal(OwnOrderType.Cleaner, ((OwnOrder)local[1]).Type);
-                var m = (Message)local[2];
+                var ts = local.GetRange(2, 3).ConvertAll(t => (OwnTrade)t);
+                Assert.Equal(new[] { (PositionAction.Open, 3, 3), (PositionAction.Close, -3, 0), (PositionAction.Open, -2, -2) },
+                    ts.ConvertAll(t => (t.Action, t.Quantity, t.PosQuantity)).ToArray());
+                Assert.Equal((2L, 11L, 104), (ts[2].Reply.TradeId, ts[2].Reply.OrderId, ts[2].Reply.Price));
+                var m = (Message)local[5];
                 Assert.Equal(new object[] { MessageType.Warning, "текст", t0 }, new object[] { m.Type, m.Text, m.DateTime });
             }
             finally

@@ -25,20 +25,22 @@ namespace TaldaNix.History.Writer {
         }
 
         public void Write(DateTime dateTime, StreamData data) {
-            OwnTradeReply r = ((OwnTrade) data).Reply;
+            OwnTrade t = (OwnTrade) data;
+            OwnTradeReply r = t.Reply;
 
             dw.WriteRecHeader(sid, dateTime);
             dw.WriteGrowing(DateTimeHelper.ToMs(r.DateTime), ref lastMilliseconds);
             // Ids and price are stored as deltas from the previous record of this stream, e.g.
             // trade id 1005 after 1000 is stored as 5. The stored values are only meaningful when
-            // read back in the same order. Quantity is stored whole.
+            // read back in the same order. Quantity is stored whole: the part of the trade in this
+            // position action, since a trade through zero comes as a close and an open of one reply.
             dw.WriteLeb128(r.TradeId - lastTradeId);
             lastTradeId = r.TradeId;
             dw.WriteLeb128(r.OrderId - lastOrderId);
             lastOrderId = r.OrderId;
             dw.WriteLeb128(r.Price - lastPrice);
             lastPrice = r.Price;
-            dw.WriteLeb128(r.Quantity);
+            dw.WriteLeb128(t.Quantity);
         }
     }
 }
