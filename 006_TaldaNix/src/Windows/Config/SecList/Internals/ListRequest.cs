@@ -18,10 +18,6 @@ namespace TaldaNix.Windows.Config.SecList.Internals
 		readonly Action<ListRequest> onFinished;
 
 		public readonly ConnectorContainer ConnectorContainer;
-		/// <summary>
-		/// Список запрошен заново (кнопка обновления), а не взят из кэша.
-		/// </summary>
-		public readonly bool Refresh;
 
 		public List<SecurityInfo> Result { get; private set; }
 		public int Progress { get; private set; }
@@ -33,7 +29,6 @@ namespace TaldaNix.Windows.Config.SecList.Internals
 		{
 			this.onProgress = onProgress;
 			this.onFinished = onFinished;
-			Refresh = refresh;
 			ConnectorContainer = connectorContainer;
 			dispatcher = Dispatcher.CurrentDispatcher;
 			// Не все коннекторы вызывают Initialize перед PutInfo.
