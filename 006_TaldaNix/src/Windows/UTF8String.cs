@@ -10,15 +10,13 @@ namespace TaldaNix.Windows
 	[MarkupExtensionReturnType(typeof(string))]
 	sealed class UTF8String : MarkupExtension
 	{
-		public string Text { get; set; }
+		readonly string text;
 
-		public UTF8String() { }
-
-		public UTF8String(string text) { Text = text; }
+		public UTF8String(string text) { this.text = text; }
 
 		public override object ProvideValue(IServiceProvider serviceProvider)
 		{
-			return Text;
+			return text;
 		}
 	}
 }
