@@ -77,6 +77,7 @@ namespace Tests.TaldaNix
                     ds.Write(t0.AddMilliseconds(6), new Deal(src, t0, t0.AddMilliseconds(-4), 7000000000, 99, 1, DealType.Sell, 50));
                     ax.Write(t0.AddMilliseconds(7), new AuxInfo(src, t0, t0, 101, 10, 20, 30, 120, 80));
                     oo.Write(t0.AddMilliseconds(8), new OwnOrder(src, OwnOrderType.Stop, -12, 98, 3, null));
+                    oo.Write(t0.AddMilliseconds(8), new OwnOrder(src, OwnOrderType.Delete, -12, 98, 0, null));
                     oo.Write(t0.AddMilliseconds(8), new OwnOrder(src, OwnOrderType.Cleaner, 0, 0, 0, null));
                     // A trade through zero comes from Position as a close and an open of one reply.
                     var trades = new Req(StreamDataRequestType.None, s);
@@ -89,7 +90,7 @@ namespace Tests.TaldaNix
                     qs.Write(t0.AddHours(2), new Quotes(src, t0, new[] { new Quote(102, 5, QuoteType.BestAsk),
                         new Quote(100, 4, QuoteType.BestBid) }, 102, 100, 0, 1));
                     ms.Write(t0.AddHours(2), new Message(src, t0, MessageType.Warning, "текст"));
-                    Assert.Equal(11, w.RecordCount);
+                    Assert.Equal(12, w.RecordCount);
                     Assert.Equal(t0.AddHours(2), w.LastDateTime);
                 }
 
@@ -126,7 +127,7 @@ namespace Tests.TaldaNix
                     Assert.Equal(r.FileSize, r.FilePosition);
                 }
 
-                Assert.Equal(new[] { 6, 6, 7, 8, 8, 9, 9, 9, 7200000, 7200000 },
+                Assert.Equal(new[] { 6, 6, 7, 8, 8, 8, 9, 9, 9, 7200000, 7200000 },
                     times.ConvertAll(t => (int)(t - t0).TotalMilliseconds).ToArray());
                 var q = (Quotes)Assert.Single(md[0].Got);
                 Assert.Equal(2, q.Count);
@@ -139,12 +140,13 @@ namespace Tests.TaldaNix
                 Assert.Equal(new[] { 101, 10, 20, 30, 120, 80 }, new[] { a.Price, a.AskTotal, a.BidTotal, a.OI, a.HiLimit, a.LoLimit });
                 var o = (OwnOrder)local[0];
                 Assert.Equal(new object[] { OwnOrderType.Stop, -12L, 98, 3 }, new object[] { o.Type, o.Id, o.Price, o.Quantity });
-                Assert.Equal(OwnOrderType.Cleaner, ((OwnOrder)local[1]).Type);
-                var ts = local.GetRange(2, 3).ConvertAll(t => (OwnTrade)t);
+                Assert.Equal(new[] { OwnOrderType.Delete, OwnOrderType.Cleaner },
+                    new[] { ((OwnOrder)local[1]).Type, ((OwnOrder)local[2]).Type });
+                var ts = local.GetRange(3, 3).ConvertAll(t => (OwnTrade)t);
                 Assert.Equal(new[] { (PositionAction.Open, 3, 3), (PositionAction.Close, -3, 0), (PositionAction.Open, -2, -2) },
                     ts.ConvertAll(t => (t.Action, t.Quantity, t.PosQuantity)).ToArray());
                 Assert.Equal((2L, 11L, 104), (ts[2].Reply.TradeId, ts[2].Reply.OrderId, ts[2].Reply.Price));
-                var m = (Message)local[5];
+                var m = (Message)local[6];
                 Assert.Equal(new object[] { MessageType.Warning, "текст", t0 }, new object[] { m.Type, m.Text, m.DateTime });
             }
             finally

@@ -51,7 +51,9 @@ namespace TaldaNix.History.Reader.V4 {
           else
             type = OwnOrderType.Regular;
         } else
-          type = OwnOrderType.None;
+          // An order no longer active: the writer records a deleted order so, and the order
+          // list removes it on Delete.
+          type = OwnOrderType.Delete;
         id = dr.ReadLeb128();
         // The casts keep only the low 32 bits of a larger value.
         price = (int)dr.ReadLeb128();
