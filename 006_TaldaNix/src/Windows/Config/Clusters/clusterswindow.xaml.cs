@@ -33,6 +33,9 @@ internal sealed partial class ClustersWindow : Window
         this.security = security;
 
         InitializeComponent();
+        // Attached here, not in the xaml: Minimum="1" already changes the value while the xaml
+        // loads, before cellFillVolume2, which the handler reads, exists.
+        cellFillVolume1.ValueChanged += cellFillVolume1_ValueChanged;
 
         csName.Text = cs.Name;
         clusterBase.SelectedValue = cs.ClusterBase;
