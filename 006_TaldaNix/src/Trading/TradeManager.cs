@@ -817,7 +817,10 @@ namespace TaldaNix.Trading
 				if (t != null && t.OId == 0)
 				{
 					t.OId = acceptance.OrderId;
-					PutOrder(t, OwnOrderType.Regular, t.Volume - t.Filled);
+					// An accepted external stop stands on the ladder as a stop (SmartCom and
+					// Rithmic report it only so, with its stop number)
+					PutOrder(t, t.Source.StopType == StopType.External ? OwnOrderType.Stop
+						: OwnOrderType.Regular, t.Volume - t.Filled);
 				}
 				return;
 			}
