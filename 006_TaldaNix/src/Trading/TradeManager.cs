@@ -831,9 +831,13 @@ namespace TaldaNix.Trading
 				t = FindById(update.TransactionId) ?? FindByOId(update.OrderId);
 				if (t == null)
 					return;
-				// An external stop may report its order before its trigger
+				// An external stop may report its order before its trigger; an update still without
+				// the order's number (SmartCom's submitted order) waits for it, since the exchange,
+				// not Trigger, places that order
 				if (t.Source.StopType == StopType.External)
 				{
+					if (update.OrderId == 0)
+						return;
 					Trigger(t, update.OrderId);
 					t = t.StopChild;
 				}
