@@ -852,12 +852,15 @@ namespace TaldaNix.Trading
 					filledBalanceUpdated = true;
 				}
 
+				// The order list knows an order by its number, so an order still without one (a
+				// SmartCom order just submitted) is not put there yet
 				if (update.Rest == 0)
 				{
-					PutOrder(t, OwnOrderType.Delete, 0);
+					if (t.OId != 0)
+						PutOrder(t, OwnOrderType.Delete, 0);
 					OrderDone(t);
 				}
-				else
+				else if (t.OId != 0)
 				{
 					PutOrder(t, OwnOrderType.Regular, update.Rest);
 				}
