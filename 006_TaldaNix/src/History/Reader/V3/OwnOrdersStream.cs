@@ -30,10 +30,10 @@ namespace TaldaNix.History.Reader.V3 {
             int price = dr.ReadPackInt();
 
             OwnOrderType type;
-            // A negative quantity marks type None and is checked before the id. After this, qty is
-            // never negative.
+            // A negative quantity marks a deleted order (Delete, which the order list removes) and
+            // is checked before the id. After this, qty is never negative.
             if(qty < 0) {
-                type = OwnOrderType.None;
+                type = OwnOrderType.Delete;
                 qty = -qty;
             } else if(localId < 0)
                 type = OwnOrderType.Stop;
