@@ -894,6 +894,7 @@ namespace TaldaNix.Trading
 			if (trade != null)
 			{
 				Position.ProcessReply(wc.DataProvider.OwnTrades.Request, trade);
+				TradeLog.TradeLogStore.Put(wc, trade);
 				t = FindByOId(trade.OrderId);
 				if (t != null)
 				{
