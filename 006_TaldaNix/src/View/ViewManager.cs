@@ -82,6 +82,9 @@ namespace TaldaNix.View
 			this.view = view;
 			this.wc = wc;
 			QuoteHeight = CalcQuoteHeight(wc.Scheme);
+			// Until data comes, the view shows the workspace's initial price; the first SizeChanged
+			// adds half the height and so puts its row in the middle.
+			BaseY = CenterBaseY(Env.Workspace.InitialViewPrice);
 			view.SizeChanged += ViewSizeChanged;
 			wc.ContextChanged += WindowContextChanged;
 			Refresher.Fast.Register(CenteringTick);
