@@ -222,6 +222,9 @@ namespace TaldaNix.Windows.Main
 			tradeWindows.Add(w);
 			w.Show();
 			AddWindowButton(w);
+			// Представления окна подключили свои обработчики истории; загрузка для них начинается,
+			// как после смены настроек окна (WindowContext.ApplySettings).
+			Data.History.HistoryLoader.Start();
 		}
 
 		void TradeWindowDublicateClicked(object sender, EventArgs e)
