@@ -47,7 +47,7 @@ namespace TaldaNix
 		public KeyBinding[] KeyUpBindings = new KeyBinding[0];
 		public MouseBinding[] MouseBindings = new MouseBinding[0];
 		/// <summary>
-		/// ID операции, выполняемой при закрытии окна (0 - нет).
+		/// ID операции закрытия позиции (0 - нет), как ее выбирает окно настроек.
 		/// </summary>
 		public int OpOnClose;
 
