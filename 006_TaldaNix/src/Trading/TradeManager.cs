@@ -6,6 +6,7 @@ using System.Threading;
 using TaldaNix.Connector;
 using TaldaNix.Context;
 using TaldaNix.Data;
+using TaldaNix.Licensing;
 using TaldaNix.Lists;
 using TaldaNix.RiskMan;
 using TaldaNix.Trading.Internals;
@@ -658,6 +659,15 @@ namespace TaldaNix.Trading
 				default:
 					price = a.Value;
 					break;
+			}
+
+			// Auto stop and take reach the queue without ExecAction, so an order for a real
+			// trader meets the licence here too
+			if (!(trader is Emulator) && !License.CanTrade(wc.Settings.Account))
+			{
+				Error(t, "Для реального исполнения заявок требуется действующий лицензионный ключ");
+				t.Dispose();
+				return;
 			}
 
 			t.Operation = op;
