@@ -334,6 +334,8 @@ namespace TaldaNix.Windows.Main
 			workLogWindow = new WorkLogWindow();
 			workLogWindow.Owner = Application.Current.MainWindow;
 			workLogWindow.Closed += delegate { workLogWindow = null; };
+			// Неактивным: активное окно протокола заморожено и при загрузке не заполняется.
+			workLogWindow.ShowActivated = false;
 			workLogWindow.Show();
 			AddWindowButton(workLogWindow);
 		}
