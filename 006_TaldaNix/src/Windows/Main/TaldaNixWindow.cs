@@ -220,8 +220,9 @@ namespace TaldaNix.Windows.Main
 			w.DublicateClicked += TradeWindowDublicateClicked;
 			w.Closed += TradeWindowClosed;
 			tradeWindows.Add(w);
-			w.Show();
+			// Кнопка до показа: уже при первом Activated окна она отдает ему панель (ее ищет FShowMain).
 			AddWindowButton(w);
+			w.Show();
 			// Представления окна подключили свои обработчики истории; загрузка для них начинается,
 			// как после смены настроек окна (WindowContext.ApplySettings).
 			Data.History.HistoryLoader.Start();
