@@ -186,9 +186,8 @@ namespace TaldaNix.Windows.MainSettings
 						sb.Append(acc);
 						sb.Append(", ");
 					}
-					// Drops the trailing separator. An empty Accounts list would leave the length
-					// at zero, and subtracting two from that throws.
-					sb.Length -= ", ".Length;
+					if (sb.Length > 0)
+						sb.Length -= ", ".Length;
 					keyAccounts.Text = sb.ToString();
 				}
 				else
