@@ -39,6 +39,8 @@ namespace TaldaNix.Windows.Main
 		PlayerWindow playerWindow;
 		RecorderWindow recorderWindow;
 		WorkLogWindow workLogWindow;
+		// Срок ключа, о котором уже предупреждено.
+		DateTime expireWarned;
 
 		public bool IsDisposed { get; private set; }
 
@@ -120,7 +122,9 @@ namespace TaldaNix.Windows.Main
 		}
 
 		/// <summary>
-		/// Риск-менеджер работает, пока действующий ключ его включает.
+		/// Риск-менеджер работает, пока действующий ключ его включает. Если до конца срока
+		/// действующего ключа меньше LicenseExpireWarning дней, об этом сообщается (при запуске и
+		/// при смене ключа, один раз для каждого срока).
 		/// </summary>
 		void LicenseUpdated()
 		{
@@ -134,6 +138,16 @@ namespace TaldaNix.Windows.Main
 			else
 				RiskManager.Deactivate();
 			riskManItem.IsEnabled = RiskManager.Instance != null;
+
+			var key = License.GetKey();
+			if (License.IsValid && key.ExpireDateTime != expireWarned &&
+				(key.ExpireDateTime - License.Now).TotalDays < Env.Workspace.LicenseExpireWarning)
+			{
+				expireWarned = key.ExpireDateTime;
+				MessageBox.Show("Срок действия ключа истекает " +
+					key.ExpireDateTime.ToString("dd/MM/yyyy HH:mm:ss"), Program.FullName,
+					MessageBoxButton.OK, MessageBoxImage.Warning);
+			}
 		}
 
 		#region Торговые окна
