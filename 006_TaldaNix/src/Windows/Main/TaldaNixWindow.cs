@@ -22,14 +22,19 @@ namespace TaldaNix.Windows.Main
 {
 	/// <summary>
 	/// Панель управления программы (ее показывает MainWindow): меню (новое окно, окно из файла
-	/// или шаблона, плеер, запись, риск-менеджер, редактор схемы, протокол, настройки, выход) и
-	/// кнопки открытых окон (WindowButton). Открывает торговые окна и хранит в рабочем окружении
+	/// или шаблона, плеер, запись, риск-менеджер, редактор схемы, схема в файл и из файла,
+	/// протокол, настройки, настройки в файл и из файла, выход) и кнопки открытых окон
+	/// (WindowButton). Открывает торговые окна и хранит в рабочем окружении
 	/// данные закрытых окон (Env.Workspace.WindowData, по Id окна), чтобы окно, снова открытое
 	/// из своего файла .qsw, получило свой журнал сделок. Ressource-less.
 	/// </summary>
 	sealed class TaldaNixWindow : Window, IDisposable
 	{
 		const string fileDialogsFilter = "Настройки окна TaldaNix (*.qsw)|*.qsw";
+		const string schemeFilesFilter =
+			"Схема TaldaNix (*." + Env.SchemeFileExt + ")|*." + Env.SchemeFileExt;
+		const string settingsFilesFilter =
+			"Настройки TaldaNix (*." + Env.SettingsFileExt + ")|*." + Env.SettingsFileExt;
 
 		readonly WrapPanel buttons;
 		readonly MenuItem riskManItem;
@@ -66,8 +71,12 @@ namespace TaldaNix.Windows.Main
 			riskManItem = CreateItem("_Риск-менеджер...", delegate { ShowRiskManager(); });
 			menuItem.Items.Add(riskManItem);
 			menuItem.Items.Add(CreateItem("Редактор с_хемы...", delegate { ShowSchemeEditor(); }));
+			menuItem.Items.Add(CreateItem("Сохранить схему...", delegate { SaveSchemeFile(); }));
+			menuItem.Items.Add(CreateItem("Загрузить схему...", delegate { LoadSchemeFile(); }));
 			menuItem.Items.Add(CreateItem("Протокол _работы", delegate { ShowWorkLog(); }));
 			menuItem.Items.Add(CreateItem("_Настройки...", delegate { ShowSettings(); }));
+			menuItem.Items.Add(CreateItem("Сохранить настройки...", delegate { SaveSettingsFile(); }));
+			menuItem.Items.Add(CreateItem("Загрузить настройки...", delegate { LoadSettingsFile(); }));
 			menuItem.Items.Add(new Separator());
 			// Выход через MainWindow: оно закрывает это окно, а затем закрывается само.
 			menuItem.Items.Add(CreateItem("_Выход", delegate { Application.Current.MainWindow.Close(); }));
@@ -386,6 +395,33 @@ namespace TaldaNix.Windows.Main
 				tw.WindowContext.ApplyScheme(scheme);
 		}
 
+		void SaveSchemeFile()
+		{
+			var d = new SaveFileDialog();
+			d.Title = "Сохранить схему в файл";
+			d.Filter = schemeFilesFilter;
+			if (d.ShowDialog(this) == true)
+				Serializer.Save(d.FileName, typeof(WindowScheme), 5,
+					Env.Workspace.Settings.WindowScheme);
+		}
+
+		/// <summary>
+		/// Схема из файла .qss применяется, как схема из редактора.
+		/// </summary>
+		void LoadSchemeFile()
+		{
+			var d = new OpenFileDialog();
+			d.Title = "Загрузить схему из файла";
+			d.Filter = schemeFilesFilter;
+			if (d.ShowDialog(this) != true)
+				return;
+			var scheme = (WindowScheme)Serializer.Load(d.FileName, typeof(WindowScheme), 5);
+			if (scheme == null)
+				return;
+			Finisher.FinishInitialization(typeof(WindowScheme), scheme);
+			ApplyScheme(scheme);
+		}
+
 		void ShowSettings()
 		{
 			var w = new MainSettingsWindow() { Owner = this };
@@ -399,6 +435,55 @@ namespace TaldaNix.Windows.Main
 					tw.UpdateTitle();
 			};
 			w.ShowDialog();
+		}
+
+		/// <summary>
+		/// Настройки программы в файл .cfg, с подключениями (во время работы их хранит
+		/// ConnectorManager, а Settings.Connectors пуст).
+		/// </summary>
+		void SaveSettingsFile()
+		{
+			var d = new SaveFileDialog();
+			d.Title = "Сохранить настройки программы в файл";
+			d.Filter = settingsFilesFilter;
+			if (d.ShowDialog(this) != true)
+				return;
+			Env.Workspace.Settings.Connectors = Connector.Manager.ConnectorManager.GetSettings();
+			Serializer.Save(d.FileName, typeof(TaldaNixSettings), 5, Env.Workspace.Settings);
+			Env.Workspace.Settings.Connectors = null;
+		}
+
+		/// <summary>
+		/// Настройки программы из файла .cfg заменяют текущие и применяются, как при запуске и
+		/// при их изменении в окне настроек.
+		/// </summary>
+		void LoadSettingsFile()
+		{
+			var d = new OpenFileDialog();
+			d.Title = "Загрузить настройки программы из файла";
+			d.Filter = settingsFilesFilter;
+			if (d.ShowDialog(this) != true)
+				return;
+			var settings = (TaldaNixSettings)Serializer.Load(d.FileName, typeof(TaldaNixSettings), 5);
+			if (settings == null)
+				return;
+			Finisher.FinishInitialization(typeof(TaldaNixSettings), settings);
+			Env.Workspace.Settings = settings;
+			UpdateOrientation();
+			Topmost = settings.WindowTopmost;
+			Application.Current.MainWindow.Topmost = settings.WindowTopmost;
+			Connector.Manager.ConnectorManager.ApplySettings(settings.Connectors);
+			settings.Connectors = null;
+			foreach (var tw in tradeWindows)
+				tw.UpdateTitle();
+			if (settings.LoadHistory)
+				Data.History.HistoryLoader.Enable();
+			else
+				Data.History.HistoryLoader.Disable();
+			if (settings.TradeLogSave)
+				TradeLog.TradeLogStore.Open();
+			else
+				TradeLog.TradeLogStore.Close();
 		}
 
 		protected override void OnPreviewKeyDown(KeyEventArgs e)
