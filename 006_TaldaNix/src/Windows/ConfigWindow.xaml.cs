@@ -1444,7 +1444,7 @@ namespace TaldaNix.Windows
             // The flag blocks Apply while the value is pushed from settings rather than typed by
             // the user.
             canEnableApplyButton=false;
-            workSize.Value=settings.WorkSize;
+            workSize.Value=settings.WorkSize=wc.Settings.WorkSize;
             canEnableApplyButton=true;
         }
 
