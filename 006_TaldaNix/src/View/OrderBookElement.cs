@@ -130,7 +130,7 @@ namespace TaldaNix.View
 					Quote q;
 					bool hasQuote = inView.TryGetValue(p, out q);
 					QuoteType type = hasQuote ? q.Type : QuoteType.Spread;
-					bool spread = hasQuote ? q.Type == QuoteType.Spread : p < quotes.Ask && p > quotes.Bid;
+					bool spread = hasQuote ? q.Type == QuoteType.Spread : p < quotes.Ask && p > quotes.Bid && quotes.AskIndex != -1 && quotes.BidIndex != -1;
 					Brush back, priceBrush, volumeBrush = null;
 					if (!hasQuote && !spread) {
 						back = scheme.FreeBackBrush;
