@@ -59,7 +59,7 @@ namespace TaldaNix.View.Graphics
 				vmgr.DataProvider.SubscribeSafe(StreamDataRequestType.Deals,
 					settings[i].Security, sources[i].DealHandler);
 			}
-			ticker.Interval = TimeSpan.FromMilliseconds(Math.Max(vmgr.Settings.GuideGraph.MinTickInterval, 50));
+			ticker.Interval = TimeSpan.FromMilliseconds(vmgr.Settings.GuideGraph.MinTickInterval);
 			if (sources.Length > 0) ticker.Start();
 		}
 
@@ -88,7 +88,7 @@ namespace TaldaNix.View.Graphics
 				Connect();
 			}
 			else {
-				ticker.Interval = TimeSpan.FromMilliseconds(Math.Max(vmgr.Settings.GuideGraph.MinTickInterval, 50));
+				ticker.Interval = TimeSpan.FromMilliseconds(vmgr.Settings.GuideGraph.MinTickInterval);
 				Redraw();
 			}
 		}
