@@ -101,24 +101,6 @@ namespace TaldaNix.Windows.Controls
 		}
 
 		/// <summary>
-		/// То же, что MinValue.
-		/// </summary>
-		public double Minimum
-		{
-			get { return MinValue; }
-			set { MinValue = value; }
-		}
-
-		/// <summary>
-		/// То же, что MaxValue.
-		/// </summary>
-		public double Maximum
-		{
-			get { return MaxValue; }
-			set { MaxValue = value; }
-		}
-
-		/// <summary>
 		/// Число знаков после запятой, 0..15.
 		/// </summary>
 		public int DecimalPlaces

@@ -33,7 +33,7 @@ internal sealed partial class ClustersWindow : Window
         this.security = security;
 
         InitializeComponent();
-        // Attached here, not in the xaml: Minimum="1" already changes the value while the xaml
+        // Attached here, not in the xaml: MinValue="1" already changes the value while the xaml
         // loads, before cellFillVolume2, which the handler reads, exists.
         cellFillVolume1.ValueChanged += cellFillVolume1_ValueChanged;
 
