@@ -48,6 +48,8 @@ internal sealed partial class ClustersWindow : Window
         showGrid.IsChecked = cs.ShowGrid;
         showBack.IsChecked = cs.ShowBack;
 
+        // A set's legend is always Volume, the first item, as legend_SelectionChanged keeps it.
+        legend.SelectedIndex = 0;
         lVolume.IsChecked = cs.Legend.Volume;
         lTicks.IsChecked = cs.Legend.Ticks;
         lBought.IsChecked = cs.Legend.Bought;
