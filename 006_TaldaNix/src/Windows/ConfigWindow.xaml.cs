@@ -942,7 +942,7 @@ namespace TaldaNix.Windows
             settings.Emulator.PosLimit=(int)emuPosLimit.Value;
             // The inverse of the load step, rounded to an int: 3% gives 100/3, about 33.3, stored
             // as 33, which reloads as about 3.03%. Past int's range, as for 0% (which the box holds
-            // as its least value, 1e-8), it is int.MaxValue: one failure in about 2e9 calls.
+            // as its least value, 1e-8), it is int.MaxValue, with which the emulator never fails.
             settings.Emulator.Reliability=(int)Math.Min(Math.Round(100.0/emuFailPrb.Value), int.MaxValue);
             settings.UserTitle=userTitle.Text;
         }

@@ -449,8 +449,10 @@ namespace TaldaNix.Trading.Trader {
 			
 			Order order;
 			lock (olist) {
-				// Reliability N fails about one call in N; 1 always fails.
-				if (rnd.Next(wc.Settings.Emulator.Reliability) == 0)
+				// Reliability N fails about one call in N; 1 always fails, int.MaxValue (0 % in the
+				// settings dialog) never.
+				if (wc.Settings.Emulator.Reliability != int.MaxValue &&
+						rnd.Next(wc.Settings.Emulator.Reliability) == 0)
 					throw new ConnectorException(failureText);
 				
 				order = new Order(++lastOrderId, price);
@@ -481,7 +483,8 @@ namespace TaldaNix.Trading.Trader {
 				throw new ConnectorException(deactivatedText);
 			
 			lock (olist) {
-				if (rnd.Next(wc.Settings.Emulator.Reliability) == 0)
+				if (wc.Settings.Emulator.Reliability != int.MaxValue &&
+						rnd.Next(wc.Settings.Emulator.Reliability) == 0)
 					throw new ConnectorException(failureText);
 				
 				foreach (Order o in olist)
