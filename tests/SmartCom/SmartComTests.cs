@@ -221,8 +221,14 @@ namespace Tests.SmartCom
                 tr.KillOrder(up.OrderId);
                 var killed = Next<OrderUpdateReply>(replies);
                 Assert.Equal(new object[] { tid2, up.OrderId, 0, 0 }, new object[] { killed.TransactionId, killed.OrderId, killed.Rest, killed.Filled });
-                var ex = Assert.Throws<ConnectorException>(() => tr.KillOrder(up.OrderId));
-                Assert.Contains(up.OrderId + " в локальном списке не найдена", ex.Message);
+                // The trader drops the done order from its list just after handing on the reply,
+                // on the server's event thread: a second kill finds none once that has run.
+                ConnectorException ex = null;
+                SpinWait.SpinUntil(() => {
+                    try { tr.KillOrder(up.OrderId); } catch (ConnectorException x) { ex = x; }
+                    return ex != null;
+                }, Wait);
+                Assert.Contains(up.OrderId + " в локальном списке не найдена", ex?.Message);
             }
 
             Assert.Throws<EmptyAccountException>(() => new Trader(new TraderCtx(Ri, new Account(" "))));
