@@ -14,11 +14,11 @@ namespace qsc.Rithmic
 		static readonly DateTime dateTimeBase = new DateTime
 		(
 			1970, 1, 1, 0, 0, 0, DateTimeKind.Utc
-		).ToLocalTime();
+		);
 
 		/// <summary>
 		/// ssboe is seconds since the epoch, usecs microseconds; e.g. ssboe 10, usecs 1500 gives
-		/// base plus 10 s plus 15000 ticks.
+		/// base plus 10 s plus 15000 ticks, in local time at that instant's offset.
 		/// </summary>
 		public static DateTime GetDateTime(int ssboe, int usecs)
 		{
@@ -26,7 +26,7 @@ namespace qsc.Rithmic
 			(
 				ssboe * TimeSpan.TicksPerSecond +
 				usecs * TimeSpan.TicksPerMillisecond / 1000
-			);
+			).ToLocalTime();
 		}
 
 		public static int GetKey(string symbol, string exchange)

@@ -160,12 +160,15 @@ namespace Tests.Rithmic
                 q.Log.WaitFor(StatusType.Disconnected, "Подписка отменена");
 
                 server.AddTrade("NQZ6", "CME", T, 21000.25, 2, "S");
-                server.AddTrade("NQZ6", "CME", T.AddSeconds(1), 21000.5, 1, "");
+                // One in summer time (the test run's zone has it): local at that time's offset.
+                var summer = new DateTime(2026, 7, 15, 15, 0, 2, 500, DateTimeKind.Utc);
+                server.AddTrade("NQZ6", "CME", summer, 21000.5, 1, "");
                 var deal = d.Next<Deal>();
                 long sec = (long)(T - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
                 Assert.Equal(new object[] { T.ToLocalTime(), sec << 32 | 250000, 84001, 2, DealType.Sell },
                     new object[] { deal.DateTime, deal.Id, deal.Price, deal.Volume, deal.Type });
-                Assert.Equal(DealType.Unknown, d.Next<Deal>().Type);
+                deal = d.Next<Deal>();
+                Assert.Equal((summer.ToLocalTime(), DealType.Unknown), (deal.DateTime, deal.Type));
                 Assert.Empty(zn.Data);
             }
             finally {
