@@ -12,8 +12,8 @@ namespace qsc.Rithmic
     {
         /// <summary>
         /// Seeds the request counter with seconds since the epoch modulo 172800 (two days), e.g.
-        /// 100000 seconds in gives 100000; the value is also folded into the order comment, so
-        /// sessions started at different times tag their orders differently.
+        /// 100000 seconds in gives 100000; each trader also takes a value of it for its order comment,
+        /// so traders, and sessions started at different times, tag their orders differently.
         /// </summary>
         static int lastTId = (int)(DateTime.UtcNow.Ticks / 10000000 % 172800);
         
@@ -44,7 +44,7 @@ namespace qsc.Rithmic
             accInfo = new AccountInfo(account[1], account[2], account[0]);
             tradeRoute = account[3];
             
-            coment = cc.AppName + " " + cc.AppVersion.ToString(3) + " " + lastTId;
+            coment = cc.AppName + " " + cc.AppVersion.ToString(3) + " " + Interlocked.Increment(ref lastTId);
             
             Rithmic.LineUpdate += LineUpdate;
             Rithmic.FillReport += FillReport;

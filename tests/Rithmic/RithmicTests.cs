@@ -276,6 +276,20 @@ namespace Tests.Rithmic
         }
 
         [Fact]
+        public void TwoTradersOfOneSecurityGetOnlyTheirOwnReplies()
+        {
+            // Two windows opened with no order between them.
+            var (tr, replies) = StartTrader(Zb);
+            var (tr2, replies2) = StartTrader(Zb);
+            using (tr)
+            using (tr2) {
+                int tid = tr.SendBuyOrder(400, 1);
+                AssertUpdate(replies, tid, Next<AcceptanceReply>(replies).OrderId, 1, 0, false);
+                Assert.Empty(replies2);
+            }
+        }
+
+        [Fact]
         public void StopOrderIsTriggeredByATradeAndAnotherCancelled()
         {
             var (tr, replies) = StartTrader(Ym);
