@@ -38,6 +38,17 @@ namespace qsc.Plaza2
 
         protected override int GetKey(Security security) { return security.Id; }
 
+        /// <summary>
+        /// A new request reopens the stream, so its replay brings the new instrument's limits,
+        /// which are set once a session.
+        /// </summary>
+        protected override RequestBundle GetRequestBundle(StreamDataRequest request)
+        {
+            Plaza2.Detach(this);
+            if(Requests.Count > 0) Plaza2.Attach(this);
+            return new RequestBundle(request);
+        }
+
         protected override bool OnOpen(ru.micexrts.cgate.SchemeDesc schemeDesc)
         {
             fIsinId = -1;

@@ -38,6 +38,18 @@ namespace qsc.Plaza2
 			return security.Id;
 		}
 
+		/// <summary>
+		/// A new request reopens the stream, so its replay brings the current totals of the new
+		/// instrument too.
+		/// </summary>
+		protected override RequestBundle GetRequestBundle(StreamDataRequest request)
+		{
+			Plaza2.Detach(this);
+			if (Requests.Count > 0)
+				Plaza2.Attach(this);
+			return new RequestBundle(request);
+		}
+
 		protected override bool OnOpen(ru.micexrts.cgate.SchemeDesc schemeDesc)
 		{
 			fIsinId = -1;

@@ -211,6 +211,10 @@ namespace Tests.Plaza2
                 ("last_cl_quote", 100000.0), ("limit_up", 5000.0), ("limit_down", 4000.0));
             s.Router.Insert("FORTS_FUTCOMMON_REPL", "common", ("isin_id", 101),
                 ("orders_sell_amount", 30), ("orders_buy_amount", 20));
+            s.Router.Insert(P2Session.Info, "fut_sess_contents", ("isin_id", 102), ("is_limited", 1),
+                ("last_cl_quote", 10.0), ("limit_up", 0.5), ("limit_down", 0.25));
+            s.Router.Insert("FORTS_FUTCOMMON_REPL", "common", ("isin_id", 102),
+                ("orders_sell_amount", 7), ("orders_buy_amount", 8));
 
             var ap = new AuxInfoProvider(s.Plaza2);
             var r = new Req(StreamDataRequestType.AuxInfo, Ri);
@@ -218,8 +222,34 @@ namespace Tests.Plaza2
             r.Log.WaitFor<AuxInfo>(x => x.AskTotal == 30 && x.BidTotal == 20 && x.HiLimit == 10500 && x.LoLimit == 9600);
             // Both streams opened, the request hears it once.
             Assert.Single(r.Log.All<Status>(), x => x.Type == StatusType.Connected);
+
+            // A security subscribed later gets the current values too (the limits are set once a session).
+            var r2 = new Req(StreamDataRequestType.AuxInfo, new Security("RUB-12.26", "RUB-12.26", "", 102, 0.001));
+            ap.Subscribe(r2);
+            r2.Log.WaitFor<AuxInfo>(x => x.AskTotal == 7 && x.BidTotal == 8 && x.HiLimit == 10500 && x.LoLimit == 9750);
             ap.Unsubscribe(r);
+            ap.Unsubscribe(r2);
             ap.Dispose();
+        }
+
+        [Fact]
+        public void AStockAuxInfoStreamRestartsForANewSubscription()
+        {
+            const string mx = "MCXSPOT_MDCOMMON_REPL";
+            s.Router.Insert(mx, "COMMON", ("SECBOARD", "TQBR"), ("SECCODE", "LKOH"), ("BIDDEPTHT", 40L), ("OFFERDEPTHT", 50L));
+            s.Router.Insert(mx, "COMMON", ("SECBOARD", "TQBR"), ("SECCODE", "ROSN"), ("BIDDEPTHT", 60L), ("OFFERDEPTHT", 70L));
+
+            var mp = new MxAuxInfoProvider(s.Plaza2);
+            var lkoh = new Req(StreamDataRequestType.AuxInfo, new Security("Лукойл", "LKOH", "TQBR", 0, 0.5));
+            var rosn = new Req(StreamDataRequestType.AuxInfo, new Security("Роснефть", "ROSN", "TQBR", 0, 0.05));
+            mp.Subscribe(lkoh);
+            lkoh.Log.WaitFor<AuxInfo>(x => x.AskTotal == 50 && x.BidTotal == 40);
+            mp.Subscribe(rosn);
+            rosn.Log.WaitFor<AuxInfo>(x => x.AskTotal == 70 && x.BidTotal == 60);
+
+            mp.Unsubscribe(lkoh);
+            mp.Unsubscribe(rosn);
+            mp.Dispose();
         }
 
         [Fact]

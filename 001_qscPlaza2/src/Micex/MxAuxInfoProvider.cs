@@ -51,6 +51,10 @@ namespace qsc.Plaza2.Micex
 
 		protected override RequestBundle GetRequestBundle(StreamDataRequest request)
 		{
+			// A new request reopens the stream, so its replay brings the new instrument's current
+			// totals too.
+			Plaza2.Detach(this);
+			if(Requests.Count > 0) Plaza2.Attach(this);
 			return new AuxInfoBundle(request);
 		}
 
