@@ -39,6 +39,7 @@ namespace qsc.Plaza2
 			public readonly RawQuotes RawQuotes;
 			public int SessId;
 			public DateTime LastPush;
+			public bool Pending;
 
 			public QuotesBundle(StreamDataRequest request) : base(request)
 			{
@@ -157,6 +158,28 @@ namespace qsc.Plaza2
 		protected override void OnOnline()
 		{
 			pushInterval = new TimeSpan(0, 0, 0, 0, 5);
+			Push(TimeSpan.MinValue);
+		}
+
+		protected override void OnTnCommit()
+		{
+			Push(pushInterval);
+		}
+
+		/// <summary>
+		/// Publishes each book whose last batch was held back by the push interval, once interval
+		/// has passed since its last push: on a later commit, and at once when the stream goes online.
+		/// </summary>
+		private void Push(TimeSpan interval)
+		{
+			DateTime now = DateTime.UtcNow;
+			foreach(QuotesBundle qb in Requests.Values)
+				if(qb.Pending && now - qb.LastPush > interval)
+				{
+					qb.Pending = false;
+					qb.LastPush = now;
+					qb.Request.PutData(qb.RawQuotes.GetQuotes(qb.Request, now));
+				}
 		}
 
 		protected override void OnStreamData(StreamDataMessage msg)
@@ -215,15 +238,18 @@ namespace qsc.Plaza2
 				else qb.RawQuotes[price] = ptAmount;
 
 				// Последнее сообщение пачки - посылаем данные
-				if((s & 4096) != 0)
+				// (a book within a batch is not whole, so nothing is left pending for Push then).
+				qb.Pending = (s & 4096) != 0;
+				if(qb.Pending)
 				{
 					// Регулируем частоту выдачи
 					DateTime now = DateTime.UtcNow;
 
 					// LastPush starts at MinValue after open, so the first batch is always
-					// published.
+					// published; one within the interval is left to Push.
 					if(now - qb.LastPush > pushInterval)
 					{
+						qb.Pending = false;
 						qb.LastPush = now;
 						Quotes q = qb.RawQuotes.GetQuotes(qb.Request, DateTime.UtcNow);
 						qb.Request.PutData(q);

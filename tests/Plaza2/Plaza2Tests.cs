@@ -139,6 +139,41 @@ namespace Tests.Plaza2
         }
 
         [Fact]
+        public void BuildsTheBookFromTheOrderLogUpToItsLastTransaction()
+        {
+            var router = new Router("127.0.0.1:4003");
+            router.AddUser("trader", "secret");
+            // Each row a transaction of its own, at the ask of 91260.
+            void Row(int action, int amount, int isinId = 103) => router.Insert("FORTS_ORDLOG_REPL", "orders_log",
+                ("sess_id", 7), ("status", 4096), ("action", action), ("isin_id", isinId), ("dir", 2), ("price", 91260.0), ("amount", amount));
+            // The log's history: 10 added, then 4 of it dealt, within the push interval of the first.
+            Row(1, 10);
+            Row(2, 4);
+            var log = new Log();
+            var p = new P2(new Ctx(log));
+            p.Settings = new Settings { UsePrivateRouter = false, Address = router.Address, Login = "trader", Password = "secret", UseOrdLog = true };
+            log.WaitFor(StatusType.Connected, "Соединение установлено");
+
+            var qp = new QuotesProvider(p);
+            var r = new Req(StreamDataRequestType.Quotes, new Security("Si-12.26", "Si-12.26", "", 103, 1));
+            qp.Subscribe(r);
+            var q = r.Log.WaitFor<Quotes>(x => x.Count == 1 && x[0].Volume == 6);
+            Assert.Equal((91260, QuoteType.BestAsk), (q[0].Price, q[0].Type));
+
+            // Online too: 5 added and 6 cancelled at once; the book ends at 5 with the stream's next commit.
+            Row(1, 5);
+            Row(0, 6);
+            Thread.Sleep(50);
+            Row(1, 1, 104);
+            r.Log.WaitFor<Quotes>(x => x.Count == 1 && x[0].Volume == 5);
+
+            qp.Dispose();
+            p.Dispose();
+            log.WaitFor(StatusType.Information, "Коннектор остановлен");
+            router.Dispose();
+        }
+
+        [Fact]
         public void AStockBookStreamRestartsForANewSubscription()
         {
             const string mx = "MCXSPOT_AGGR_REPL";
