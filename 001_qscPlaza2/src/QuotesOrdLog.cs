@@ -158,28 +158,28 @@ namespace qsc.Plaza2
 		protected override void OnOnline()
 		{
 			pushInterval = new TimeSpan(0, 0, 0, 0, 5);
-			Push(TimeSpan.MinValue);
+			foreach(QuotesBundle qb in Requests.Values) Push(qb, TimeSpan.MinValue);
 		}
 
 		protected override void OnTnCommit()
 		{
-			Push(pushInterval);
+			foreach(QuotesBundle qb in Requests.Values) Push(qb, pushInterval);
 		}
 
 		/// <summary>
-		/// Publishes each book whose last batch was held back by the push interval, once interval
-		/// has passed since its last push: on a later commit, and at once when the stream goes online.
+		/// Publishes the book once its batch has ended and interval has passed since its last push;
+		/// a batch end held back goes out on a later commit, or at once when the stream goes online.
+		/// LastPush starts at MinValue after open, so the first batch is always published.
 		/// </summary>
-		private void Push(TimeSpan interval)
+		private static void Push(QuotesBundle qb, TimeSpan interval)
 		{
 			DateTime now = DateTime.UtcNow;
-			foreach(QuotesBundle qb in Requests.Values)
-				if(qb.Pending && now - qb.LastPush > interval)
-				{
-					qb.Pending = false;
-					qb.LastPush = now;
-					qb.Request.PutData(qb.RawQuotes.GetQuotes(qb.Request, now));
-				}
+			if(qb.Pending && now - qb.LastPush > interval)
+			{
+				qb.Pending = false;
+				qb.LastPush = now;
+				qb.Request.PutData(qb.RawQuotes.GetQuotes(qb.Request, now));
+			}
 		}
 
 		protected override void OnStreamData(StreamDataMessage msg)
@@ -238,23 +238,10 @@ namespace qsc.Plaza2
 				else qb.RawQuotes[price] = ptAmount;
 
 				// Последнее сообщение пачки - посылаем данные
-				// (a book within a batch is not whole, so nothing is left pending for Push then).
+				// (a book within a batch is not whole, so it is not pending then).
 				qb.Pending = (s & 4096) != 0;
-				if(qb.Pending)
-				{
-					// Регулируем частоту выдачи
-					DateTime now = DateTime.UtcNow;
-
-					// LastPush starts at MinValue after open, so the first batch is always
-					// published; one within the interval is left to Push.
-					if(now - qb.LastPush > pushInterval)
-					{
-						qb.Pending = false;
-						qb.LastPush = now;
-						Quotes q = qb.RawQuotes.GetQuotes(qb.Request, DateTime.UtcNow);
-						qb.Request.PutData(q);
-					}
-				}
+				// Регулируем частоту выдачи
+				Push(qb, pushInterval);
 			}
 		}
 	}
