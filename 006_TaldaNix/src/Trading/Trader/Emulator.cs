@@ -437,6 +437,15 @@ namespace TaldaNix.Trading.Trader {
 			}
 		}
 		
+		/// <summary>
+		/// Reliability N fails about one call in N; 1 always fails, int.MaxValue (0 % in the
+		/// settings dialog) never.
+		/// </summary>
+		private bool Fails() {
+			int reliability = wc.Settings.Emulator.Reliability;
+			return reliability != int.MaxValue && rnd.Next(reliability) == 0;
+		}
+		
 		private int SendOrder(int price, int quantity) {
 			if (!isActive)
 				throw new ConnectorException(deactivatedText);
@@ -449,10 +458,7 @@ namespace TaldaNix.Trading.Trader {
 			
 			Order order;
 			lock (olist) {
-				// Reliability N fails about one call in N; 1 always fails, int.MaxValue (0 % in the
-				// settings dialog) never.
-				if (wc.Settings.Emulator.Reliability != int.MaxValue &&
-						rnd.Next(wc.Settings.Emulator.Reliability) == 0)
+				if (Fails())
 					throw new ConnectorException(failureText);
 				
 				order = new Order(++lastOrderId, price);
@@ -483,8 +489,7 @@ namespace TaldaNix.Trading.Trader {
 				throw new ConnectorException(deactivatedText);
 			
 			lock (olist) {
-				if (wc.Settings.Emulator.Reliability != int.MaxValue &&
-						rnd.Next(wc.Settings.Emulator.Reliability) == 0)
+				if (Fails())
 					throw new ConnectorException(failureText);
 				
 				foreach (Order o in olist)
