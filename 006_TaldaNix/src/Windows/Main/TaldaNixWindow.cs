@@ -426,15 +426,21 @@ namespace TaldaNix.Windows.Main
 		{
 			var w = new MainSettingsWindow() { Owner = this };
 			w.OrientationChanged += UpdateOrientation;
-			w.WindowTopMostChanged += delegate {
-				Topmost = Env.Workspace.Settings.WindowTopmost;
-				Application.Current.MainWindow.Topmost = Env.Workspace.Settings.WindowTopmost;
-			};
-			w.TradeWindowTitleChanged += delegate {
-				foreach (var tw in tradeWindows)
-					tw.UpdateTitle();
-			};
+			w.WindowTopMostChanged += UpdateTopmost;
+			w.TradeWindowTitleChanged += UpdateTitles;
 			w.ShowDialog();
+		}
+
+		void UpdateTopmost()
+		{
+			Topmost = Env.Workspace.Settings.WindowTopmost;
+			Application.Current.MainWindow.Topmost = Env.Workspace.Settings.WindowTopmost;
+		}
+
+		void UpdateTitles()
+		{
+			foreach (var tw in tradeWindows)
+				tw.UpdateTitle();
 		}
 
 		/// <summary>
@@ -470,12 +476,10 @@ namespace TaldaNix.Windows.Main
 			Finisher.FinishInitialization(typeof(TaldaNixSettings), settings);
 			Env.Workspace.Settings = settings;
 			UpdateOrientation();
-			Topmost = settings.WindowTopmost;
-			Application.Current.MainWindow.Topmost = settings.WindowTopmost;
+			UpdateTopmost();
 			Connector.Manager.ConnectorManager.ApplySettings(settings.Connectors);
 			settings.Connectors = null;
-			foreach (var tw in tradeWindows)
-				tw.UpdateTitle();
+			UpdateTitles();
 			if (settings.LoadHistory)
 				Data.History.HistoryLoader.Enable();
 			else
