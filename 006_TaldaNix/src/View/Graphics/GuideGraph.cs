@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Threading;
 using TaldaNix.Data;
 using TaldaNix.Workspace.GuideGraph;
 
@@ -11,7 +10,8 @@ namespace TaldaNix.View.Graphics
 	/// <summary>
 	/// График межрыночных спрэдов: цена рабочего инструмента, которую "подсказывают" источники.
 	/// Каждый источник сглаживает свою цену (Wnew - вес новой сделки) и смещает график на свое
-	/// относительное изменение с весом Wsrc. Точка добавляется не чаще MinTickInterval, через
+	/// относительное изменение с весом Wsrc. Точка добавляется на сделку инструмента окна или
+	/// источника, если с прошлой точки прошло не меньше MinTickInterval мс; точки идут через
 	/// TickWidth по горизонтали, TickHeight растягивает отклонение по вертикали; график
 	/// притягивается к последней цене, когда уходит от нее дальше CenteringStart высоты окна.
 	/// </summary>
@@ -21,29 +21,30 @@ namespace TaldaNix.View.Graphics
 		{
 			public readonly GuideSource Settings;
 			public double Start, Smoothed;
+			private readonly Action tick;
 
-			public Source(GuideSource settings) { Settings = settings; }
+			public Source(GuideSource settings, Action tick) { Settings = settings; this.tick = tick; }
 
 			public void DealHandler(StreamData data)
 			{
 				double price = ((Deal)data).Price;
 				if (Start == 0) Start = Smoothed = price;
 				else Smoothed += Settings.Wnew * (price - Smoothed);
+				tick();
 			}
 		}
 
 		private readonly ViewManager vmgr;
-		private readonly DispatcherTimer ticker;
 		private readonly List<double> points = new List<double>();
 		private Source[] sources = new Source[0];
 		private double basePrice;
+		private DateTime lastPoint;
+		private Security security;
 		private Size size;
 
 		public GuideGraph(ViewManager vmgr)
 		{
 			this.vmgr = vmgr;
-			ticker = new DispatcherTimer();
-			ticker.Tick += Tick;
 			vmgr.ContextChanged += ContextChanged;
 			vmgr.VerticalScrolling += Redraw;
 			vmgr.Disposing += Disposing;
@@ -55,17 +56,19 @@ namespace TaldaNix.View.Graphics
 			GuideSource[] settings = vmgr.Settings.GuideGraph.Sources;
 			sources = new Source[settings.Length];
 			for (int i = 0; i < settings.Length; i++) {
-				sources[i] = new Source(settings[i]);
+				sources[i] = new Source(settings[i], Tick);
 				vmgr.DataProvider.SubscribeSafe(StreamDataRequestType.Deals,
 					settings[i].Security, sources[i].DealHandler);
 			}
-			ticker.Interval = TimeSpan.FromMilliseconds(vmgr.Settings.GuideGraph.MinTickInterval);
-			if (sources.Length > 0) ticker.Start();
+			security = vmgr.Settings.Security;
+			if (sources.Length > 0)
+				vmgr.DataProvider.SubscribeSafe(StreamDataRequestType.Deals, security, WindowDealHandler);
 		}
 
 		private void Disposing()
 		{
-			ticker.Stop();
+			if (sources.Length > 0)
+				vmgr.DataProvider.UnsubscribeSafe(StreamDataRequestType.Deals, security, WindowDealHandler);
 			foreach (Source s in sources)
 				vmgr.DataProvider.UnsubscribeSafe(StreamDataRequestType.Deals,
 					s.Settings.Security, s.DealHandler);
@@ -87,10 +90,7 @@ namespace TaldaNix.View.Graphics
 				Clear();
 				Connect();
 			}
-			else {
-				ticker.Interval = TimeSpan.FromMilliseconds(vmgr.Settings.GuideGraph.MinTickInterval);
-				Redraw();
-			}
+			else Redraw();
 		}
 
 		public void ResizeView(Size size)
@@ -106,10 +106,14 @@ namespace TaldaNix.View.Graphics
 			Redraw();
 		}
 
-		private void Tick(object sender, EventArgs e)
+		private void WindowDealHandler(StreamData data) { Tick(); }
+
+		private void Tick()
 		{
 			Deal last = vmgr.DataProvider.LastDeal;
 			if (last == Deal.Empty) return;
+			if ((DateTime.Now - lastPoint).TotalMilliseconds < vmgr.Settings.GuideGraph.MinTickInterval) return;
+			lastPoint = DateTime.Now;
 			if (basePrice == 0) basePrice = last.Price;
 
 			double shift = 0;
