@@ -475,6 +475,7 @@ namespace TaldaNix.Windows.Main
 				return;
 			Finisher.FinishInitialization(typeof(TaldaNixSettings), settings);
 			Env.Workspace.Settings = settings;
+			ApplyScheme(settings.WindowScheme);
 			UpdateOrientation();
 			UpdateTopmost();
 			Connector.Manager.ConnectorManager.ApplySettings(settings.Connectors);
