@@ -179,7 +179,7 @@ namespace qsc.Plaza2
       while (pThread != null)
       {
         ErrorCode ret = conn.Process(timeout);
-        if (ret == ErrorCode.OK)
+        if (ret == ErrorCode.Ok)
           continue;
         else if (ret != ErrorCode.TimeOut)
         {
