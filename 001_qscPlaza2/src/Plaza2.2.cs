@@ -54,26 +54,46 @@ namespace qsc.Plaza2
             if(Interlocked.CompareExchange(ref instances, 1, 0) != 0)
                 throw new MultipleNotSupportedException();
 
-            // Old router and CGate log files older than the configured lifetime are removed before
-            // the session opens new ones.
-            LogHelper.CleanFiles(context.LogPath, "Plaza2-Router.???.log", context.LogFilesTtl);
-            LogHelper.CleanFiles(context.LogPath, "Plaza2-CGate.???.log", context.LogFilesTtl);
+            try
+            {
+                // Old router and CGate log files older than the configured lifetime are removed before
+                // the session opens new ones.
+                LogHelper.CleanFiles(context.LogPath, "Plaza2-Router.???.log", context.LogFilesTtl);
+                LogHelper.CleanFiles(context.LogPath, "Plaza2-CGate.???.log", context.LogFilesTtl);
 
-            // The shared session must exist before every provider, since each one is built on it.
-            plaza2 = new Plaza2(context);
+                // The shared session must exist before every provider, since each one is built on it.
+                plaza2 = new Plaza2(context);
 
-            quotesProvider = new QuotesProvider(plaza2);
-            dealsProvider = new DealsProvider(plaza2);
-            auxInfoProvider = new AuxInfoProvider(plaza2);
+                quotesProvider = new QuotesProvider(plaza2);
+                dealsProvider = new DealsProvider(plaza2);
+                auxInfoProvider = new AuxInfoProvider(plaza2);
 
-            idxProvider = new IdxProvider(plaza2);
+                idxProvider = new IdxProvider(plaza2);
 
-            mxQuotesProvider = new MxQuotesProvider(plaza2);
-            mxDealsProvider = new MxDealsProvider(plaza2);
-            mxAuxInfoProvider = new MxAuxInfoProvider(plaza2);
+                mxQuotesProvider = new MxQuotesProvider(plaza2);
+                mxDealsProvider = new MxDealsProvider(plaza2);
+                mxAuxInfoProvider = new MxAuxInfoProvider(plaza2);
 
-            p2trader = new P2Trader(plaza2);
-            ownOrders = new OwnOrders(plaza2);
+                p2trader = new P2Trader(plaza2);
+                ownOrders = new OwnOrders(plaza2);
+            }
+            catch
+            {
+                if(quotesProvider != null) quotesProvider.Dispose();
+                if(dealsProvider != null) dealsProvider.Dispose();
+                if(auxInfoProvider != null) auxInfoProvider.Dispose();
+                if(idxProvider != null) idxProvider.Dispose();
+
+                if(mxQuotesProvider != null) mxQuotesProvider.Dispose();
+                if(mxDealsProvider != null) mxDealsProvider.Dispose();
+                if(mxAuxInfoProvider != null) mxAuxInfoProvider.Dispose();
+
+                if(p2trader != null) p2trader.Dispose();
+                if(plaza2 != null) plaza2.Dispose();
+
+                Interlocked.Exchange(ref instances, 0);
+                throw;
+            }
         }
 
         /// <summary>
