@@ -106,7 +106,7 @@ namespace qsc.Plaza2
 
 		private string pubSettings, lsnSettings;
 
-		private bool logoutNeeded, isConnected;
+		private bool logoutNeeded, isConnected, cgateOpened;
 
 		private Settings settings = new Settings();
 		private const int waitForRouter = 1000;
@@ -201,6 +201,7 @@ namespace qsc.Plaza2
 				cmgr.PutInfo(text);
 
 				CGate.Open("ini=" + cgateIniFilePath + ";key=" + key);
+				cgateOpened = true;
 			}
 			catch (Exception ex)
 			{
@@ -304,8 +305,8 @@ namespace qsc.Plaza2
 
 		private void OnStopped()
 		{
-			// Both settings are set only after a successful OnStarting, so cleanup is skipped for
-			// a failed start.
+			// Both settings are set only after a successful OnStarting, so for a failed start
+			// only CGate is closed, if it was opened.
 			if (pubSettings != null && lsnSettings != null)
 			{
 				// Logout is posted under d so it cannot interleave with the connection loop using
@@ -337,6 +338,18 @@ namespace qsc.Plaza2
 					router = null;
 				}
 			}
+			else if (cgateOpened)
+			{
+				try
+				{
+					CGate.Close();
+				}
+				catch (Exception ex)
+				{
+					OnError("Ошибка закрытия CGate: " + ex.Message);
+				}
+			}
+			cgateOpened = false;
 		}
 
 		private void SendLoginMessage()
