@@ -40,8 +40,15 @@ namespace qsc.Plaza2
             // UseOrdLog is read on every Subscribe, so changing it takes effect at the next
             // subscription.
             if (Settings.UseOrdLog)
+            {
+                aggr.Stop();
                 ordLog.Subscribe(s);
-            else aggr.Subscribe(s);
+            }
+            else
+            {
+                ordLog.Stop();
+                aggr.Subscribe(s);
+            }
         }
 
         public void Unsubscribe()
