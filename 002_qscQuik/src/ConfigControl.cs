@@ -107,6 +107,8 @@ namespace qsc.Quik
                     // drop-down.
                     comboBox.SelectedItem = items[items.Length - 1] = new ComboBoxItem { Content = settings.QuikFolder, Visibility = Visibility.Collapsed };
                 }
+                else
+                    Array.Resize(ref items, items.Length - 1);
 
                 comboBox.ItemsSource = items;
             }
