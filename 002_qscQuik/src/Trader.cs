@@ -92,28 +92,31 @@ namespace qsc.Quik
     {
       // The agent signals reply once the trader is ready and writes TRADER_OK at offset 0; without
       // both, no order can be sent.
-      using (outDlg = new DlgEvents(outRqstName, outRplyName))
-      using (outMem = new ShMemory(outMemName, true)) {
-        if (!outDlg.WaitReply())
-          throw new ConnectorException(
-            "Превышено время инициализации трейдера агента"
+      try {
+        using (outDlg = new DlgEvents(outRqstName, outRplyName))
+        using (outMem = new ShMemory(outMemName, true)) {
+          if (!outDlg.WaitReply())
+            throw new ConnectorException(
+              "Превышено время инициализации трейдера агента"
+            );
+          if (outMem.ReadInt32() != TRADER_OK)
+            throw new ConnectorException(
+              "Ошибка инициализации трейдера агента"
+            );
+          context.PutStatus(StatusType.Connected,
+            "Исполнение заявок активировано"
           );
-        if (outMem.ReadInt32() != TRADER_OK)
-          throw new ConnectorException(
-            "Ошибка инициализации трейдера агента"
+          base.ProcessLoop(mem);
+          context.PutStatus(StatusType.Disconnected,
+            "Исполнение заявок остановлено"
           );
-        context.PutStatus(StatusType.Connected,
-          "Исполнение заявок активировано"
-        );
-        base.ProcessLoop(mem);
-        context.PutStatus(StatusType.Disconnected,
-          "Исполнение заявок остановлено"
-        );
+        }
+      } finally {
+        // Clearing these makes later order calls fail with the no-connection error instead of using
+        // disposed handles.
+        outMem = null;
+        outDlg = null;
       }
-      // Clearing these makes later order calls fail with the no-connection error instead of using
-      // disposed handles.
-      outMem = null;
-      outDlg = null;
     }
 
     private bool IsOwnReply(ShMemory mem)
