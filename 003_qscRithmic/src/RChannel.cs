@@ -97,6 +97,7 @@ namespace qsc.Rithmic
 			if (isActive)
 			{
 				isActive = false;
+				mdConnected = false;
 				try
 				{
 					Rithmic.UnsubscribePrints(s.Ticker, s.AuxCode);
@@ -188,6 +189,7 @@ namespace qsc.Rithmic
 			if (isActive)
 			{
 				isActive = false;
+				mdConnected = false;
 				// An unsubscribe failure is reported, but detaching still goes ahead.
 				try
 				{
