@@ -40,10 +40,18 @@ namespace qsc.Rithmic
 			{
 				throw new MultipleNotSupportedException();
 			}
-			LogHelper.CleanFiles(context.LogPath, "rithmic.log.???", context.LogFilesTtl);
-			Rithmic.Initialize(context);
-			quotesProvider = new QuotesProvider();
-			dealsProvider  = new DealsProvider();
+			try
+			{
+				LogHelper.CleanFiles(context.LogPath, "rithmic.log.???", context.LogFilesTtl);
+				Rithmic.Initialize(context);
+				quotesProvider = new QuotesProvider();
+				dealsProvider  = new DealsProvider();
+			}
+			catch
+			{
+				Interlocked.Exchange(ref instances, 0);
+				throw;
+			}
 		}
 
 		/// <summary>
