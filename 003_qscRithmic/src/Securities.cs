@@ -52,13 +52,13 @@ namespace qsc.Rithmic
 
 		#region Обработчики событий
 		/// <summary>
-		/// A reply with no exchanges answers the initial null query and lists underlyings; replies
+		/// A reply with no context and no exchanges answers the initial null query and lists underlyings; replies
 		/// with a SecurityInfo context answer stage 2.
 		/// </summary>
 		void Rithmic_InstrumentByUnderlying(InstrumentByUnderlyingInfo obj)
 		{
 			// 1-я стадия
-			if (obj.Exchanges.Count == 0)
+			if (obj.Context == null && obj.Exchanges.Count == 0)
 			{
 				extList = new List<SecurityInfo>(obj.Underlyings.Count * extraPercent / 100);
 				list = new List<SecurityInfo>(obj.Underlyings.Count + extList.Capacity);
@@ -84,7 +84,8 @@ namespace qsc.Rithmic
 			{
 				// Т.к. может быть несколько бирж, записываем первую,
 				// а остальные добавляем в список и обрабатываем на 3-й стадии
-				si.Group = si.AuxCode = obj.Exchanges[0];
+				if (obj.Exchanges.Count > 0)
+					si.Group = si.AuxCode = obj.Exchanges[0];
 				if (obj.Exchanges.Count > 1)
 				{
 					for (int i = 1; i < obj.Exchanges.Count; i++)
