@@ -30,12 +30,20 @@ namespace qsc.SmartCom
 			// Only one connector may exist at a time; the counter goes back to zero in Dispose.
 			if(Interlocked.CompareExchange(ref instances, 1, 0) != 0)
 				throw new MultipleNotSupportedException();
-			// Removes old timestamped SmartCOM client logs older than the configured lifetime.
-			LogHelper.CleanFiles(context.LogPath, "smartcom3-cli.log.????-??-??_??????", context.LogFilesTtl);
-			SmartCom.Initialize(context);
-			quotesProvider = new QuotesProvider();
-			dealsProvider = new DealsProvider();
-			auxInfoProvider = new AuxInfoProvider();
+			try
+			{
+				// Removes old timestamped SmartCOM client logs older than the configured lifetime.
+				LogHelper.CleanFiles(context.LogPath, "smartcom3-cli.log.????-??-??_??????", context.LogFilesTtl);
+				SmartCom.Initialize(context);
+				quotesProvider = new QuotesProvider();
+				dealsProvider = new DealsProvider();
+				auxInfoProvider = new AuxInfoProvider();
+			}
+			catch
+			{
+				Interlocked.Exchange(ref instances, 0);
+				throw;
+			}
 		}
 
 		/// <summary>Уничтожение соединителя</summary>
