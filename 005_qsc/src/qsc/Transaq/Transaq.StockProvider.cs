@@ -42,6 +42,7 @@ namespace qsc.Transaq
             {
                 Unsubscribe();
                 this.s = s;
+                ((SortedDictionary<int, int>)rawQuotes).Clear();
             }
 
             if (!isActive)
