@@ -288,6 +288,26 @@ namespace Tests.Plaza2
         }
 
         [Fact]
+        public void IndexValuesReachTheirRequestAsDealsWithoutVolume()
+        {
+            var ip = new IdxProvider(s.Plaza2);
+            var r = new Req(StreamDataRequestType.Deals, new Security("RTSI", "RTSI", IdxSecurities.AuxCode, 0, 0.01));
+            ip.Subscribe(r);
+            r.Log.WaitFor(StatusType.Connected, "Поток данных открыт");
+            var row = s.Router.Insert("RTS_INDEX_REPL", "rts_index", ("name", "RTSI   "), ("moment", DateTime.Now), ("value", 1101.25));
+            try
+            {
+                Assert.Equal(0, r.Log.WaitFor<Deal>(x => x.Price == 110125).Volume);
+                ip.Unsubscribe(r);
+                ip.Dispose();
+            }
+            finally
+            {
+                s.Router.Delete("RTS_INDEX_REPL", row);  // the index list of ListsFuturesIndicesAndAccounts holds one RTSI
+            }
+        }
+
+        [Fact]
         public void ListsFuturesIndicesAndAccounts()
         {
             s.Router.Insert("RTS_INDEX_REPL", "rts_index", ("name", "RTSI   "), ("moment", DateTime.Now), ("value", 1100.5));

@@ -32,9 +32,9 @@ namespace TaldaNix.Data {
 
         // Запуск/проверка
         public void CheckAndPut() {
-            // A deal is rejected only when both price is Int32.MinValue and volume is not
-            // positive; either condition alone still passes.
-            if (this.Price == Int32.MinValue && this.Volume <= 0) {
+            // A deal is rejected when price is Int32.MinValue or volume is negative;
+            // either condition alone is enough. A zero volume passes: index ticks carry none.
+            if (this.Price == Int32.MinValue || this.Volume < 0) {
                 Request.PutStatus(StatusType.Error,
                     "Получена некорректная сделка: " + ToString());
                 return;
