@@ -59,6 +59,7 @@ namespace TaldaNix.Log
         void SaveLogData(int skip) {
             try {
                 lastIndex = log.Write(sw, Env.Workspace.WorkLogDTFormat, lastIndex, skip);
+                sw.Flush();
             }
             catch (Exception e) {
                 log.Put("Ошибка записи файла протокола работы: " + e.Message);
