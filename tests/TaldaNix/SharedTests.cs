@@ -58,6 +58,19 @@ namespace Tests.TaldaNix
                 Assert.Contains("x  ©2", text);
                 Assert.Contains("y", text);
             }
+
+            // A save that finds a whole ring of new records writes every one of them.
+            var log3 = new MemLog("test", 2);
+            log3.Put("p"); log3.Put("q");
+            using (var ms = new MemoryStream())
+            {
+                var w = new StreamWriter(ms);
+                Assert.Equal(2, log3.Write(w, "HH", 0, 0));
+                w.Flush();
+                string text = System.Text.Encoding.UTF8.GetString(ms.ToArray());
+                Assert.Contains("p", text);
+                Assert.Contains("q", text);
+            }
         }
     }
 }

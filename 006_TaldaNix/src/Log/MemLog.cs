@@ -133,13 +133,14 @@ namespace TaldaNix.Log {
                     start = min; // because this records are lost
                 }
                 // to circle records
+                bool whole = start + skip == min; // the full ring, so start equals end
                 start += index;
                 // min is negative, so this adds the ring length to wrap the position.
                 if(start < 0) start -= min;
                 // записать
                 int end = index - skip; // to circle records
                 if(end < 0) end -= min;
-                if(start <= end)
+                if(start < end || (start == end && !whole))
                     for(int i = start; i < end; i++)
                         WriteRecord(sw, dateTimeFormat, records[i]);
                 else {
