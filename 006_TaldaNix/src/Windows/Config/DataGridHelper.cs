@@ -15,10 +15,12 @@ namespace TaldaNix.Windows.Config
       IList list = dataGrid.ItemsSource as IList;
       if (list != null)
       {
-        // Each pass removes the current SelectedItem from the bound list, which also takes it out
-        // of the selection, so the loop repeats until nothing is selected.
-        while (dataGrid.SelectedItem != null)
-          list.Remove(dataGrid.SelectedItem);
+        // The selection is copied first, because removing items from the bound list also takes
+        // them out of the selection. Selected items that are not in the list are left alone.
+        object[] selected = new object[dataGrid.SelectedItems.Count];
+        dataGrid.SelectedItems.CopyTo(selected, 0);
+        foreach (object item in selected)
+          list.Remove(item);
       }
     }
 
