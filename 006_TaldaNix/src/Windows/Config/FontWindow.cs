@@ -129,7 +129,9 @@ namespace TaldaNix.Windows.Config
 					index++;
 				}
 
+				TypefaceListItem selectedItem = typefaceItems.Count > 0 ? typefaceItems[selectedIndex] : null;
 				typefaceItems.Sort();
+				selectedIndex = Math.Max(0, typefaceItems.FindIndex(x => ReferenceEquals(x, selectedItem)));
 
 				typefaceList.ItemsSource = typefaceItems;
 				typefaceList.SelectedIndex = selectedIndex;
