@@ -77,6 +77,7 @@ namespace TaldaNix.Windows.Config.Internals
                 if (source.Action != value)
                 {
                     source.Action = value;
+                    var oldItems = OptionItems;
                     // OptionItems is switched before the notifications below, so listeners reading
                     // OptionExists or IsValid already see the new list.
                     switch (source.Action)
@@ -93,10 +94,17 @@ namespace TaldaNix.Windows.Config.Internals
                             OptionItems = null;
                             break;
                     }
+                    if (!ReferenceEquals(OptionItems, oldItems))
+                    {
+                        source.Id = 0;
+                        SetOptionItem(null);
+                    }
                     if (PropertyChanged != null)
                     {
                         PropertyChanged(this,
                             new PropertyChangedEventArgs("Action"));
+                        PropertyChanged(this,
+                            new PropertyChangedEventArgs("OptionItem"));
                         PropertyChanged(this,
                             new PropertyChangedEventArgs("ActionText"));
                         PropertyChanged(this,
