@@ -14,12 +14,20 @@ namespace TaldaNix.Windows.SchemeEditor
             // Only a SimpleNode gets a text box; any other value returns UnsetValue, so the
             // binding falls back to its fallback or default value.
             SimpleNode tmp = value as SimpleNode;
-            return tmp != null ? new TextBox {Text = tmp.Value} :
+            return tmp != null ? BoundTextBox(tmp) :
                 DependencyProperty.UnsetValue;
         }
 
         public object ConvertBack (object value, Type targetType, object parameter,
             System.Globalization.CultureInfo culture)
             { return null; }
+
+        private static TextBox BoundTextBox (SimpleNode node)
+        {
+            TextBox box = new TextBox();
+            box.SetBinding(TextBox.TextProperty, new Binding("Value") {Source = node,
+                Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged});
+            return box;
+        }
     }
 }
