@@ -15,7 +15,9 @@ namespace TaldaNix.Windows {
         }
         void OnLoaded(object sender, RoutedEventArgs e) {
             this.ShowActivated = true;
-            Refresh();
+            lastEventCount = Program.Log.EventCount;
+            data.Text = Program.Log.GetText(Env.Workspace.WorkLogDTFormat);
+            data.ScrollToEnd();
         }
         protected override void OnClosed(EventArgs e) {
             Refresher.Slow.Unregister(Refresh);
