@@ -134,6 +134,7 @@ namespace TaldaNix.Workspace.OldScheme
 		void IXmlSerializable.ReadXml(System.Xml.XmlReader reader)
 		{
 			this.brush = Read(reader);
+			reader.Skip();
 			// Frozen again so that deserialized brushes behave like constructed ones.
 			this.brush.Freeze();
 		}
