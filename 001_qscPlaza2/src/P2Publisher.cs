@@ -9,14 +9,14 @@ namespace qsc.Plaza2
 
 	internal abstract class P2Publisher : P2Connection
 	{
-		protected readonly object d = new object();
+		protected readonly object connectionLock = new object();
 
 		protected Publisher Publisher { get; private set; }
 
 		/// <summary>
 		/// Reopens the connection, then the publisher, then the listener, each only once the level
 		/// above it is ACTIVE, so a listener is never opened on a dead publisher. Every step runs
-		/// under d, shared with callers that post messages.
+		/// under connectionLock, shared with callers that post messages.
 		/// </summary>
 		protected override void ConnectionProcessLoop(Connection conn)
 		{
@@ -36,7 +36,7 @@ namespace qsc.Plaza2
 						// re-enters while IsStarted still holds.
 						while (IsWorking(wait))
 						{
-							lock (d)
+							lock (connectionLock)
 							{
 								var state = conn.State;
 

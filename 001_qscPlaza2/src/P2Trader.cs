@@ -76,7 +76,7 @@ namespace qsc.Plaza2
 		/// </summary>
 		public object Sync
 		{
-			get { return d; }
+			get { return connectionLock; }
 		}
 
 		public new Publisher Publisher { get { return base.Publisher; } }

@@ -309,9 +309,9 @@ namespace qsc.Plaza2
 			// only CGate is closed, if it was opened.
 			if (pubSettings != null && lsnSettings != null)
 			{
-				// Logout is posted under d so it cannot interleave with the connection loop using
+				// Logout is posted under connectionLock so it cannot interleave with the connection loop using
 				// the publisher, and before Stop, while the publisher is still open.
-				lock (d) SendLogoutMessage();
+				lock (connectionLock) SendLogoutMessage();
 				Stop();
 
 				try
