@@ -306,21 +306,21 @@ namespace qsc.Plaza2
 									break;
 
 								case msgIdFlood:
-									var text2 = dataMsg.Fields[fFloodMessage].asString() +
+									var floodText = dataMsg.Fields[fFloodMessage].asString() +
 										" (queue: " + dataMsg.Fields[fFloodQueue].asInt() +
 										", penalty: " + dataMsg.Fields[fFloodPenalty].asInt() + ")";
 
 									foreach (var trader in traders)
 										trader.PutTraderReply(
-											new RejectionReply((int)dataMsg.UserId, text2));
+											new RejectionReply((int)dataMsg.UserId, floodText));
 									break;
 
 								case msgIdErr:
-									var text3 = dataMsg.Fields[fErrMessage].asString();
+									var errorText = dataMsg.Fields[fErrMessage].asString();
 
 									foreach (var trader in traders)
 										trader.PutTraderReply(
-											new RejectionReply((int)dataMsg.UserId, text3));
+											new RejectionReply((int)dataMsg.UserId, errorText));
 									break;
 
 								default:
