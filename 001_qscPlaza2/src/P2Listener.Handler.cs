@@ -50,7 +50,7 @@ namespace qsc.Plaza2
 						break;
 
 					case MessageType.MSG_P2MQ_TIMEOUT:
-						OnRelpyTimeout((P2MQTimeOutMessage)msg);
+						OnReplyTimeout((P2MQTimeOutMessage)msg);
 						break;
 				}
 			}

@@ -128,7 +128,7 @@ namespace qsc.Plaza2
 		{
 		}
 
-		protected virtual void OnRelpyTimeout(P2MQTimeOutMessage msg)
+		protected virtual void OnReplyTimeout(P2MQTimeOutMessage msg)
 		{
 		}
 	}

@@ -107,7 +107,7 @@ namespace qsc.Plaza2
     protected virtual void OnOnline() { }
     protected virtual void OnReplLifeNum() { }
     protected virtual void OnMsgData(DataMessage msg) { }
-    protected virtual void OnRelpyTimeout(P2MQTimeOutMessage msg) { }
+    protected virtual void OnReplyTimeout(P2MQTimeOutMessage msg) { }
 
     #endregion
   }

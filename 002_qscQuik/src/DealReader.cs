@@ -12,16 +12,16 @@ namespace qsc.Quik
 		/// Item layout: two fixed string slots of 4 + 28 bytes (64 in total), then seven ints, a
 		/// long, a double and three ints (56). Each item is 120 bytes.
 		/// </summary>
-		private const int maxTickerCodeLenght = 28;
-		private const int dealPrefixSize = 2 * (sizeof(int) + maxTickerCodeLenght);
+		private const int maxTickerCodeLength = 28;
+		private const int dealPrefixSize = 2 * (sizeof(int) + maxTickerCodeLength);
 		private const int dealBodySize = 10 * sizeof(int) + sizeof(long) + sizeof(double);
 		public const int ItemSize = dealPrefixSize + dealBodySize;
 
 		public static int ReadKey(ShMemory mem)
 		{
 			return QuikConnector.GetKey(
-				mem.ReadString(maxTickerCodeLenght),
-				mem.ReadString(maxTickerCodeLenght)
+				mem.ReadString(maxTickerCodeLength),
+				mem.ReadString(maxTickerCodeLength)
 			);
 		}
 

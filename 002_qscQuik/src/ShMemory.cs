@@ -81,17 +81,17 @@ namespace qsc.Quik
 		}
 
 		/// <summary>
-		/// Fixed-width field: a length prefix, then a slot of maxLenght bytes. The cursor always
-		/// skips the whole slot, e.g. maxLenght 28 moves 4 + 28 = 32 bytes whatever the text
+		/// Fixed-width field: a length prefix, then a slot of maxLength bytes. The cursor always
+		/// skips the whole slot, e.g. maxLength 28 moves 4 + 28 = 32 bytes whatever the text
 		/// length.
 		/// </summary>
-		public string ReadString(int maxLenght)
+		public string ReadString(int maxLength)
 		{
 			int len = Accessor.ReadInt32(Offset);
 			Offset += sizeof(int);
 			byte[] s = new byte[len];
 			Accessor.ReadArray(Offset, s, 0, len);
-			Offset += maxLenght;
+			Offset += maxLength;
 			return win1251.GetString(s);
 		}
 
