@@ -162,28 +162,28 @@ namespace qsc.Quik
           }
           if (ver != requiredAgentVersion)
             throw new ConnectorException("Несовместимая версия агента");
-          string rd;
+          string cmdMemName;
           string rqstEventName, rplyEventName;
-          uint num;
+          uint quikVersion;
           try {
-            rd = agentInfo.ReadString();
+            cmdMemName = agentInfo.ReadString();
             // This value is skipped; the next fields start right after it.
             agentInfo.ReadInt32();
             rqstEventName = agentInfo.ReadString();
             rplyEventName = agentInfo.ReadString();
-            num = (uint)agentInfo.ReadInt32();
+            quikVersion = (uint)agentInfo.ReadInt32();
           } catch {
             // Не удалось прочитать данные
             throw new ConnectorException("Ошибка согласования соединения с агентом");
           }
           try {
-            // The top three bytes of num hold the terminal version, shown as A.B.C.
-            uint verA = (num >> 24) & 0xff;
-            uint verB = (num >> 16) & 0xff;
-            uint verC = (num >> 8) & 0xff;
+            // The top three bytes of quikVersion hold the terminal version, shown as A.B.C.
+            uint verA = (quikVersion >> 24) & 0xff;
+            uint verB = (quikVersion >> 16) & 0xff;
+            uint verC = (quikVersion >> 8) & 0xff;
             cmgr.PutInfo("Подключение к QUIK " + verA + "." + verB + "." + verC + "...");
             CmdChannel = new CmdChannel(
-              cmdMutexName, rd, rqstEventName, rplyEventName);
+              cmdMutexName, cmdMemName, rqstEventName, rplyEventName);
           } catch {
             throw new ConnectorException("Ошибка создания канала управления агентом");
           }
