@@ -83,21 +83,21 @@ namespace qsc.Quik
                                 isSelected = true;
                             }
                         }
-                        catch (Exception errMessage)
+                        catch (Exception ex)
                         {
-                            items[i] = new ComboBoxItem { Content = errMessage.Message, IsEnabled = false };
+                            items[i] = new ComboBoxItem { Content = ex.Message, IsEnabled = false };
                         }
 
                         infoProcesses[i].Dispose();
                     }
                 }
-                catch (Exception errMessage)
+                catch (Exception ex)
                 {
                     // ошибка, список будет содержать только элемент ошибки
                     items = new ComboBoxItem[2];
                     // Slot 0 holds the error and slot 1 the saved folder, since isSelected is
                     // still false here.
-                    items[0] = new ComboBoxItem { Content = errMessage.Message, IsEnabled = false };
+                    items[0] = new ComboBoxItem { Content = ex.Message, IsEnabled = false };
                 }
 
                 if (!isSelected)
