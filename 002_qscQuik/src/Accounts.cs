@@ -15,7 +15,7 @@ namespace qsc.Quik
     private readonly string pattern;
 
     public Accounts(AgentManager amgr, AccountsRequest request)
-      : base(amgr, 257, request)
+      : base(amgr, REQUEST_ACCOUNTS, request)
     {
       this.request = request;
       // With no aux code the pattern is empty, and IndexOf of an empty string is 0, so every

@@ -14,7 +14,7 @@ namespace qsc.Quik
     private readonly StreamDataRequest request;
 
     public AuxInfoProvider(AgentManager amgr, StreamDataRequest request) :
-      base(amgr, 48, 64)
+      base(amgr, REQUEST_LISTENAUXINFO, 64)
     {
       this.request = request;
       Attach();

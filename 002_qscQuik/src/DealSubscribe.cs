@@ -68,7 +68,7 @@ namespace qsc.Quik
     {
       while (isWorking) {
         try {
-          SendRequest(33);
+          SendRequest(REQUEST_SUBSCRIBEDEALS);
           Request.PutStatus(StatusType.Connected, "Подписка создана");
           break;
         } catch (Exception ex) {
@@ -83,7 +83,7 @@ namespace qsc.Quik
     {
       try {
         // Unsubscribe failures are ignored; there is nobody left to report them to.
-        SendRequest(34);
+        SendRequest(REQUEST_UNSUBSCRIBEDEALS);
       } catch {
       }
     }

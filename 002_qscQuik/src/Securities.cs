@@ -12,7 +12,7 @@ namespace qsc.Quik
     private readonly SecuritiesRequest request;
 
     public Securities(AgentManager amgr, SecuritiesRequest request)
-      : base(amgr, 258, request)
+      : base(amgr, REQUEST_SECURITIES, request)
     {
       this.request = request;
     }

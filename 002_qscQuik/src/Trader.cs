@@ -47,7 +47,7 @@ namespace qsc.Quik
     private long lastSellId;
 
     public Trader(AgentManager amgr, ITraderContext context) :
-      base(amgr, 128, itemSize)
+      base(amgr, REQUEST_TRADER, itemSize)
     {
       this.context = context;
 
