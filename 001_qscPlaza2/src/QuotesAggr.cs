@@ -131,7 +131,7 @@ private int GetVolume(StreamDataMessage msg)
 	switch(msg.Fields[fDir].asSByte())
 	{
 	case 1: return -msg.Fields[fVolume].asInt();
-	case 2: return msg.Fields[fVolume].asInt();
+	case Enums.Dir.Sell: return msg.Fields[fVolume].asInt();
 	default: return 0;
 	}
 }

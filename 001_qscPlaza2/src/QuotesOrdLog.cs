@@ -225,7 +225,7 @@ namespace qsc.Plaza2
 					case 1:
 						ptAmount += action == 1 ? -amount : amount;
 						break;
-					case 2:
+					case Enums.Dir.Sell:
 						ptAmount += action == 1 ? amount : -amount;
 						break;
 					default:

@@ -207,7 +207,7 @@ namespace qsc.Plaza2
 
 		public int SendSellOrder(int price, int quantity)
 		{
-			return SendOrder(2, price, quantity);
+			return SendOrder(Enums.Dir.Sell, price, quantity);
 		}
 
 		public void KillOrder(long oid)
