@@ -57,7 +57,7 @@ public ConfigControl(Settings settings)
 		"Ошибка",MessageBoxButton.OK,MessageBoxImage.Error,
 		MessageBoxResult.OK,MessageBoxOptions.ServiceNotification); }
 	// PasswordBox cannot be bound, so the password is copied in here and read back in Apply.
-	pswd.Password = (string)settings.Password;
+	pswd.Password = settings.Password;
 	//----------------------------------------------------------
 	srvList.CollectionChanged += srvList_CollectionChanged;
 	servers.ItemsSource = srvList;
@@ -241,7 +241,7 @@ public void Apply()
 		"Ошибка",MessageBoxButton.OK,MessageBoxImage.Error,
 		MessageBoxResult.OK,MessageBoxOptions.ServiceNotification); }
 	// Runs even when saving the ini file failed, so the password is always applied.
-	Settings.Password = (Password)pswd.Password;
+	Settings.Password = pswd.Password;
 }
 
 } // ConfigControl
