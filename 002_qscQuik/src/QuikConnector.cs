@@ -173,11 +173,10 @@ namespace qsc.Quik
 		{
 			// The editor gets a clone, so discarding edits leaves the live settings untouched.
 			// ApplyConfig installs the edited copy.
-			var ctrl = new ConfigControl
+			return new ConfigControl
 			{
 				DataContext = amgr.Settings.Clone()
 			};
-			return ctrl;
 		}
 
 		public void ApplyConfig(FrameworkElement element)
