@@ -56,7 +56,7 @@ namespace qsc.Rithmic
         /// <summary>
         /// Fills the array from the end: bids in ascending order go into the tail, so the highest
         /// bid sits just after the asks; asks then fill the head, with the lowest ask last. E.g.
-        /// asks 101,102 and bids 99,100 give [102,101,100,99], with sb=1 and ba=2.
+        /// asks 101,102 and bids 99,100 give [102,101,100,99], with askIndex=1 and bidIndex=2.
         /// </summary>
         void PutQuotes(QuotesBundle qb)
         {
@@ -64,42 +64,43 @@ namespace qsc.Rithmic
             Security s = qb.Request.Security;
             int i = qs.Length;
             
-            int sb, bestbid, ba, bestask;
+            int askIndex, bestbid, bidIndex, bestask;
 
             if (qb.BidQuotes.Count > 0)
             {
                 foreach (var kv in qb.BidQuotes)
                     qs[--i] = new Quote(s.GetTicks(kv.Key), kv.Value, QuoteType.Bid);
 
-                ba = i;
-                bestbid = qs[ba].Price;
-                qs[ba].Type = QuoteType.BestBid;
+                bidIndex = i;
+                bestbid = qs[bidIndex].Price;
+                qs[bidIndex].Type = QuoteType.BestBid;
             }
             else
             {
                 // With an empty side the index is -1 and the best price is MinValue or MaxValue,
                 // so comparisons with it never match.
-                ba = -1;
+                bidIndex = -1;
                 bestbid = int.MinValue;
             }
 
             if (qb.AskQuotes.Count > 0)
             {
-                // sb is the slot right before the best bid, which the first, lowest ask will fill.
-                sb = i - 1;
+                // askIndex is the slot right before the best bid, which the first, lowest ask will
+                // fill.
+                askIndex = i - 1;
                 foreach (var kv in qb.AskQuotes)
                     qs[--i] = new Quote(s.GetTicks(kv.Key), kv.Value, QuoteType.Ask);
 
-                bestask = qs[sb].Price;
-                qs[sb].Type = QuoteType.BestAsk;
+                bestask = qs[askIndex].Price;
+                qs[askIndex].Type = QuoteType.BestAsk;
             }
             else
             {
-                sb = -1;
+                askIndex = -1;
                 bestask = int.MaxValue;
             }
 
-            Quotes q = new Quotes(qb.Request, DateTime.UtcNow, qs, bestask, bestbid, sb, ba);
+            Quotes q = new Quotes(qb.Request, DateTime.UtcNow, qs, bestask, bestbid, askIndex, bidIndex);
             qb.Request.PutData(q);
         }
         
