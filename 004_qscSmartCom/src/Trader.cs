@@ -189,20 +189,20 @@ namespace qsc.SmartCom {
 			if(type == StOrder_Type.StOrder_Type_StopLimit) ProcessUpdateStopOrder(order,
 				state, orderid, orderno);
 			else {
-				int active;
+				int filled;
 
 				// For sells, the balance is sent as a negative quantity and the filled count is
 				// taken as balance minus amount. For example, amount 10 and balance 4 give active
 				// -4 and 6 passed as filled... after the sign swap the parameters are passed in
-				// (balance, active) order.
+				// (balance, filled) order.
 				if(action == StOrder_Action.StOrder_Action_Sell || action == StOrder_Action.StOrder_Action_Short)
 				{
-					active = (int)(balance - amount);
+					filled = (int)(balance - amount);
 					balance = -balance;
 				}
-				else active = (int)(amount - balance);
+				else filled = (int)(amount - balance);
 
-				ProcessUpdateOrder(order, state, (int)balance, active, orderid, orderno);
+				ProcessUpdateOrder(order, state, (int)balance, filled, orderid, orderno);
 			}
 
 			// An order is dropped from the list only when both its stop part and its limit part
