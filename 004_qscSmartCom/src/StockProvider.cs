@@ -42,9 +42,9 @@ namespace qsc.SmartCom
 		}
 		void UpdateBidAsk(string symbol, int row, int nrows, double bid, double bidsize, double ask, double asksize)
 		{
-			int tks, tks2;
-			tks = s.GetTicks(ask);
-			tks2 = s.GetTicks(bid);
+			int iask, ibid;
+			iask = s.GetTicks(ask);
+			ibid = s.GetTicks(bid);
 			if(row == 0)
 			{
 				if(nrows > 0)
@@ -53,9 +53,9 @@ namespace qsc.SmartCom
 					// ask lands at nrows-1 and the best bid at nrows. With nrows 3, rows map to
 					// ask indexes 2,1,0 and bid indexes 3,4,5.
 					quotes = new TaldaNix.Quote[nrows * 2];
-					spread = new TaldaNix.Spread(tks, tks2);
-					quotes[nrows - 1] = new TaldaNix.Quote(tks, (int)asksize, TaldaNix.QuoteType.BestAsk);
-					quotes[nrows] = new TaldaNix.Quote(tks2, (int)bidsize, TaldaNix.QuoteType.BestBid);
+					spread = new TaldaNix.Spread(iask, ibid);
+					quotes[nrows - 1] = new TaldaNix.Quote(iask, (int)asksize, TaldaNix.QuoteType.BestAsk);
+					quotes[nrows] = new TaldaNix.Quote(ibid, (int)bidsize, TaldaNix.QuoteType.BestBid);
 				}
 				else
 				{
@@ -65,8 +65,8 @@ namespace qsc.SmartCom
 			}
 			else if(quotes.Length == nrows * 2)
 			{
-				quotes[nrows - row - 1] = new TaldaNix.Quote(tks, (int)asksize, TaldaNix.QuoteType.Ask);
-				quotes[nrows + row] = new TaldaNix.Quote(tks2, (int)bidsize, TaldaNix.QuoteType.Bid);
+				quotes[nrows - row - 1] = new TaldaNix.Quote(iask, (int)asksize, TaldaNix.QuoteType.Ask);
+				quotes[nrows + row] = new TaldaNix.Quote(ibid, (int)bidsize, TaldaNix.QuoteType.Bid);
 			}
 			else
 			{
