@@ -281,9 +281,9 @@ namespace qsc.Rithmic
                 rEngine = new REngine(p);
                 // The aggregated market data point is used only when it is enabled and the
                 // configured value is not blank. Otherwise the plain point is used.
-                rEngine.login(new RCallbacksImpl(), settings.User, (string)settings.Password,
+                rEngine.login(new RCallbacksImpl(), settings.User, settings.Password,
                     settings.AggrQuotes && !string.IsNullOrWhiteSpace(cfg.MdCnnctPtAggr) ? cfg.MdCnnctPtAggr : cfg.MdCnnctPt,
-                    settings.User, (string)settings.Password,
+                    settings.User, settings.Password,
                     cfg.TsCnnctPt, string.Empty, cfg.IhCnnctPt);
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace qsc.Transaq {
 			Core.Commander.ChangePassword(oldPassword, newPassword);
 			// Settings take the new password only if the server call returned without throwing, so
 			// later connections use it.
-			Core.Settings.Password = (Password)newPassword;
+			Core.Settings.Password = newPassword;
 			// The change is synchronous, so completion is signalled at once.
 			Done.Set();
 		}

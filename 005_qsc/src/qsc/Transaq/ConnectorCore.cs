@@ -270,11 +270,11 @@ namespace qsc.Transaq
                     Commander.Initialize(logPath, settings.LogLevel);
                     cmgr.PutInfo("Установка соединения...");
                     Commander.SendConnect(
-                        settings.Login, (string)settings.Password,
+                        settings.Login, settings.Password,
                         tServer.Address, tServer.Port, tServer.RQDelay,
                         settings.ProxyType, settings.ProxyAddr,
                         settings.ProxyPort.ToString(), settings.ProxyLogin,
-                        (string)settings.ProxyPassword,
+                        settings.ProxyPassword,
                         settings.SessionTimeout, settings.RequestTimeout);
                 }
                 catch (Exception ex)

@@ -117,7 +117,7 @@ namespace qsc.Transaq {
 		public FrameworkElement GetConfigElement() {
 			// The control edits a copy; the password goes to it directly, not through binding.
 			var settings = (Settings)core.Settings.Clone();
-			return new ConfigControl { DataContext = settings, Password = (string)settings.Password };
+			return new ConfigControl { DataContext = settings, Password = settings.Password };
 		}
 
 		public void ApplyConfig(FrameworkElement element) {
