@@ -15,7 +15,7 @@ namespace qsc.Rithmic
         /// 100000 seconds in gives 100000; each trader also takes a value of it for its order comment,
         /// so traders, and sessions started at different times, tag their orders differently.
         /// </summary>
-        static int lastTId = (int)(DateTime.UtcNow.Ticks / 10000000 % 172800);
+        static int lastTId = (int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 172800);
         
         readonly ITraderContext context;
         readonly Security s;
