@@ -167,20 +167,20 @@ namespace qsc.Transaq {
 				// KillOrder looks orders up by it.
 				if (o.Number == 0 && order.OrderNo != 0) o.Number = order.OrderNo;
 			}
-			// volume is the signed filled amount and dv the signed remaining amount; both are
-			// negative for sells. Example: sell 10 with balance 4 gives volume -6 and dv -4.
-			int volume, dv;
+			// filled is the signed filled amount and rest the signed remaining amount; both are
+			// negative for sells. Example: sell 10 with balance 4 gives filled -6 and rest -4.
+			int filled, rest;
 			if (order.BuySell == "S") {
-				volume = order.Balance - order.Quantity;
-				dv = -order.Balance;
+				filled = order.Balance - order.Quantity;
+				rest = -order.Balance;
 			}
 			else {
-				volume = order.Quantity - order.Balance;
-				dv = order.Balance;
+				filled = order.Quantity - order.Balance;
+				rest = order.Balance;
 			}
 			switch (order.Status) {
 			case "watching":
-				TraderReplyHandler(new StopOrderReply(o.IntTId, order.TransactionId, dv, 0));
+				TraderReplyHandler(new StopOrderReply(o.IntTId, order.TransactionId, rest, 0));
 				break;
 			case "disabled":
 				TraderReplyHandler(new StopOrderReply(o.IntTId, order.TransactionId, 0, 0));
@@ -196,7 +196,7 @@ namespace qsc.Transaq {
 					TraderReplyHandler(new StopOrderReply(o.IntTId, order.TransactionId, 0, order.OrderNo));
 					o.WaitingForActivation = false;
 				}
-				TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, dv, volume, false));
+				TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, rest, filled, false));
 				break;
 			case "matched":
 			case "cancelled":
@@ -204,7 +204,7 @@ namespace qsc.Transaq {
 					TraderReplyHandler(new StopOrderReply(o.IntTId, order.TransactionId, 0, order.OrderNo));
 					o.WaitingForActivation = false;
 				}
-				TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, 0, volume, false));
+				TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, 0, filled, false));
 				lock (orders) orders.Remove(o);
 				break;
 			case "denied":
@@ -215,8 +215,8 @@ namespace qsc.Transaq {
 			case "removed":
 				// A partial fill is reported before the rejection, so the filled volume is not
 				// lost.
-				if (volume != 0) {
-					TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, dv, volume, false));
+				if (filled != 0) {
+					TraderReplyHandler(new OrderUpdateReply(o.IntTId, order.OrderNo, rest, filled, false));
 				}
 				// Falls back to the status name when the server gives no result text.
 				TraderReplyHandler(new RejectionReply(o.IntTId, string.IsNullOrWhiteSpace(order.Result) ? order.Status : order.Result));
