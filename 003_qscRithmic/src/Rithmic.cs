@@ -35,7 +35,7 @@ namespace qsc.Rithmic
         /// This is called when the market data connection closes. The quote and print counters are
         /// cleared together under the shared lock.
         /// </summary>
-        static void ClearMdSubscriprions()
+        static void ClearMdSubscriptions()
         {
             lock (ssQuotes)
             {
@@ -46,7 +46,7 @@ namespace qsc.Rithmic
         /// <summary>
         /// This is called when the trading system connection closes.
         /// </summary>
-        static void ClearTsSubscriprions()
+        static void ClearTsSubscriptions()
         {
             lock (ssOrders)
                 ssOrders.Clear();
@@ -448,8 +448,8 @@ namespace qsc.Rithmic
                     // only raising a count.
                     switch (obj.ConnectionId)
                     {
-                        case ConnectionId.MarketData: ClearMdSubscriprions(); break;
-                        case ConnectionId.TradingSystem: ClearTsSubscriprions(); break;
+                        case ConnectionId.MarketData: ClearMdSubscriptions(); break;
+                        case ConnectionId.TradingSystem: ClearTsSubscriptions(); break;
                     }
                     break;
                 // A failed login is fatal and is described by the broker's error text for the

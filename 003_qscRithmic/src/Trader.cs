@@ -19,7 +19,7 @@ namespace qsc.Rithmic
         
         readonly ITraderContext context;
         readonly Security s;
-        readonly string coment;
+        readonly string comment;
         readonly AccountInfo accInfo;
         readonly string tradeRoute;
         
@@ -44,7 +44,7 @@ namespace qsc.Rithmic
             accInfo = new AccountInfo(account[1], account[2], account[0]);
             tradeRoute = account[3];
             
-            coment = cc.AppName + " " + cc.AppVersion.ToString(3) + " " + Interlocked.Increment(ref lastTId);
+            comment = cc.AppName + " " + cc.AppVersion.ToString(3) + " " + Interlocked.Increment(ref lastTId);
             
             Rithmic.LineUpdate += LineUpdate;
             Rithmic.FillReport += FillReport;
@@ -121,7 +121,7 @@ namespace qsc.Rithmic
             // Reports carry no per-instance id other than the comment; anything sent with another
             // comment, for another symbol, exchange or account, belongs to a different trader and
             // is ignored.
-            if (obj.UserMsg != coment ||
+            if (obj.UserMsg != comment ||
                 obj.Symbol != s.Ticker ||
                 obj.Exchange != s.AuxCode ||
                 obj.Account.AccountId != accInfo.AccountId ||
@@ -166,7 +166,7 @@ namespace qsc.Rithmic
         bool IsOwnReport(OrderReport obj)
         {
             return
-                obj.UserMsg == coment &&
+                obj.UserMsg == comment &&
                 obj.Symbol == s.Ticker &&
                 obj.Exchange == s.AuxCode &&
                 obj.Account.AccountId == accInfo.AccountId;
@@ -253,7 +253,7 @@ namespace qsc.Rithmic
                     Symbol = s.Ticker,
                     Tag = tid.ToString(),
                     TradeRoute = tradeRoute,
-                    UserMsg = coment
+                    UserMsg = comment
                 });
             
             return tid;
@@ -271,7 +271,7 @@ namespace qsc.Rithmic
         
         public void KillOrder(long oid)
         {
-            Rithmic.CancelOrder(accInfo, oid, coment);
+            Rithmic.CancelOrder(accInfo, oid, comment);
         }
 		
 		int SendStopOrder(string type, int stopPrice, int price, int quantity)
@@ -292,7 +292,7 @@ namespace qsc.Rithmic
                     Symbol = s.Ticker,
                     Tag = tid.ToString(),
                     TradeRoute = tradeRoute,
-                    UserMsg = coment
+                    UserMsg = comment
                 });
             
             return tid;
@@ -310,7 +310,7 @@ namespace qsc.Rithmic
         
         public void KillStopOrder(long oid)
         {
-            Rithmic.CancelOrder(accInfo, oid, coment);
+            Rithmic.CancelOrder(accInfo, oid, comment);
         }
         
         #endregion
