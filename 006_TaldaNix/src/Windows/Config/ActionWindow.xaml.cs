@@ -344,7 +344,7 @@ namespace TaldaNix.Windows.Config
                 case ActionType.Operation:
                     id = (int)this.id.Value;
                     if (operations.SelectedValue is Quid)
-                        value = (int)(Quid)operations.SelectedValue;
+                        value = (Quid)operations.SelectedValue;
                     break;
             }
 

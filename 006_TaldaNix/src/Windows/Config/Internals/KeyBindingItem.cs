@@ -131,7 +131,7 @@ namespace TaldaNix.Windows.Config.Internals
                     if (value is OperationItem opItem)
                     {
                         // The binding stores the operation Id as an int.
-                        source.Id = (int)opItem.Id;
+                        source.Id = opItem.Id;
                         SetOptionItem(opItem);
                     }
                     else if (value is ClusterSetItem csItem)
@@ -255,7 +255,7 @@ namespace TaldaNix.Windows.Config.Internals
                     // InvalidCastException here.
                     foreach (OperationItem opItem in opItems)
                     {
-                        if ((int)opItem.Id == source.Id)
+                        if (opItem.Id == source.Id)
                         {
                             SetOptionItem(opItem);
                             break;
