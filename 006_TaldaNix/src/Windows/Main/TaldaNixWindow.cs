@@ -196,7 +196,7 @@ namespace TaldaNix.Windows.Main
 		/// </summary>
 		void OpenWindowFile(string fileName, bool isTemplate)
 		{
-			var settings = (WindowSettings)Serializer.Load(fileName, typeof(WindowSettings), 5);
+			var settings = (WindowSettings)Serializer.Load(fileName, typeof(WindowSettings), TaldaNixWorkspace.Version);
 			if (settings == null)
 				return;
 			Finisher.FinishInitialization(typeof(WindowSettings), settings);
@@ -401,7 +401,7 @@ namespace TaldaNix.Windows.Main
 			d.Title = "Сохранить схему в файл";
 			d.Filter = schemeFilesFilter;
 			if (d.ShowDialog(this) == true)
-				Serializer.Save(d.FileName, typeof(WindowScheme), 5,
+				Serializer.Save(d.FileName, typeof(WindowScheme), TaldaNixWorkspace.Version,
 					Env.Workspace.Settings.WindowScheme);
 		}
 
@@ -415,7 +415,7 @@ namespace TaldaNix.Windows.Main
 			d.Filter = schemeFilesFilter;
 			if (d.ShowDialog(this) != true)
 				return;
-			var scheme = (WindowScheme)Serializer.Load(d.FileName, typeof(WindowScheme), 5);
+			var scheme = (WindowScheme)Serializer.Load(d.FileName, typeof(WindowScheme), TaldaNixWorkspace.Version);
 			if (scheme == null)
 				return;
 			Finisher.FinishInitialization(typeof(WindowScheme), scheme);
@@ -455,7 +455,7 @@ namespace TaldaNix.Windows.Main
 			if (d.ShowDialog(this) != true)
 				return;
 			Env.Workspace.Settings.Connectors = Connector.Manager.ConnectorManager.GetSettings();
-			Serializer.Save(d.FileName, typeof(TaldaNixSettings), 5, Env.Workspace.Settings);
+			Serializer.Save(d.FileName, typeof(TaldaNixSettings), TaldaNixWorkspace.Version, Env.Workspace.Settings);
 			Env.Workspace.Settings.Connectors = null;
 		}
 
@@ -470,7 +470,7 @@ namespace TaldaNix.Windows.Main
 			d.Filter = settingsFilesFilter;
 			if (d.ShowDialog(this) != true)
 				return;
-			var settings = (TaldaNixSettings)Serializer.Load(d.FileName, typeof(TaldaNixSettings), 5);
+			var settings = (TaldaNixSettings)Serializer.Load(d.FileName, typeof(TaldaNixSettings), TaldaNixWorkspace.Version);
 			if (settings == null)
 				return;
 			Finisher.FinishInitialization(typeof(TaldaNixSettings), settings);

@@ -703,7 +703,7 @@ namespace TaldaNix.Windows.Trade
 				if (tlw != null) tlw.SaveSettings();
 				SaveWindowState();
 				return Serializer.Save(d.FileName, typeof(WindowSettings),
-					5, wc.Settings);
+					TaldaNixWorkspace.Version, wc.Settings);
 			}
 			else return false;
 		}
@@ -722,7 +722,7 @@ namespace TaldaNix.Windows.Trade
 			if (d.ShowDialog(this) == true)
 			{
 				WindowSettings settings = (WindowSettings)Serializer.Load(
-					d.FileName, typeof(WindowSettings), 5);
+					d.FileName, typeof(WindowSettings), TaldaNixWorkspace.Version);
 
 				if (settings != null)
 				{
