@@ -571,7 +571,7 @@ namespace TaldaNix.Windows.Trade
 						posStatusItem.Background = Brushes.Red;
 						wc.DataProvider.PutMessage(MessageType.Warning,
 							"Внимание!\n" +
-							"В течение " + (250 * wc.Scheme.PosMistimingWarning * 0.001)
+							"В течение " + (Env.SlowRefreshInterval * wc.Scheme.PosMistimingWarning * 0.001)
 							+ " секунд наблюдается рассинхронизация информации о позиции.\n"
 							+ "\n" +
 							"Позиция «по заявкам»: " + tmgr.FilledBalance + "\n" +
