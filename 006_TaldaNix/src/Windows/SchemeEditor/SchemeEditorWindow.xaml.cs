@@ -12,7 +12,7 @@ namespace TaldaNix.Windows.SchemeEditor
 		#region Поля
 
 		private readonly ObjectNode rootNode;
-		private Action<WindowScheme> em;
+		private Action<WindowScheme> applyHandlers;
 
 		#endregion
 
@@ -26,29 +26,29 @@ namespace TaldaNix.Windows.SchemeEditor
 		{
 			add
 			{
-				Action<WindowScheme> oldEM;
-				Action<WindowScheme> newEM;
+				Action<WindowScheme> oldHandlers;
+				Action<WindowScheme> newHandlers;
 				do
 				{
-					oldEM = em;
-					newEM = (Action<WindowScheme>)Delegate.Combine(oldEM, value);
+					oldHandlers = applyHandlers;
+					newHandlers = (Action<WindowScheme>)Delegate.Combine(oldHandlers, value);
 				}
 				while (! object.ReferenceEquals(
-						System.Threading.Interlocked.CompareExchange(ref em, newEM, oldEM),
-						oldEM));
+						System.Threading.Interlocked.CompareExchange(ref applyHandlers, newHandlers, oldHandlers),
+						oldHandlers));
 			}
 			remove
 			{
-				Action<WindowScheme> oldEM;
-				Action<WindowScheme> newEM;
+				Action<WindowScheme> oldHandlers;
+				Action<WindowScheme> newHandlers;
 				do
 				{
-					oldEM = em;
-					newEM = (Action<WindowScheme>)Delegate.Remove(oldEM, value);
+					oldHandlers = applyHandlers;
+					newHandlers = (Action<WindowScheme>)Delegate.Remove(oldHandlers, value);
 				}
 				while (! object.ReferenceEquals(
-						System.Threading.Interlocked.CompareExchange(ref em, newEM, oldEM),
-						oldEM));
+						System.Threading.Interlocked.CompareExchange(ref applyHandlers, newHandlers, oldHandlers),
+						oldHandlers));
 			}
 		}
 
@@ -104,8 +104,8 @@ namespace TaldaNix.Windows.SchemeEditor
 				MessageBox.Show(this, "Задано некорректное значение параметра схемы", "TaldaNix", MessageBoxButton.OK, MessageBoxImage.Error);
 				return false;
 			}
-			if (em != null)
-				em(scheme);
+			if (applyHandlers != null)
+				applyHandlers(scheme);
 
 			return true;
 		}
