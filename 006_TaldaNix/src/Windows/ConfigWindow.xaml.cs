@@ -1413,7 +1413,7 @@ namespace TaldaNix.Windows
         /// <summary>
         /// Выбор вкладки поведения
         /// </summary>
-        public void ShowManagenent()
+        public void ShowManagement()
         {
             tabManagement.Focus();
         }

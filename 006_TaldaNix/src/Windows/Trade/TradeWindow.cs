@@ -481,7 +481,7 @@ namespace TaldaNix.Windows.Trade
 				MenuSettingsClick(sender, e);
 				// MenuSettingsClick always leaves cfgw set, either newly created or activated, so
 				// the calls that follow are not on null.
-				cfgw.ShowManagenent();
+				cfgw.ShowManagement();
 			}
 		}
 
