@@ -348,14 +348,14 @@ namespace TaldaNix.Windows.Config
                     break;
             }
 
-            var os = new OwnAction(type, id, quote, value, qtyType,
+            var ownAction = new OwnAction(type, id, quote, value, qtyType,
                 quantity, stopType, slippage, trailStart, trailOffset);
             // When editing, the existing ActionItem object is kept and only its Source is
             // replaced.
             if (createNewItem)
-                ActionItem = new ActionItem(os, security, opList);
+                ActionItem = new ActionItem(ownAction, security, opList);
             else
-                ActionItem.Source = os;
+                ActionItem.Source = ownAction;
 
             DialogResult = true;
             Close();

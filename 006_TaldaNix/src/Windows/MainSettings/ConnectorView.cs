@@ -45,11 +45,11 @@ namespace TaldaNix.Windows.MainSettings {
             desc.Append(an.Version.Build);
             desc.Append(", ");
             desc.Append(an.ProcessorArchitecture.ToString());
-            object[] tmpA = asm.GetCustomAttributes(
+            object[] descriptionAttrs = asm.GetCustomAttributes(
                 typeof(AssemblyDescriptionAttribute), false);
-            if(tmpA.Length > 0) {
+            if(descriptionAttrs.Length > 0) {
                 desc.AppendLine();
-                desc.Append(((AssemblyDescriptionAttribute)tmpA[0]).Description);
+                desc.Append(((AssemblyDescriptionAttribute)descriptionAttrs[0]).Description);
             }
             desc.AppendLine();
             // Length before the capability lines; if it is unchanged after them, no capability

@@ -13,8 +13,8 @@ namespace TaldaNix.Windows.SchemeEditor
         {
             // Only a SimpleNode gets a text box; any other value returns UnsetValue, so the
             // binding falls back to its fallback or default value.
-            SimpleNode tmp = value as SimpleNode;
-            return tmp != null ? BoundTextBox(tmp) :
+            SimpleNode node = value as SimpleNode;
+            return node != null ? BoundTextBox(node) :
                 DependencyProperty.UnsetValue;
         }
 
