@@ -56,7 +56,7 @@ namespace TaldaNix.View.Clusters
         { return children[index]; }
 
         public int Id
-        { get { return (int) settings.Id; } }
+        { get { return settings.Id; } }
 
         #endregion
 

@@ -278,11 +278,11 @@ namespace TaldaNix.View.Clusters.Internals {
 						case CellTextType.BoughtPct:
 							// -- Volume может быть и 0, поэтому проверка
 							p.PrintU1(dc, (this.Volume > 0) ?
-								(uint)(this.Bought * 100 / this.Volume) : 0);
+								this.Bought * 100 / this.Volume : 0);
 							break;
 						case CellTextType.SoldPct:
 							p.PrintU1(dc, (this.Volume > 0) ?
-								(uint)(this.Sold * 100 / this.Volume) : 0);
+								this.Sold * 100 / this.Volume : 0);
 							break;
 						case CellTextType.Delta:
 							p.PrintS1(dc, delta);
@@ -304,23 +304,23 @@ namespace TaldaNix.View.Clusters.Internals {
 							break;
 						case CellTextType.BuyTicksPct:
 							p.PrintU1(dc, (this.Ticks > 0) ?
-								(uint)(this.BuyTicks * 100 / this.Ticks) : 0);
+								this.BuyTicks * 100 / this.Ticks : 0);
 							break;
 						case CellTextType.SellTicksPct:
 							p.PrintU1(dc, (this.Ticks > 0) ?
-								(uint)(this.SellTicks * 100 / this.Ticks) : 0);
+								this.SellTicks * 100 / this.Ticks : 0);
 							break;
 						case CellTextType.AvgVolume:
 							p.PrintU1(dc, (this.Ticks > 0) ?
-								(uint)(this.Volume / this.Ticks) : 0);
+								this.Volume / this.Ticks : 0);
 							break;
 						case CellTextType.AvgBuy:
 							p.PrintU1(dc, (this.BuyTicks > 0) ?
-								(uint)(this.Bought / this.BuyTicks) : 0);
+								this.Bought / this.BuyTicks : 0);
 							break;
 						case CellTextType.AvgSell:
 							p.PrintU1(dc, (this.SellTicks > 0) ?
-								(uint)(this.Sold / this.SellTicks) : 0);
+								this.Sold / this.SellTicks : 0);
 							break;
 						case CellTextType.OIChange:
 							p.PrintS1(dc, this.OIChange);
