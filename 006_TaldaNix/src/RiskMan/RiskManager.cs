@@ -36,8 +36,7 @@ namespace TaldaNix.RiskMan
 				Action c;
 				Action comparand;
 				do {
-					c = ct;
-					comparand = c;
+					comparand = ct;
 					Action n = (Action)Delegate.Combine(comparand, value);
 					c = Interlocked.CompareExchange(ref ct, n, comparand);
 				} while (c != comparand);
@@ -46,8 +45,7 @@ namespace TaldaNix.RiskMan
 				Action c;
 				Action comparand;
 				do {
-					c = ct;
-					comparand = c;
+					comparand = ct;
 					Action n = (Action)Delegate.Remove(comparand, value);
 					c = Interlocked.CompareExchange(ref ct, n, comparand);
 				} while (c != comparand);

@@ -402,8 +402,7 @@ namespace TaldaNix.View.Graphics
 				// 40, prev moves to 160 and cur's right edge moves to 140.
 				while (--i >= 0) {
 					TapePrint cur = (TapePrint)this.Children[i];
-					var offs = cur.Offset;
-					double curOffs = offs.X, shift = offsetX - curOffs - cur.Width;
+					double curOffs = cur.Offset.X, shift = offsetX - curOffs - cur.Width;
 
 					prev.Setup(this.basis);
 					v.X = locX - prev.Width;
