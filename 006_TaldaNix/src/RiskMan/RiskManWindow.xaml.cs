@@ -88,7 +88,7 @@ namespace TaldaNix.RiskMan {
                 if (now.DayOfWeek == DayOfWeek.Saturday)
                     defUnlockDate = now.AddDays(6);
                 else
-                    defUnlockDate = now.AddDays(5 - (int)now.DayOfWeek);
+                    defUnlockDate = now.AddDays((int)DayOfWeek.Friday - (int)now.DayOfWeek);
 
                 dateDay.Value = defUnlockDate.Day;
                 dateMonth.SelectedIndex = defUnlockDate.Month - 1;

@@ -101,8 +101,8 @@ namespace TaldaNix.View
 			// Centres a 50-unit indicator in the element. For example, a width of 450 gives an X
 			// offset of 200.
 			loading.Offset = new Vector(
-				Math.Round((curSize.Width - 50d) * 0.5),
-				Math.Round((curSize.Height - 50d) * 0.5));
+				Math.Round((curSize.Width - LoadingIndicator.Size) * 0.5),
+				Math.Round((curSize.Height - LoadingIndicator.Size) * 0.5));
 		}
 
 		public void Clear()
