@@ -85,25 +85,25 @@ namespace TaldaNix.View.Graphics {
 			// Border lines are centred on their coordinate, so offsetting by half the pen
 			// thickness keeps the line inside the reserved strip.
 			double halfThickness = vmgr.Scheme.TotalVolume.BorderPen.Thickness * 0.5;
-			double axesVertOffset, xAskOfs, yAxis, yBidOfs;
+			double askMeterY, bidBorderY, bidMeterY, askBorderY;
 			switch (vmgr.Settings.TotalVolume.Location) {
 				case ViewItemLocation.Edges:
-					axesVertOffset = 0.0;
-					yAxis = vmgr.Height - vmb.Font.FullHeight;
-					yBidOfs = vmb.Font.FullHeight + halfThickness;
-					xAskOfs = vmgr.Height - yBidOfs;
+					askMeterY = 0.0;
+					bidMeterY = vmgr.Height - vmb.Font.FullHeight;
+					askBorderY = vmb.Font.FullHeight + halfThickness;
+					bidBorderY = vmgr.Height - askBorderY;
 					break;
 				case ViewItemLocation.Top:
-					axesVertOffset = 0.0;
-					yAxis = vmb.Font.FullHeight + vmgr.Scheme.TotalVolume.BorderPen.Thickness;
-					yBidOfs = vmb.Font.FullHeight + halfThickness;
-					xAskOfs = yAxis + yBidOfs;
+					askMeterY = 0.0;
+					bidMeterY = vmb.Font.FullHeight + vmgr.Scheme.TotalVolume.BorderPen.Thickness;
+					askBorderY = vmb.Font.FullHeight + halfThickness;
+					bidBorderY = bidMeterY + askBorderY;
 					break;
 				case ViewItemLocation.Bottom:
-					yAxis = vmgr.Height - vmb.Font.FullHeight;
-					axesVertOffset = yAxis - vmb.Font.FullHeight - vmgr.Scheme.TotalVolume.BorderPen.Thickness;
-					yBidOfs = axesVertOffset - halfThickness;
-					xAskOfs = yAxis - halfThickness;
+					bidMeterY = vmgr.Height - vmb.Font.FullHeight;
+					askMeterY = bidMeterY - vmb.Font.FullHeight - vmgr.Scheme.TotalVolume.BorderPen.Thickness;
+					askBorderY = askMeterY - halfThickness;
+					bidBorderY = bidMeterY - halfThickness;
 					break;
 				default:
 					// With no location the visual is rendered empty so no stale background or
@@ -113,26 +113,26 @@ namespace TaldaNix.View.Graphics {
 			}
 			
 			using (DrawingContext dc = RenderOpen()) {
-				Rect rect = new Rect(0.0, axesVertOffset, width, vmb.Font.FullHeight);
+				Rect rect = new Rect(0.0, askMeterY, width, vmb.Font.FullHeight);
 				dc.DrawRectangle(vmgr.Scheme.TotalVolume.BackBrush, null, rect);
-				rect.Y = yAxis;
+				rect.Y = bidMeterY;
 				dc.DrawRectangle(vmgr.Scheme.TotalVolume.BackBrush, null, rect);
-				Point p1 = new Point(0.0, yBidOfs);
-				Point p2 = new Point(width, yBidOfs);
+				Point p1 = new Point(0.0, askBorderY);
+				Point p2 = new Point(width, askBorderY);
 				dc.DrawLine(vmgr.Scheme.TotalVolume.BorderPen, p1, p2);
-				p1.Y = xAskOfs;
-				p2.Y = xAskOfs;
+				p1.Y = bidBorderY;
+				p2.Y = bidBorderY;
 				dc.DrawLine(vmgr.Scheme.TotalVolume.BorderPen, p1, p2);
 			}
 			
 			// Meters are set up after the background is drawn; the ask meter is placed at
-			// axesVertOffset and the bid meter at yAxis.
+			// askMeterY and the bid meter at bidMeterY.
 			askMeter.Setup(ref vmb,
 				vmgr.Scheme.TotalVolume.AskMeterBrush, vmgr.Scheme.TotalVolume.AskTextBrush);
 			bidMeter.Setup(ref vmb,
 				vmgr.Scheme.TotalVolume.BidMeterBrush, vmgr.Scheme.TotalVolume.BidTextBrush);
-			askMeter.Offset = new Vector(0.0, axesVertOffset);
-			bidMeter.Offset = new Vector(0.0, yAxis);
+			askMeter.Offset = new Vector(0.0, askMeterY);
+			bidMeter.Offset = new Vector(0.0, bidMeterY);
 		}
 		
 		private void Subscribe() {
