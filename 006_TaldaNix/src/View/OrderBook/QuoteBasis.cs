@@ -44,7 +44,7 @@ internal sealed class QuoteBasis
         Settings = vmgr.Settings.OrderBook;
         Scheme = vmgr.Scheme.OrderBook;
 
-        double vMargin = vmgr.Scheme.TextHMargin;
+        double hMargin = vmgr.Scheme.TextHMargin;
 
         // Row width is volume column + separator + price column.
         BackRect = new Rect(0, 0,
@@ -54,13 +54,13 @@ internal sealed class QuoteBasis
 
         // The text baseline centres the font height in the row. For example, a row height of 20
         // with a font height of 10 gives Y = 15. Price text shares the same baseline.
-        VolumeOrigin = new Point(vMargin, (vmgr.QuoteHeight + Scheme.Font1.Height) / 2);
-        VolumeTextWidth = Settings.VolumeWidth - (vMargin * 2);
+        VolumeOrigin = new Point(hMargin, (vmgr.QuoteHeight + Scheme.Font1.Height) / 2);
+        VolumeTextWidth = Settings.VolumeWidth - (hMargin * 2);
         // The price text begins past the volume column and the separator, plus the margin.
         PriceOrigin = new Point((Settings.VolumeWidth +
-                                 Scheme.SeparatorPen.Thickness + vMargin),
+                                 Scheme.SeparatorPen.Thickness + hMargin),
                                 VolumeOrigin.Y);
-        PriceTextWidth = Settings.PriceWidth - (vMargin * 2);
+        PriceTextWidth = Settings.PriceWidth - (hMargin * 2);
 
         // Fills are inset by FillMargin at the top and bottom. For example, with a height of 20
         // and a margin of 2, Y = 2 and the height is 16.
