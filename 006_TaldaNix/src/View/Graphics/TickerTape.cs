@@ -229,7 +229,7 @@ namespace TaldaNix.View.Graphics
 			{
 				// The width before merging is kept so that growth can be measured. Shifting every
 				// print by that growth keeps the merged print's right edge at the view edge.
-				double loc = this.lastPrint.Width;
+				double widthBefore = this.lastPrint.Width;
 				this.lastPrint.AddDeal(d);
 				if (this.lastPrint.Volume >= this.vmgr.Settings.TickerTape.Volume1) {
 					this.blankTicking.Stop();
@@ -243,7 +243,7 @@ namespace TaldaNix.View.Graphics
 						v.Y = this.vmgr.PriceOffset(this.lastPrint.Price);
 						this.lastPrint.Offset = v;
 
-						double diff = this.lastPrint.Width - loc;
+						double diff = this.lastPrint.Width - widthBefore;
 						if (diff > 0.0)
 							this.LeftShift(diff);
 					}
@@ -319,47 +319,47 @@ namespace TaldaNix.View.Graphics
 					// joining the centres of neighbouring prints.
 					int i = this.Children.Count - 1;
 					Point p;
-					TapePrint tpLeft = (TapePrint)this.Children[i];
-					Vector v = tpLeft.Offset;
-					p = new Point(v.X + tpLeft.Width * 0.5, 0.0);
-					TapePrint tpRight;
+					TapePrint tpNewer = (TapePrint)this.Children[i];
+					Vector v = tpNewer.Offset;
+					p = new Point(v.X + tpNewer.Width * 0.5, 0.0);
+					TapePrint tpOlder;
 					Point q;
 					for (; ; ) {
 						p.Y = this.halfQuoteHeight;
 						// A LoPrice of int.MaxValue is treated as having no range, so Price is
 						// used. A mixed print uses the midpoint: Price 105 and LoPrice 101 give
 						// 103.
-						if (tpLeft.LoPrice == int.MaxValue ||
-							tpLeft.DealType == DealType.Sell)
+						if (tpNewer.LoPrice == int.MaxValue ||
+							tpNewer.DealType == DealType.Sell)
 						{
-							p.Y += this.vmgr.PriceOffset(tpLeft.Price);
+							p.Y += this.vmgr.PriceOffset(tpNewer.Price);
 						}
-						else if (tpLeft.DealType == DealType.Buy)
-							p.Y += this.vmgr.PriceOffset(tpLeft.LoPrice);
+						else if (tpNewer.DealType == DealType.Buy)
+							p.Y += this.vmgr.PriceOffset(tpNewer.LoPrice);
 						else {
 							p.Y += this.vmgr.PriceOffset(
-								tpLeft.Price - (tpLeft.Price - tpLeft.LoPrice) * 0.5);
+								tpNewer.Price - (tpNewer.Price - tpNewer.LoPrice) * 0.5);
 						}
 
 						--i;
-						tpRight = (TapePrint)this.Children[i];
-						q = new Point(tpRight.Offset.X + tpRight.Width * 0.5, this.halfQuoteHeight);
-						if (tpRight.LoPrice == int.MaxValue ||
-							tpRight.DealType == DealType.Buy)
+						tpOlder = (TapePrint)this.Children[i];
+						q = new Point(tpOlder.Offset.X + tpOlder.Width * 0.5, this.halfQuoteHeight);
+						if (tpOlder.LoPrice == int.MaxValue ||
+							tpOlder.DealType == DealType.Buy)
 						{
-							q.Y += this.vmgr.PriceOffset(tpRight.Price);
+							q.Y += this.vmgr.PriceOffset(tpOlder.Price);
 						}
-						else if (tpRight.DealType == DealType.Sell)
-							q.Y += this.vmgr.PriceOffset(tpRight.LoPrice);
+						else if (tpOlder.DealType == DealType.Sell)
+							q.Y += this.vmgr.PriceOffset(tpOlder.LoPrice);
 						else {
 							q.Y += this.vmgr.PriceOffset(
-								tpRight.Price - (tpRight.Price - tpRight.LoPrice) * 0.5);
+								tpOlder.Price - (tpOlder.Price - tpOlder.LoPrice) * 0.5);
 						}
 
 						dc.DrawLine(this.basis.Scheme.GraphPen, p, q);
 						if (i < 1)
 							break;
-						tpLeft = tpRight;
+						tpNewer = tpOlder;
 						p.X = q.X;
 					}
 				}
