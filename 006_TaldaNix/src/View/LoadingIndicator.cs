@@ -11,9 +11,9 @@ namespace TaldaNix.View
   {
     public const double Size = 50;
 
-    private const double offset1 = 10,
-                         offset2 = 19,
-                         offset3 = 25;
+    private const double margin = 10,
+                         shaftInset = 19,
+                         middle = 25;
     private static readonly StreamGeometry arrow;
 
     private const byte bkgAlpha = 127;
@@ -23,13 +23,13 @@ namespace TaldaNix.View
       arrow = new StreamGeometry();
       using (StreamGeometryContext ctx = arrow.Open())
       {
-        ctx.BeginFigure(new Point(offset2, offset1), true, true);
-        ctx.LineTo(new Point(Size - offset2, offset1), false, false);
-        ctx.LineTo(new Point(Size - offset2, offset3), false, false);
-        ctx.LineTo(new Point(Size - offset1, offset3), false, false);
-        ctx.LineTo(new Point(offset3, Size - offset1), false, false);
-        ctx.LineTo(new Point(offset1, offset3), false, false);
-        ctx.LineTo(new Point(offset2, offset3), false, false);
+        ctx.BeginFigure(new Point(shaftInset, margin), true, true);
+        ctx.LineTo(new Point(Size - shaftInset, margin), false, false);
+        ctx.LineTo(new Point(Size - shaftInset, middle), false, false);
+        ctx.LineTo(new Point(Size - margin, middle), false, false);
+        ctx.LineTo(new Point(middle, Size - margin), false, false);
+        ctx.LineTo(new Point(margin, middle), false, false);
+        ctx.LineTo(new Point(shaftInset, middle), false, false);
       }
       // Frozen so every instance can share the one static geometry.
       arrow.Freeze();
