@@ -209,12 +209,12 @@ namespace TaldaNix.View {
 			if(Mouse.Captured == this) {
 				if(e.LeftButton == MouseButtonState.Pressed) {
 					Point p = e.GetPosition(this);
-					double wheel = p.Y - this.lastMP.Y;
+					double deltaY = p.Y - this.lastMP.Y;
 					// Small movements up to CenteringDisable still scroll but keep auto-centering
 					// on.
-					if(Math.Abs(wheel) > vmgr.Scheme.CenteringDisable)
+					if(Math.Abs(deltaY) > vmgr.Scheme.CenteringDisable)
 						this.vmgr.AutoCentering = false;
-					this.vmgr.ScrollVertical(wheel);
+					this.vmgr.ScrollVertical(deltaY);
 					this.vmgr.ScrollHorizontal(p.X - this.lastMP.X);
 					this.lastMP = p;
 				}
