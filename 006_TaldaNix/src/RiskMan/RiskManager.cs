@@ -26,28 +26,28 @@ namespace TaldaNix.RiskMan
 		private const int bufSize = 96;
 		
 		static TradeManager[] tmgrList = new TradeManager[0];
-		static Action ct;
+		static Action activatingHandlers;
 		/// <summary>
-		/// Lock-free add: the swap is retried until no other thread has replaced ct between the
-		/// read and the CompareExchange.
+		/// Lock-free add: the swap is retried until no other thread has replaced activatingHandlers
+		/// between the read and the CompareExchange.
 		/// </summary>
 		public static event Action OnActivating {
 			add {
 				Action c;
 				Action comparand;
 				do {
-					comparand = ct;
+					comparand = activatingHandlers;
 					Action n = (Action)Delegate.Combine(comparand, value);
-					c = Interlocked.CompareExchange(ref ct, n, comparand);
+					c = Interlocked.CompareExchange(ref activatingHandlers, n, comparand);
 				} while (c != comparand);
 			}
 			remove {
 				Action c;
 				Action comparand;
 				do {
-					comparand = ct;
+					comparand = activatingHandlers;
 					Action n = (Action)Delegate.Remove(comparand, value);
-					c = Interlocked.CompareExchange(ref ct, n, comparand);
+					c = Interlocked.CompareExchange(ref activatingHandlers, n, comparand);
 				} while (c != comparand);
 			}
 		}
@@ -57,8 +57,8 @@ namespace TaldaNix.RiskMan
 		{
 			// Handlers run before the instance exists, so they still see Instance as null.
 			if (Instance == null) {
-				if (ct != null)
-					ct();
+				if (activatingHandlers != null)
+					activatingHandlers();
 				Instance = new RiskManager();
 			}
 		}
@@ -283,11 +283,11 @@ namespace TaldaNix.RiskMan
 								new OwnAction(ActionType.Cancel), 0);
 							tm.ExecAction(rmDescr,
 								new OwnAction(ActionType.Wait), 0);
-							var x = tm.Context.DataProvider.LastAuxInfo;
+							var auxInfo = tm.Context.DataProvider.LastAuxInfo;
 
 							// The counter-limit price is used only when both HiLimit and LoLimit
 							// are non-zero.
-							if (x.HiLimit != 0 && x.LoLimit != 0)
+							if (auxInfo.HiLimit != 0 && auxInfo.LoLimit != 0)
 							{
 								tm.ExecAction(rmDescr,
 								new OwnAction(ActionType.Close, 0, BaseQuote.CounterLimit, 0, QtyType.Position, 100),
