@@ -50,18 +50,18 @@ namespace TaldaNix.RiskMan {
 
             // UnlockDateTime is kept in UTC. Its local hour and minute also serve as the daily
             // reset time, so they are shown even when no lock is active.
-            var murd = rm.UnlockDateTime.ToLocalTime();
+            var unlockTime = rm.UnlockDateTime.ToLocalTime();
             var now = DateTime.Now;
-            resetHour.Value = murd.Hour;
-            resetMin.Value = murd.Minute;
+            resetHour.Value = unlockTime.Hour;
+            resetMin.Value = unlockTime.Minute;
 
             // While a lock is still in force, no change handlers are wired and OK stays disabled,
             // so changes cannot be saved and only Cancel closes the dialog.
-            if (murd > now) {
+            if (unlockTime > now) {
                 changeBlock.IsChecked = true;
-                dateDay.Value = murd.Day;
-                dateMonth.SelectedIndex = murd.Month - 1;
-                dateYear.Value = murd.Year;
+                dateDay.Value = unlockTime.Day;
+                dateMonth.SelectedIndex = unlockTime.Month - 1;
+                dateYear.Value = unlockTime.Year;
             }
             else {
                 InitCheck(totalLossCheck);
@@ -206,7 +206,7 @@ namespace TaldaNix.RiskMan {
             if (dateMonth.SelectedIndex < 0)
                 return;
 
-            var murd = new DateTime((int)dateYear.Value, dateMonth.SelectedIndex + 1,
+            var unlockTime = new DateTime((int)dateYear.Value, dateMonth.SelectedIndex + 1,
                 (int)dateDay.Value, (int)resetHour.Value, (int)resetMin.Value, 0,
                 DateTimeKind.Local);
 
@@ -216,7 +216,7 @@ namespace TaldaNix.RiskMan {
                 if (MessageBox.Show(this, "Задана блокировка возможности изменения настроек\n" +
                         "риск-менеджера. После ее активации будет невозможно\n" +
                         "изменить данные настройки до " +
-                        murd.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
+                        unlockTime.ToString("dd/MM/yyyy HH:mm") + ".\n\n" +
                         "Вы уверены, что хотите включить блокировку?",
                         "Внимание!", MessageBoxButton.YesNo, MessageBoxImage.Exclamation,
                         MessageBoxResult.No) != MessageBoxResult.Yes)
@@ -229,7 +229,7 @@ namespace TaldaNix.RiskMan {
                 // Without a lock, unlock is set to yesterday at the reset time. That is always in
                 // the past but keeps the hour and minute: reset 18:30 on 15 March gives 14 March
                 // 18:30.
-                murd = now.Date.AddDays(-1) + murd.TimeOfDay;
+                unlockTime = now.Date.AddDays(-1) + unlockTime.TimeOfDay;
             }
 
             rm.TotalLossCheck = totalLossCheck.IsChecked == true;
@@ -254,7 +254,7 @@ namespace TaldaNix.RiskMan {
             rm.LossTradeBatch = (int)lossTradeBatch.Value;
 
             // Saved in UTC; the constructor converts it back with ToLocalTime.
-            rm.UnlockDateTime = murd.ToUniversalTime();
+            rm.UnlockDateTime = unlockTime.ToUniversalTime();
 
             rm.Update();
 
