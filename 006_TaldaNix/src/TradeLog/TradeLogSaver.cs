@@ -15,12 +15,12 @@ namespace TaldaNix.TradeLog
 		/// </summary>
 		public static void Save(TradeLogView tradeLog, WindowContext wc)
 		{
-			var L = tradeLog.GetTrades();
+			var trades = tradeLog.GetTrades();
 			var ms = new MemoryStream(64);
 			var bw = new BinaryWriter(ms);
-			wc.Data.TradeLog = new string[L.Count];
-			for (int i = 0; i < L.Count; ++i) {
-				var t = L[i];
+			wc.Data.TradeLog = new string[trades.Count];
+			for (int i = 0; i < trades.Count; ++i) {
+				var t = trades[i];
 				// The one stream is rewound per trade; only the bytes up to Position are encoded,
 				// so leftovers from a longer earlier record are ignored.
 				ms.Position = 0;
@@ -38,7 +38,7 @@ namespace TaldaNix.TradeLog
 		public static void Load(WindowContext wc, TradeManager tmgr)
 		{
 			if (wc.Data.TradeLog != null && wc.Data.TradeLog.Length > 0) {
-				var L = new List<OwnTradeReply>(wc.Data.TradeLog.Length);
+				var replies = new List<OwnTradeReply>(wc.Data.TradeLog.Length);
 				// True when the log was saved on an earlier day.
 				bool todayEnd = DateTime.Now.Date > wc.Data.TradeLogDate;
 				try {
@@ -49,7 +49,7 @@ namespace TaldaNix.TradeLog
 						var br = new BinaryReader(ms);
 						var action = (PositionAction)br.ReadByte();
 						if (todayEnd && action == PositionAction.Close) break;
-						L.Add(new OwnTradeReply(
+						replies.Add(new OwnTradeReply(
 							(OwnTradeSource)br.ReadByte(), new DateTime(br.ReadInt64()),
 							br.ReadInt64(), br.ReadInt64(), br.ReadInt32(), br.ReadInt32()
 						));
@@ -62,8 +62,8 @@ namespace TaldaNix.TradeLog
 				}
 				var request = wc.DataProvider.OwnTrades.Request;
 				// Replays oldest first, reversing the backward read.
-				for (int i = L.Count - 1; i >= 0; --i)
-					tmgr.Position.ProcessReply(request, L[i]);
+				for (int i = replies.Count - 1; i >= 0; --i)
+					tmgr.Position.ProcessReply(request, replies[i]);
 				tmgr.SyncPosition();
 			}
 			// Cleared in every case, so the same log is never applied twice.
