@@ -8,8 +8,8 @@ namespace TaldaNix {
 	/// ticks every 15 ms at Render priority, and Slow ticks every 250 ms at Background priority.
 	/// </summary>
 	internal sealed class Refresher {
-		public static readonly Refresher Fast = new Refresher(256, DispatcherPriority.Render, 15);
-		public static readonly Refresher Slow = new Refresher(4, DispatcherPriority.Background, 250);
+		public static readonly Refresher Fast = new Refresher(256, DispatcherPriority.Render, Env.FastRefreshInterval);
+		public static readonly Refresher Slow = new Refresher(4, DispatcherPriority.Background, Env.SlowRefreshInterval);
 
 		public Refresher(int queueBaseSize, DispatcherPriority priority, int interval) {
 			this.refreshList = new Action[0];

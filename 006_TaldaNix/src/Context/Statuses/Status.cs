@@ -69,7 +69,7 @@ namespace TaldaNix.Context.Statuses
                 // StatusLogErrorShowTime; e.g. 1000 gives four true reads.
                 if (errorRestTime > 0)
                 {
-                    errorRestTime -= 250;
+                    errorRestTime -= Env.SlowRefreshInterval;
                     updated = true;
                     return true;
                 }
