@@ -236,9 +236,9 @@ namespace TaldaNix.Shared
 			if(isConnected) return;
 			context.PutStatus(StatusType.Connected,"Соединение установлено");
 			for(int i=0; i<consumers.Length; ++i) consumers[i].OnConnected();
-			// -1 makes WaitOne in Loop wait with no timeout, pausing checks until forceLoop is
-			// set.
-			if(pauseOnConnected) currentLoopInterval=-1;
+			// Timeout.Infinite makes WaitOne in Loop wait with no timeout, pausing checks until
+			// forceLoop is set.
+			if(pauseOnConnected) currentLoopInterval=Timeout.Infinite;
 			isConnected=true;
 			}
 
@@ -272,7 +272,7 @@ namespace TaldaNix.Shared
 			fatalErrorText=null;
 			PutInfo("Активация коннектора...");
 			forceLoop=new AutoResetEvent(false);
-			if(pauseOnConnected && isConnected) currentLoopInterval=-1;
+			if(pauseOnConnected && isConnected) currentLoopInterval=Timeout.Infinite;
 			else currentLoopInterval=checkInterval;
 			loopThread=new Thread(Loop);
 			loopThread.Name="CntrManager";
