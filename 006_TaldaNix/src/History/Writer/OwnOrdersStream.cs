@@ -31,7 +31,7 @@ sealed class OwnOrdersStream : IQshWriterStream
 			if (o.Type == OwnOrderType.Cleaner)
 				{
 				// Cleaner
-				dw.Write ((byte)1);
+				dw.Write ((byte)Internals.OrderFlags.DropAll);
 				// A cleaner record is the single byte 1 with no id, price or quantity after it.
 				return;
 				}
