@@ -36,7 +36,7 @@ namespace TaldaNix.Connector.Manager
 			this.Id = id;
 			this.Attribute = blank.Attribute;
 			try {
-				ConnectorContext ctx = new ConnectorContext((int)id, name + ": ");
+				ConnectorContext ctx = new ConnectorContext(id, name + ": ");
 				object[] param = new object[] { ctx };
 				// The connector type must have a public constructor taking a single
 				// ConnectorContext.

@@ -191,7 +191,7 @@ namespace TaldaNix.Context.Statuses
             {
                 int i = 0;
                 while (i < statusText.Length &&
-                    (statusText[i] == (char)13 || statusText[i] == (char)10)) // Trim Start
+                    (statusText[i] == '\r' || statusText[i] == '\n')) // Trim Start
                     i++;
                 return statusText.ToString(i,statusText.Length-i);
             }

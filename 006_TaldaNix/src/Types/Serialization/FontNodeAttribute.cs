@@ -37,7 +37,7 @@ namespace TaldaNix.Types.Serialization {
                     var sn = (SimpleNode)n;
                     switch(n.Name) {
                         case cnFamily:
-                            family = new FontFamily(((SimpleNode)n).Value);
+                            family = new FontFamily(sn.Value);
                             break;
                         case cnWeight:
                             // FontWeight.FromOpenTypeWeight throws for values outside 1..999.

@@ -172,7 +172,7 @@ namespace TaldaNix.Types.Serialization
 						throw new System.MissingMemberException();
 					// Add throws on a duplicate id, so two nodes with the same number abort the
 					// load.
-					operations.Add((int)opId,new Operation(opId,opName,actions));
+					operations.Add(opId,new Operation(opId,opName,actions));
 					}
 				else throw new System.FormatException();
 			return operations;
