@@ -37,10 +37,9 @@ namespace TaldaNix.Connector.Manager
 			this.Attribute = blank.Attribute;
 			try {
 				ConnectorContext ctx = new ConnectorContext(id, name + ": ");
-				object[] param = new object[] { ctx };
 				// The connector type must have a public constructor taking a single
 				// ConnectorContext.
-				Connector = (IConnector)blank.Constructor.Invoke(param);
+				Connector = (IConnector)blank.Constructor.Invoke(new object[] { ctx });
 				Status = ctx;
 				// Each connect stamps LastDataReceive.
 				Status.Connected += ConnectorConnected;
