@@ -45,13 +45,13 @@ namespace TaldaNix.Context.Statuses
 
             // Request statuses are detached before their connector's status. Each detach rebuilds
             // the text from cList, which still holds every entry until Clear.
-            foreach (KeyValuePair<ConnectorContainer, RequestList> maps in cList)
+            foreach (KeyValuePair<ConnectorContainer, RequestList> connectorEntry in cList)
             {
-                foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in maps.Value)
+                foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in connectorEntry.Value)
                 {
-                    DettachFromStatusRequest(mrlists.Key.Status);
+                    DetachFromStatusRequest(requestEntry.Key.Status);
                 }
-                DettachFromStatusRequest(maps.Key.Status);
+                DetachFromStatusRequest(connectorEntry.Key.Status);
             }
 
             cList.Clear();
@@ -103,23 +103,23 @@ namespace TaldaNix.Context.Statuses
             if (TraderProvider.TradeMode == TradeMode.Normal)
             {
                 bool connected = true;
-                foreach (KeyValuePair<ConnectorContainer, RequestList> maps in cList)
+                foreach (KeyValuePair<ConnectorContainer, RequestList> connectorEntry in cList)
                 {
-                    if (maps.Key != ConnectorContainer.Null)
+                    if (connectorEntry.Key != ConnectorContainer.Null)
                     {
                         statusText.AppendLine();
-                        connected &= PutStatusString(maps.Key.Status);
+                        connected &= PutStatusString(connectorEntry.Key.Status);
                     }
                     else
                         connected = false;
 
-                    if (maps.Value.Count != 0)
+                    if (connectorEntry.Value.Count != 0)
                     {
                         statusText.AppendLine();
 
-                        foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in maps.Value)
+                        foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in connectorEntry.Value)
                         {
-                            connected &= PutStatusString(mrlists.Key.Status);
+                            connected &= PutStatusString(requestEntry.Key.Status);
                         }
                     }
                 }
@@ -130,12 +130,12 @@ namespace TaldaNix.Context.Statuses
             {
                 // In history replay, connections are not polled. Each request is shown as
                 // replaying and the status is never connected.
-                foreach (KeyValuePair<ConnectorContainer, RequestList> maps in cList)
+                foreach (KeyValuePair<ConnectorContainer, RequestList> connectorEntry in cList)
                 {
-                    foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in maps.Value)
+                    foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in connectorEntry.Value)
                     {
                         statusText.AppendLine();
-                        statusText.Append(mrlists.Key.Status.LogPrefix);
+                        statusText.Append(requestEntry.Key.Status.LogPrefix);
                         statusText.Append("Воспроизведение истории");
                     }
                 }
@@ -242,7 +242,7 @@ namespace TaldaNix.Context.Statuses
             BuildStatus();
         }
 
-        private void DettachFromStatusRequest(StatusRequest s)
+        private void DetachFromStatusRequest(StatusRequest s)
         {
             s.Connected -= OnConnected;
             s.Disconnected -= OnDisconnected;
@@ -265,20 +265,20 @@ namespace TaldaNix.Context.Statuses
             {
                 RequestList relocMap = new RequestList();
 
-                foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in nullMap)
+                foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in nullMap)
                 {
                     // Matching uses the security's connector name, the same key SetMainSecurity
                     // uses.
-                    if (mrlists.Key.Security.CName == cc.Name)
-                        relocMap.Add(mrlists.Key, mrlists.Value);
+                    if (requestEntry.Key.Security.CName == cc.Name)
+                        relocMap.Add(requestEntry.Key, requestEntry.Value);
                 }
 
                 if (relocMap.Count != 0)
                 {
                     // Очистка списка "нулевого коннектора"
-                    foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in relocMap)
+                    foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in relocMap)
                     {
-                        nullMap.Remove(mrlists.Key);
+                        nullMap.Remove(requestEntry.Key);
                     }
                     if (nullMap.Count == 0)
                         cList.Remove(ConnectorContainer.Null);
@@ -296,9 +296,9 @@ namespace TaldaNix.Context.Statuses
                     }
                     else
                     {
-                        foreach(KeyValuePair<MarketDataRequest,HandlerList> mrlists in relocMap)
+                        foreach(KeyValuePair<MarketDataRequest,HandlerList> requestEntry in relocMap)
                         {
-                            cMap.Add(mrlists.Key,mrlists.Value);
+                            cMap.Add(requestEntry.Key,requestEntry.Value);
                         }
                     }
                 }
@@ -330,27 +330,27 @@ namespace TaldaNix.Context.Statuses
                     relocMap = new RequestList();
                     cList.Add(ConnectorContainer.Null, relocMap);
 
-                    foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in cMap)
+                    foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in cMap)
                     {
-                        relocMap.Add(mrlists.Key, mrlists.Value);
+                        relocMap.Add(requestEntry.Key, requestEntry.Value);
                     }
                 }
                 else
                 {
-                    foreach (KeyValuePair<MarketDataRequest, HandlerList> mrlists in cMap)
+                    foreach (KeyValuePair<MarketDataRequest, HandlerList> requestEntry in cMap)
                     {
                         // A request that is already waiting under Null gets this connector's
                         // handlers appended to its existing list.
-                        relocMap.TryGetValue(mrlists.Key, out nullRLists);
+                        relocMap.TryGetValue(requestEntry.Key, out nullRLists);
 
                         if (nullRLists == null)
                         {
-                            relocMap.Add(mrlists.Key, mrlists.Value);
+                            relocMap.Add(requestEntry.Key, requestEntry.Value);
                         }
                         else
                         {
                             // Слепление списков StreamDataHandler
-                            foreach (StreamDataHandler it in mrlists.Value)
+                            foreach (StreamDataHandler it in requestEntry.Value)
                             {
                                 nullRLists.Add(it);
                             }
@@ -360,7 +360,7 @@ namespace TaldaNix.Context.Statuses
                 }
 
                 cList.Remove(cc);
-                DettachFromStatusRequest(cc.Status);
+                DetachFromStatusRequest(cc.Status);
             }
 
             // Without a connector, LastDataReceive is read from ConnectorContainer.Null.
@@ -442,13 +442,13 @@ namespace TaldaNix.Context.Statuses
             if (rList.Count == 0)
             {
                 cMap.Remove(request);
-                DettachFromStatusRequest(request.Status);
+                DetachFromStatusRequest(request.Status);
             }
 
             if (cMap.Count == 0)
             {
                 cList.Remove(connector);
-                DettachFromStatusRequest(connector.Status);
+                DetachFromStatusRequest(connector.Status);
             }
         }
 
