@@ -14,7 +14,7 @@ namespace TaldaNix.AppService
 		private const String signature = "TaldaNix AppService Protocol";
 		private const String appServiceUrl = "http://www.tradeservice.example/appservice";
 		private const Int32 responseMaxLength = 1024;
-		private static readonly Char[] sepatator = { '|' };
+		private static readonly Char[] separator = { '|' };
 		private static readonly DateTime unixEpoch = new DateTime(1970, 1, 1).ToLocalTime();
 		private const String keyExpireFmt = "dd.MM.yyyy HH:mm:ss";
 
@@ -37,7 +37,7 @@ namespace TaldaNix.AppService
 		/// <returns>The server response.</returns>
 		public static AppServiceReply Send(RequestType requestType, String text, String secInfo = null)
 		{
-			var sep = sepatator[0];
+			var sep = separator[0];
 			LicenseKey licenseKey = License.GetKey();
 			String licenseKeyText, keyExpire;
 			if (licenseKey != null)
@@ -58,21 +58,21 @@ namespace TaldaNix.AppService
 				flags = Env.Workspace.AppSvcFlags;
 			}
 			else lastId = flags = -1;
-			var urlText = new StringBuilder();
-			urlText.Append(signature); urlText.Append(sep);
-			urlText.Append((Program.Version.Major << 24) | (Program.Version.Minor << 16) |
-				(Program.Version.Build & 65535)); urlText.Append(sep);
-			urlText.Append((Int32)requestType); urlText.Append(sep);
-			urlText.Append(Environment.OSVersion); urlText.Append(sep);
-			urlText.Append(Env.Id); urlText.Append(sep);
-			urlText.Append(Env.UserId); urlText.Append(sep);
-			urlText.Append(licenseKeyText); urlText.Append(sep);
-			urlText.Append(keyExpire); urlText.Append(sep);
-			urlText.Append(secInfo); urlText.Append(sep);
-			urlText.Append(Program.Token.ToString("X")); urlText.Append(sep);
-			urlText.Append(lastId); urlText.Append(sep);
-			urlText.Append(flags); urlText.Append(sep);
-			urlText.Append(text);
+			var bodyText = new StringBuilder();
+			bodyText.Append(signature); bodyText.Append(sep);
+			bodyText.Append((Program.Version.Major << 24) | (Program.Version.Minor << 16) |
+				(Program.Version.Build & 65535)); bodyText.Append(sep);
+			bodyText.Append((Int32)requestType); bodyText.Append(sep);
+			bodyText.Append(Environment.OSVersion); bodyText.Append(sep);
+			bodyText.Append(Env.Id); bodyText.Append(sep);
+			bodyText.Append(Env.UserId); bodyText.Append(sep);
+			bodyText.Append(licenseKeyText); bodyText.Append(sep);
+			bodyText.Append(keyExpire); bodyText.Append(sep);
+			bodyText.Append(secInfo); bodyText.Append(sep);
+			bodyText.Append(Program.Token.ToString("X")); bodyText.Append(sep);
+			bodyText.Append(lastId); bodyText.Append(sep);
+			bodyText.Append(flags); bodyText.Append(sep);
+			bodyText.Append(text);
 
 			var response = new AppServiceReply();
 			try
@@ -80,7 +80,7 @@ namespace TaldaNix.AppService
 				var request = WebRequest.Create(appServiceUrl);
 				request.Method = "POST";
 				request.ContentType = "text/plain; charset=utf-8";
-				var data = Encoding.UTF8.GetBytes(urlText.ToString());
+				var data = Encoding.UTF8.GetBytes(bodyText.ToString());
 				request.ContentLength = data.Length;
 				request.GetRequestStream().Write(data, 0, data.Length);
 
@@ -89,9 +89,9 @@ namespace TaldaNix.AppService
 				{
 					data = new Byte[responseMaxLength];
 					var length = stream.Read(data, 0, data.Length);
-					urlText.Clear();
-					urlText.Append(Encoding.UTF8.GetString(data, 0, length));
-					var fields = urlText.ToString().Split(sepatator);
+					bodyText.Clear();
+					bodyText.Append(Encoding.UTF8.GetString(data, 0, length));
+					var fields = bodyText.ToString().Split(separator);
 					if ((fields.Length < 2)|| (fields[0] != signature))
 						throw new Exception("Incorrect reply");
 
