@@ -122,17 +122,17 @@ namespace TaldaNix.ObjItems {
                 case ActionType.Cancel:
                     return cancelParameters();
                 case ActionType.WorkSize:
-                    return wqParameters();
+                    return workSizeParameters();
                 // Value holds the Id of the linked operation.
                 case ActionType.Operation:
                     int opId = action.Value;
-                    foreach (OperationItem ope in opList) {
-                        if (ope.Id == opId) {
+                    foreach (OperationItem op in opList) {
+                        if (op.Id == opId) {
                             // Removing the handler before adding it keeps repeated getter calls
                             // from stacking subscriptions on the same operation.
-                            ope.PropertyChanged -= eop_PropertyChanged;
-                            ope.PropertyChanged += eop_PropertyChanged;
-                            return ope.Name;
+                            op.PropertyChanged -= OperationPropertyChanged;
+                            op.PropertyChanged += OperationPropertyChanged;
+                            return op.Name;
                         }
                     }
                     // Shown when no operation in opList has a matching Id.
@@ -218,7 +218,7 @@ namespace TaldaNix.ObjItems {
                 : "Предыдущих действий с ID = " + action.Value;
         }
 
-        private string wqParameters() {
+        private string workSizeParameters() {
             switch (action.QtyType) {
             case QtyType.Absolute:
                 return "Задать равным " + action.Quantity.ToString("N", Env.BaseFormat);
@@ -234,7 +234,7 @@ namespace TaldaNix.ObjItems {
         /// <summary>
         /// Only a rename of the linked operation changes Parameters.
         /// </summary>
-        private void eop_PropertyChanged(object sender, PropertyChangedEventArgs e) {
+        private void OperationPropertyChanged(object sender, PropertyChangedEventArgs e) {
             if (e.PropertyName == "Name" && PropertyChanged != null) {
                 PropertyChanged(this, new PropertyChangedEventArgs("Parameters"));
             }
