@@ -256,16 +256,16 @@ namespace TaldaNix.Serialization
 
 			var fields = type.GetFields(bindingFlags);
 			var properties = type.GetProperties(bindingFlags);
-			var subnodes1 = new List<ObjectNode>(fields.Length + properties.Length);
+			var memberNodes = new List<ObjectNode>(fields.Length + properties.Length);
 			foreach (var field in fields)
 				if (IsSupportedField(field))
 				{
 					var value = field.GetValue(obj);
 					attr = GetObjectNodeAttributes(field);
 					if (attr.Length != 0)
-						subnodes1.Add(Serialize(field.Name, attr, value));
+						memberNodes.Add(Serialize(field.Name, attr, value));
 					else
-						subnodes1.Add(Serialize(field.Name, field.FieldType, value));
+						memberNodes.Add(Serialize(field.Name, field.FieldType, value));
 				}
 			foreach (var property in properties)
 				if (IsSupportedProperty(property))
@@ -273,12 +273,12 @@ namespace TaldaNix.Serialization
 					var value = property.GetValue(obj, null);
 					attr = GetObjectNodeAttributes(property);
 					if (attr.Length != 0)
-						subnodes1.Add(Serialize(property.Name, attr, value));
+						memberNodes.Add(Serialize(property.Name, attr, value));
 					else
-						subnodes1.Add(Serialize(property.Name, property.PropertyType, value));
+						memberNodes.Add(Serialize(property.Name, property.PropertyType, value));
 				}
 
-			return new CompositeNode(name, subnodes1);
+			return new CompositeNode(name, memberNodes);
 		}
 
 		private static Object Deserialize(Object[] attr, SimpleNode node)
