@@ -26,20 +26,20 @@ namespace TaldaNix.Shared {
         private LinkedList<Section> data =
             new LinkedList<Section>();
         // Разделы по именам
-        private Dictionary<string, Section> skeys =
+        private Dictionary<string, Section> sectionsByName =
             new Dictionary<string, Section>();
 
         // Загружает файл в память
         public void Load(string fpath) {
             // Loading discards everything held before, including values set but not yet saved.
             data.Clear();
-            skeys.Clear();
+            sectionsByName.Clear();
             // Содержимое верхнего безымянного раздела
             Section section = new Section();
             // Lines before the first header go into this unnamed section under the empty name, and
             // it always comes first on save.
             data.AddLast(section);
-            skeys.Add(String.Empty, section);
+            sectionsByName.Add(String.Empty, section);
             // Save uses the same system ANSI code page, so text round-trips.
             using (StreamReader rd = new StreamReader(fpath, Encoding.Default)) {
                 while (!rd.EndOfStream) {
@@ -63,12 +63,12 @@ namespace TaldaNix.Shared {
                         // A repeated header reopens the earlier section and its own line is
                         // dropped, so on save the later keys move under the first header. "[]"
                         // reopens the unnamed section.
-                        if (skeys.TryGetValue(name, out section))
+                        if (sectionsByName.TryGetValue(name, out section))
                             continue;
                         section = new Section();
                         section.AddFirst(line);
                         data.AddLast(section);
-                        skeys.Add(name, section);
+                        sectionsByName.Add(name, section);
                         continue;
                     }
                     // Запись параметра
@@ -106,13 +106,13 @@ namespace TaldaNix.Shared {
 
         // Возвращает true, если указанный раздел существует
         public Boolean SectionExist(string name) {
-            return skeys.ContainsKey(name);
+            return sectionsByName.ContainsKey(name);
         }
 
         // Возвращает список всех разделов
         public ICollection<string> Sections {
             // Live view of the section names; it includes the empty name of the unnamed section.
-            get { return skeys.Keys; }
+            get { return sectionsByName.Keys; }
         }
 
         // Возвращает список значений по разделу и ключу или
@@ -124,7 +124,7 @@ namespace TaldaNix.Shared {
             get {
                 Section sect;
                 List<Record> rec;
-                if (skeys.TryGetValue(section, out sect)
+                if (sectionsByName.TryGetValue(section, out sect)
                         && sect.Keys.TryGetValue(key, out rec)) {
                     string[] array = new string[rec.Count];
                     for (int i = 0; i < array.Length; ++i)
@@ -138,7 +138,7 @@ namespace TaldaNix.Shared {
                 Section sect;
                 List<Record> rec;
                 LinkedListNode<string> node;
-                if (skeys.TryGetValue(section, out sect)) {
+                if (sectionsByName.TryGetValue(section, out sect)) {
                     if (sect.Keys.TryGetValue(key, out rec)) {
                         // Удаляем старые значения ключа, если они существуют,
                         // вставляя новые после строки, предшествующей первому
@@ -169,7 +169,7 @@ namespace TaldaNix.Shared {
                     // В первой строке новой секции просто запишем ее имя
                     sect.AddFirst("[" + section + "]");
                     data.AddLast(sect);
-                    skeys.Add(section, sect);
+                    sectionsByName.Add(section, sect);
                     rec = new List<Record>(value.Count);
                     sect.Keys.Add(key, rec);
                 }
