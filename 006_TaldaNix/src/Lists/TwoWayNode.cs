@@ -118,11 +118,11 @@ namespace TaldaNix.Lists {
                 // Next is read before it is cleared, so the walk still reaches every node and each
                 // one leaves free.
                 for (T node = First; node != null; ) {
-                    T next = node;
-                    node = next.Next;
-                    next.Owner = null;
-                    next.Next = null;
-                    next.Previous = null;
+                    T current = node;
+                    node = current.Next;
+                    current.Owner = null;
+                    current.Next = null;
+                    current.Previous = null;
                 }
                 First = null;
                 Last = null;
