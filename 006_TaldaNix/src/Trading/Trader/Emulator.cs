@@ -60,7 +60,7 @@ namespace TaldaNix.Trading.Trader {
 		
 		public event TraderReplyHandler TraderReplyHandler;
 		
-		private readonly ITraderContext request;
+		private readonly ITraderContext context;
 		
 		private readonly WindowContext wc;
 		
@@ -94,15 +94,15 @@ namespace TaldaNix.Trading.Trader {
 		
 		private Quotes quotes = Quotes.Empty;
 		
-		public Emulator(ITraderContext request, WindowContext wc) {
-			this.request = request;
+		public Emulator(ITraderContext context, WindowContext wc) {
+			this.context = context;
 			this.wc = wc;
 			isActive = true;
 			
 			quotes = wc.DataProvider.LastQuotes;
 			
 			wc.DataProvider.SubscribeRealTime(
-				StreamDataRequestType.Deals, request.Security, DealHandler);
+				StreamDataRequestType.Deals, context.Security, DealHandler);
 			
 			pThread = new Thread(ProcessLoop);
 			pThread.Name = "Emulator";
@@ -117,8 +117,8 @@ namespace TaldaNix.Trading.Trader {
 				pThread.Join();
 				
 				wc.DataProvider.UnsubscribeRealTime(
-					StreamDataRequestType.Deals, request.Security, DealHandler);
-				request.PutStatus(StatusType.Disconnected, deactivatedText);
+					StreamDataRequestType.Deals, context.Security, DealHandler);
+				context.PutStatus(StatusType.Disconnected, deactivatedText);
 			}
 		}
 		
@@ -311,7 +311,7 @@ namespace TaldaNix.Trading.Trader {
 		}
 		
 		private void ProcessLoop() {
-			request.PutStatus(StatusType.Connected, "Эмуляция исполнения заявок");
+			context.PutStatus(StatusType.Connected, "Эмуляция исполнения заявок");
 			while (isActive) {
 				if (olist.Count > 0) {
 					// The quote snapshot is replaced only when the provider reports new quotes, so
