@@ -6,7 +6,7 @@ namespace TaldaNix.Shared {
 	/// </summary>
 	public static class SpinWaiter {
 		// &
-		private const int discontinuity = 10;
+		private const int pollInterval = 10;
 
 		/// <summary>
 		/// Активно ожидает, когда location будет равно value.
@@ -17,9 +17,9 @@ namespace TaldaNix.Shared {
 		public static void WaitFor<T>(ref T location, T value, int timeout) {
 			// The value is polled every 10 ms, up to timeout / 10 times. A timeout below 10
 			// returns at once. Running out of time returns silently.
-			int i = timeout / discontinuity;
+			int i = timeout / pollInterval;
 			for(int j = 0; j < i && !value.Equals(location); ++j)
-				Thread.CurrentThread.Join(discontinuity);
+				Thread.CurrentThread.Join(pollInterval);
 		}
 	}
 }
