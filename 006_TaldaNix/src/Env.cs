@@ -79,7 +79,7 @@ namespace TaldaNix
                             // CloseWorkspace can write to it.
                             wsReader = XmlReader.Create(wsStream, 
                                 new XmlReaderSettings() { CloseInput = false });
-                            Workspace = (TaldaNixWorkspace)Serializer.Load(wsReader, typeof(TaldaNixWorkspace), 5);
+                            Workspace = (TaldaNixWorkspace)Serializer.Load(wsReader, typeof(TaldaNixWorkspace), TaldaNixWorkspace.Version);
                         }
                         catch(Exception e)
                         {
@@ -121,7 +121,7 @@ namespace TaldaNix
                 {
                     wsStream.SetLength(0);  // Overwrite entire file
                     wsWriter = XmlWriter.Create(wsStream, new XmlWriterSettings() { Indent = true });
-                    Serializer.Save(wsWriter, typeof(TaldaNixWorkspace), 5, Env.Workspace);
+                    Serializer.Save(wsWriter, typeof(TaldaNixWorkspace), TaldaNixWorkspace.Version, Env.Workspace);
                 }
                 catch(Exception e)
                 {
