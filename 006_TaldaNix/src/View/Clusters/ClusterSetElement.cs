@@ -572,8 +572,6 @@ namespace TaldaNix.View.Clusters
                     break;
                 // По абсолютной дельте
                 case ClusterBase.Delta:
-                    // The else belongs to the inner if, not to if (d.Type == DealType.Sell), which
-                    // has no else.
                     if (d.Type == DealType.Sell)
                         while (d.Volume - cCluster.Delta > settings.ClusterSize)
                             CreateCluster(-cCluster.Delta, ref d, ref oiChange);
