@@ -79,16 +79,8 @@ namespace qsc.Plaza2
             }
             catch
             {
-                if(quotesProvider != null) quotesProvider.Dispose();
-                if(dealsProvider != null) dealsProvider.Dispose();
-                if(auxInfoProvider != null) auxInfoProvider.Dispose();
-                if(idxProvider != null) idxProvider.Dispose();
-
-                if(mxQuotesProvider != null) mxQuotesProvider.Dispose();
-                if(mxDealsProvider != null) mxDealsProvider.Dispose();
-                if(mxAuxInfoProvider != null) mxAuxInfoProvider.Dispose();
-
-                if(p2trader != null) p2trader.Dispose();
+                // The providers only keep the session until they are subscribed, so the session is
+                // all there is to release.
                 if(plaza2 != null) plaza2.Dispose();
 
                 Interlocked.Exchange(ref instances, 0);
