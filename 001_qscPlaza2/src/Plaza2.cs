@@ -305,15 +305,19 @@ namespace qsc.Plaza2
 
 		private void OnStopped()
 		{
-			// Both settings are set only after a successful OnStarting, so for a failed start
-			// only CGate is closed, if it was opened.
-			if (pubSettings != null && lsnSettings != null)
+			// Both settings are set only after a successful OnStarting, so logout and the router's
+			// end are skipped for a failed start; CGate is closed whenever it was opened.
+			bool started = pubSettings != null && lsnSettings != null;
+			if (started)
 			{
 				// Logout is posted under connectionLock so it cannot interleave with the connection loop using
 				// the publisher, and before Stop, while the publisher is still open.
 				lock (connectionLock) SendLogoutMessage();
 				Stop();
+			}
 
+			if (cgateOpened)
+			{
 				try
 				{
 					// CGate is closed after Stop, because the connection objects must be released
@@ -324,32 +328,21 @@ namespace qsc.Plaza2
 				{
 					OnError("Ошибка закрытия CGate: " + ex.Message);
 				}
-
-				if (router != null)
-				{
-					// Завершение роутера
-					try { if (!router.HasExited) router.Kill(); }
-					catch (Exception ex)
-					{
-						OnError("Ошибка остановки роутера: " + ex.Message);
-					}
-
-					router.Dispose();
-					router = null;
-				}
+				cgateOpened = false;
 			}
-			else if (cgateOpened)
+
+			if (started && router != null)
 			{
-				try
-				{
-					CGate.Close();
-				}
+				// Завершение роутера
+				try { if (!router.HasExited) router.Kill(); }
 				catch (Exception ex)
 				{
-					OnError("Ошибка закрытия CGate: " + ex.Message);
+					OnError("Ошибка остановки роутера: " + ex.Message);
 				}
+
+				router.Dispose();
+				router = null;
 			}
-			cgateOpened = false;
 		}
 
 		private void SendLoginMessage()
