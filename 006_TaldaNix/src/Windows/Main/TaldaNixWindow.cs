@@ -358,7 +358,7 @@ namespace TaldaNix.Windows.Main
 			workLogWindow = new WorkLogWindow();
 			workLogWindow.Owner = Application.Current.MainWindow;
 			workLogWindow.Closed += delegate { workLogWindow = null; };
-			// Неактивным: активное окно протокола заморожено и при загрузке не заполняется.
+			// Неактивным: активное окно протокола заморожено и новых записей не показывает.
 			workLogWindow.ShowActivated = false;
 			workLogWindow.Show();
 			AddWindowButton(workLogWindow);
