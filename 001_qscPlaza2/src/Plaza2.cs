@@ -290,9 +290,9 @@ namespace qsc.Plaza2
 			pubSettings = "p2sys://;name=AuthPub";
 			lsnSettings = "p2sys://;name=AuthLsn";
 
-			// This connection talks only to the router's own system stream, used for login and
-			// logout; trading runs over Protocol and Address.
-			Start("p2sys", Address, settings.AppNamePrefix, authAppName,
+			// This connection carries the router's own system stream, used for login and logout;
+			// like the trading connections, it runs over Protocol and Address.
+			Start(Protocol, Address, settings.AppNamePrefix, authAppName,
 				settings.AuxParameters);
 		}
 
