@@ -326,12 +326,14 @@ namespace TaldaNix.RiskMan
 			if (updated) {
 				try {
 					updated = false;
-					// The sequence byte wraps 255 → 0; it only has to differ from the last value
-					// seen.
-					sn++;
-					// The writer is rewound, so every save overwrites the same 96 bytes.
-					writeMemory.Position = 0;
+					// Checks can overlap (Update moves the timer while one runs), so the record is
+					// built and saved under the lock.
 					lock (pLock) {
+						// The sequence byte wraps 255 → 0; it only has to differ from the last value
+						// seen.
+						sn++;
+						// The writer is rewound, so every save overwrites the same 96 bytes.
+						writeMemory.Position = 0;
 						bw.Write(sn);
 						bw.Write(TradeCountCurrent);
 						bw.Write(LossTradeCountCurrent);
@@ -356,9 +358,9 @@ namespace TaldaNix.RiskMan
 						bw.Write(LossTradeBatchCheck);
 						bw.Write(unlockDateTime.Ticks);
 						bw.Write(resetDateTime.Ticks);
+						// If the key could not be opened, this throws and the error is only logged.
+						reg.SetValue(null, writeBuffer, RegistryValueKind.Binary);
 					}
-					// If the key could not be opened, this throws and the error is only logged.
-					reg.SetValue(null, writeBuffer, RegistryValueKind.Binary);
 				}
 				catch (Exception e) {
 					Program.Log.Put("Ошибка сохранения состояния риск-менеджера: "
