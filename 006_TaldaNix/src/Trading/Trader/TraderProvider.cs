@@ -80,14 +80,14 @@ namespace TaldaNix.Trading.Trader
             this.wc = wc;
             log = new MemLog("Исполнение заявок", Env.Workspace.StatusLogDepth);
 
+            // The broker flag starts true, before Initialize first calculates the status, and
+            // nothing in this class clears it, so it never blocks on its own here.
+            broker = true;
+
             // Initialize runs before the static and connector events are subscribed, so no handler
             // can see a half-built provider.
             Initialize();
             wc.ContextChanged += ContextChanged;
-
-            // The broker flag starts true and nothing in this class clears it, so it never blocks
-            // on its own here.
-            broker = true;
             TradeModeChanged += OnTradeModeChanged;
             RiskManLockChanged += OnRiskManLockChanged;
             License.Updated += CheckLicense;
