@@ -60,12 +60,9 @@ namespace qsc.Quik
 					// Меняем значение поля сразу, чтобы ProcessLoop всегда
 					// использовал актуальные данные
 					subscribes = subscrs;
-					// Если есть соединение с потоком и подписка была предоставлена,
-					// отменяем ее в связи с исчезновением заказчика
-					if (startedText != null)
-					{
-						s.Unsubscribe();
-					}
+					// Subscription is cancelled even while the stream is stopped: a retry loop
+					// started before the stop may still be running and must end with the subscriber.
+					s.Unsubscribe();
 					// When the last subscriber leaves, the stream is detached from the agent.
 					if (subscrs.Count == 0)
 					{
